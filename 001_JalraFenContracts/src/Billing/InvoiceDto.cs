@@ -1,8 +1,5 @@
 namespace JalraFen.Contracts.Billing;
 
-/// <summary>A billing document for a plan charge.</summary>
-public sealed record InvoiceSummaryDto(Guid Id, string Number, DateOnly Issued, long AmountTtcCents, bool Paid);
-
 /// <summary>
 /// Builds a relative path, so the caller supplies the base address. The "D" format gives the
 /// hyphenated id, for example 00000000-0000-0000-0000-000000000000.

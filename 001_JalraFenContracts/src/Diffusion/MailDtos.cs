@@ -34,13 +34,13 @@ public interface IMailApi
 public enum NoteEmailFormatDto
 {
     /// <summary>The app's current render — no conversion, the raw <c>ContentHtml</c>.</summary>
-    Preview,
+    Summary,
 
     /// <summary>Plain text.</summary>
-    Text,
+    Markdown,
 
     /// <summary>The note is in Markdown: attached as a file rather than converted.</summary>
-    MarkdownFile,
+    File,
 }
 
 /// <summary>

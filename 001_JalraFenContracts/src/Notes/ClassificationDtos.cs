@@ -3,13 +3,6 @@ using System.Threading.Tasks;
 
 namespace JalraFen.Contracts.Notes;
 
-/// <summary>The classification levels an organization defines for its notes.</summary>
-public sealed record ClassificationLevelDto(
-    string Name,
-    string? Description,
-    ClassificationColorDto Color,
-    ClassificationEmailPolicyDto EmailPolicy);
-
 /// <summary>Optional color of a classification level.</summary>
 public enum ClassificationColorDto
 {

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 
 namespace JalraFen.Contracts.Tasks;
-public enum TaskStatusDto { Todo, Done, Late }
 
 /// <summary>
 /// Owner, Due and GroupKey are nullable, so a parsed line may lack any of them.

@@ -87,7 +87,7 @@ public static class NoteFile
             Unquote(header.GetValueOrDefault("title", "\"\"")),
             content,
             ParseGuid(header.GetValueOrDefault("folder")),
-            Enum.TryParse<NoteFontDto>(header.GetValueOrDefault("font"), true, out var font) ? font : NoteFontDto.Standard,
+            Enum.TryParse<NoteFontDto>(header.GetValueOrDefault("font"), true, out var font) ? font : NoteFontDto.Sans,
             ParseList(header.GetValueOrDefault("tags", "[]")),
             header.GetValueOrDefault("favorite") == "true",
             false,

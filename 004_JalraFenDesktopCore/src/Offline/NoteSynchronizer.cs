@@ -171,7 +171,7 @@ public sealed class NoteSynchronizer(
         var own = await remote.ListAsync(new NoteQuery(), cancellationToken);
         // A note in both lists is visited twice; the second visit finds it already current and
         // fetches nothing more.
-        var shared = await remote.ListAsync(new NoteQuery(View: NoteListView.SharedWithMe), cancellationToken);
+        var shared = await remote.ListAsync(new NoteQuery(View: NoteListView.Shared), cancellationToken);
 
         var local = store.ListNotes().ToDictionary(note => note.Id);
         var pending = store.Pending;

@@ -118,7 +118,7 @@ public sealed class OfflineNotesApi(
         id = _store.Resolve(id);
         // A share entry with any level other than Write blocks edits; notes with no share entry
         // are the user's own and pass.
-        if (_store.GetShare(id) is { Item1: not JalraFen.Contracts.Sharing.ShareLevelDto.Write })
+        if (_store.GetShare(id) is { Item1: not JalraFen.Contracts.Sharing.ShareLevelDto.Edit })
         {
             throw new ApiForbiddenException("Cette note vous est partagée en lecture seule.");
         }
@@ -266,7 +266,7 @@ public sealed class OfflineNotesApi(
         };
         notes = query.Status switch
         {
-            NoteStatusFilter.Open => notes.Where(static n => !n.IsCompleted),
+            NoteStatusFilter.InProgress => notes.Where(static n => !n.IsCompleted),
             NoteStatusFilter.Completed => notes.Where(static n => n.IsCompleted),
             _ => notes,
         };
@@ -341,7 +341,7 @@ public sealed class OfflineNotesApi(
             title,
             content,
             request.FolderId,
-            template?.Font ?? JalraFen.Contracts.Notes.NoteFontDto.Standard,
+            template?.Font ?? JalraFen.Contracts.Notes.NoteFontDto.Sans,
             template?.DefaultTags ?? [],
             false,
             false,

@@ -640,14 +640,14 @@ public class NotesPage : ComponentBase, System.IDisposable
     }
   }
   private NoteStatusFilter CurrentStatus =>
-    !IsView(NoteListView.Trash) && System.Enum.TryParse<NoteStatusFilter>(Status, ignoreCase: true, out var value) ? value : NoteStatusFilter.Active;
+    !IsView(NoteListView.Trash) && System.Enum.TryParse<NoteStatusFilter>(Status, ignoreCase: true, out var value) ? value : NoteStatusFilter.All;
 
   /// <summary>
-  /// Active is the default, so it maps to no parameter. Other values are written in lower case, for
+  /// All is the default, so it maps to no parameter. Other values are written in lower case, for
   /// example Completed becomes "completed". CurrentStatus parses them back ignoring case.
   /// </summary>
   private static string? StatusParameter(NoteStatusFilter status) =>
-    status == NoteStatusFilter.Active ? null : status.ToString().ToLowerInvariant();
+    status == NoteStatusFilter.All ? null : status.ToString().ToLowerInvariant();
 
   private string ListTitle => CurrentView switch
   {
@@ -737,7 +737,7 @@ public class NotesPage : ComponentBase, System.IDisposable
     {
       // In a status-filtered list only the matching rows belong here: a note checked off while
       // reading the active list leaves it, unchecked from the completed list leaves it.
-      if (notes[index].IsCompleted != changed.IsCompleted && CurrentStatus != NoteStatusFilter.Active)
+      if (notes[index].IsCompleted != changed.IsCompleted && CurrentStatus != NoteStatusFilter.All)
       {
         notes.RemoveAt(index);
         return;

@@ -36,7 +36,7 @@ public class PlanPage : ComponentBase
 
     /// <summary>L’offre payante à laquelle l’espace peut passer.</summary>
     private PlanTierDto UpgradeTier =>
-        status?.IsPersonalWorkspace ?? false ? PlanTierDto.Registered : PlanTierDto.Business;
+        status?.IsPersonalWorkspace ?? false ? PlanTierDto.Pro : PlanTierDto.Team;
 
     protected override void BuildRenderTree(RenderTreeBuilder builder)
     {
@@ -241,7 +241,7 @@ public class PlanPage : ComponentBase
             builder.CloseElement();
 
             // Abonnement en cours
-            if (status.Source == PlanSourceDto.Subscription && status.CanManage)
+            if (status.Source == PlanSourceDto.Paid && status.CanManage)
             {
                 builder.OpenElement(111, "section");
                 builder.AddAttribute(112, "class", "an-card an-stack");
@@ -259,7 +259,7 @@ public class PlanPage : ComponentBase
                     status.CurrentPeriodEnd?.ToLocalTime().ToString("d") ?? "—"));
                 builder.CloseElement();
 
-                if (status.Tier == PlanTierDto.Business)
+                if (status.Tier == PlanTierDto.Team)
                 {
                     builder.OpenElement(122, "div");
                     builder.AddAttribute(123, "class", "an-row an-wrap");
@@ -400,7 +400,7 @@ public class PlanPage : ComponentBase
                 // listed. Other tiers returned by the API are hidden.
                 foreach (var offer in status.Offers.Where(o => o.Tier == PlanTierDto.Free || o.Tier == UpgradeTier))
                 {
-                    var isBusiness = offer.Tier == PlanTierDto.Business;
+                    var isBusiness = offer.Tier == PlanTierDto.Team;
                     builder.OpenElement(207, "article");
                     builder.AddAttribute(208, "class", "an-offer " + (offer.Tier == status.Tier ? "current" : null));
                     builder.OpenElement(209, "h3");
@@ -639,7 +639,7 @@ public class PlanPage : ComponentBase
         // only, the seats already paid. Example: 5 members on Business with 8 seats gives 8; 2
         // members on Free gives 3. This keeps the seat inputs from offering fewer seats than
         // people already in the workspace.
-        seats = Math.Max(Math.Max(3, status.Usage.Members), status.Tier == PlanTierDto.Business ? status.Seats : 0);
+        seats = Math.Max(Math.Max(3, status.Usage.Members), status.Tier == PlanTierDto.Team ? status.Seats : 0);
     }
 
     private long Total(PlanOfferDto offer)
@@ -647,7 +647,7 @@ public class PlanPage : ComponentBase
         var price = period == BillingPeriodDto.Yearly ? offer.YearlyPriceCents : offer.MonthlyPriceCents;
         // Only Business is priced per seat; every other tier counts as one unit. Example: 1,000
         // cents per seat each month with 4 seats gives 4,000 cents.
-        return price * (offer.Tier == PlanTierDto.Business ? seats : 1);
+        return price * (offer.Tier == PlanTierDto.Team ? seats : 1);
     }
 
     private Task CheckoutAsync(PlanOfferDto offer) => RunAsync(async () =>
@@ -657,7 +657,7 @@ public class PlanPage : ComponentBase
         var checkout = await BillingApi.CheckoutAsync(new CheckoutRequest(
             offer.Tier,
             period,
-            offer.Tier == PlanTierDto.Business ? seats : 1));
+            offer.Tier == PlanTierDto.Team ? seats : 1));
         // forceLoad makes the browser leave the Blazor app for the absolute URL returned by the
         // API. The payment return then arrives as ?payment={id} and is read in OnInitializedAsync.
         Navigation.NavigateTo(checkout.RedirectUrl.AbsoluteUri, forceLoad: true);

@@ -663,7 +663,7 @@ public class TasksPage : ComponentBase, IDisposable
         {
             // The board is the working view: it shows open work by default and lets you widen it to
             // done, rather than echo the list's default of one day of completions (p. 28).
-            listView = TaskListView.Todo;
+            listView = TaskListView.Open;
             await LoadAsync();
         }
     }

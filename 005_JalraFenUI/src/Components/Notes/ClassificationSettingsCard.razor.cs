@@ -25,7 +25,7 @@ public partial class ClassificationSettingsCard : ComponentBase
         public string Name { get; set; } = string.Empty;
 
         /// <summary>The tone of the level.</summary>
-        public ClassificationColorDto Color { get; set; } = ClassificationColorDto.Neutral;
+        public ClassificationColorDto Color { get; set; } = ClassificationColorDto.Gray;
 
         /// <summary>The official marking for the level.</summary>
         public string Marking { get; set; } = string.Empty;
@@ -156,7 +156,7 @@ public partial class ClassificationSettingsCard : ComponentBase
     {
         // New levels carry no Id, which marks them as added now rather than saved; the add button
         // stops at MaxLevels.
-        drafts.Add(new Draft { Name = string.Empty, Color = ClassificationColorDto.Neutral });
+        drafts.Add(new Draft { Name = string.Empty, Color = ClassificationColorDto.Gray });
     }
 
     /// <summary>
