@@ -923,7 +923,7 @@ public class ShareDialog : ComponentBase
             connections = await ExportsApi.ListConnectionsAsync();
             mailStatus = await MailApi.GetStatusAsync();
             showMention = await Branding.ShowAsync();
-            classification = await Classifications.GetAsync(admin: false);
+            classification = await Classifications.GetAsync(refresh: false);
             // level stays null when no classification applies. Every gate on level then lets the
             // action through.
             level = classification?.Resolve(ClassificationId);

@@ -251,7 +251,7 @@ public class TemplateEditor : ComponentBase, IAsyncDisposable
         __builder.AddAttribute(8, "class", "an-icon-btn an-only-narrow");
         __builder.AddAttribute(9, "href", BackHref);
         __builder.AddAttribute(10, "aria-label", (string?)L["Back"]);
-        __builder.OpenComponent<JalraFen.UI.Components.Shared.Icon>(11);
+        __builder.OpenComponent<JalraFen.UI.Components.Icon>(11);
         __builder.AddComponentParameter(12, "Name", "back");
         __builder.CloseComponent();
         __builder.CloseElement();
@@ -418,7 +418,7 @@ public class TemplateEditor : ComponentBase, IAsyncDisposable
         __builder.AddContent(115, L["DefaultTags"]);
         __builder.CloseElement();
         __builder.AddMarkupContent(116, "\n                ");
-        __builder.OpenComponent<JalraFen.UI.Components.Templates.ChipInput>(117);
+        __builder.OpenComponent<JalraFen.UI.Components.ChipInput>(117);
         // ChipInput gets the working list itself, so its additions and removals land directly in
         // tags.
         __builder.AddComponentParameter(118, "Items", Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<List<string>>(tags));
@@ -542,7 +542,7 @@ public class TemplateEditor : ComponentBase, IAsyncDisposable
         __builder.AddContent(190, L["RequiredSectionsHelp"]);
         __builder.CloseElement();
         __builder.AddMarkupContent(191, "\n                    ");
-        __builder.OpenComponent<JalraFen.UI.Components.Templates.ChipInput>(192);
+        __builder.OpenComponent<JalraFen.UI.Components.ChipInput>(192);
         __builder.AddComponentParameter(193, "Items", Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<List<string>>(sections));
         // Suggestions are recomputed from the current body on every render, so new headings show
         // up as they are typed.
@@ -560,7 +560,7 @@ public class TemplateEditor : ComponentBase, IAsyncDisposable
         __builder.OpenElement(202, "label");
         __builder.AddAttribute(203, "class", "an-field");
         __builder.OpenElement(204, "span");
-        __builder.OpenComponent<JalraFen.UI.Components.Shared.Icon>(205);
+        __builder.OpenComponent<JalraFen.UI.Components.Icon>(205);
         __builder.AddComponentParameter(206, "Name", "sparkle");
         __builder.CloseComponent();
         __builder.AddContent(207, " ");
