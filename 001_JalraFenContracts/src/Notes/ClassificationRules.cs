@@ -70,7 +70,7 @@ public static class ClassificationRules
     /// null is a downgrade and from null to any level is not.
     /// </summary>
     private static int RankOf(ClassificationSettingsDto settings, Guid? levelId)
-        => settings.Resolve(levelId) is { } level
+        => settings.Levels.FirstOrDefault(l => l.Id == levelId) is { } level
             ? settings.Levels.ToList().IndexOf(level)
             : -1;
 
