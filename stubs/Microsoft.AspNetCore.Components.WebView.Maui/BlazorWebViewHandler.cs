@@ -70,7 +70,8 @@ public class BlazorWebViewHandler() : ViewHandler<BlazorWebView, WebView2>(new P
         web.MapFallback(context => SendHostPageAsync(context, files, hostPageName));
         await web.StartAsync();
 
-        PlatformView.Initialize(() => currentPage?.PrintAsync() ?? Task.FromResult<PrintedPage?>(null));
+        // With no page connected the web view shows a blank page, and that is what prints.
+        PlatformView.Initialize(() => currentPage?.PrintAsync() ?? Task.FromResult<PrintedPage?>(new PrintedPage("", "about:blank", "")));
         view.OnInitialized(new BlazorWebViewInitializedEventArgs(PlatformView));
         return new Uri(web.Urls.First().TrimEnd('/') + "/");
     }

@@ -9,7 +9,7 @@ public sealed class CoreWebView2
 {
     private readonly Func<Task<PrintedPage?>> readPage;
 
-    /// <param name="readPage">Asks the page for what it prints; null when no page is connected.</param>
+    /// <param name="readPage">Asks the page for what it prints; null when the page went away meanwhile.</param>
     internal CoreWebView2(Func<Task<PrintedPage?>> readPage) => this.readPage = readPage;
 
     /// <summary>The environment the core was created in.</summary>
@@ -22,7 +22,7 @@ public sealed class CoreWebView2
     /// Renderer stand-in: writes at <paramref name="ResultFilePath"/> a PDF of the text the page
     /// prints (its print view, i.e. the text shown under its print styles).
     /// </summary>
-    /// <returns>False when no page is connected or the file cannot be written.</returns>
+    /// <returns>False when the page went away or the file cannot be written.</returns>
     public async Task<bool> PrintToPdfAsync(string ResultFilePath, CoreWebView2PrintSettings printSettings)
     {
         var page = await readPage();

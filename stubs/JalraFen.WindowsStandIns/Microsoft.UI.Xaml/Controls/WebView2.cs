@@ -8,8 +8,10 @@ namespace Microsoft.UI.Xaml.Controls;
 /// <summary>A web view.</summary>
 public class WebView2
 {
-    /// <summary>The browser core; null until initialized.</summary>
-    public CoreWebView2? CoreWebView2 { get; private set; }
+    /// <summary>The browser core; null until initialized (not annotated, as in the real API).</summary>
+#nullable disable
+    public CoreWebView2 CoreWebView2 { get; private set; }
+#nullable restore
 
     /// <summary>Creates the core over the page that <paramref name="readPage"/> reaches.</summary>
     internal CoreWebView2 Initialize(Func<Task<PrintedPage?>> readPage) => CoreWebView2 ??= new CoreWebView2(readPage);
