@@ -72,7 +72,7 @@ public class BlazorWebViewHandler() : ViewHandler<BlazorWebView, WebView2>(new P
 
         // With no page connected the web view shows a blank page, and that is what prints.
         PlatformView.Initialize(() => currentPage?.PrintAsync() ?? Task.FromResult<PrintedPage?>(new PrintedPage("", "about:blank", "")));
-        view.OnInitialized(new BlazorWebViewInitializedEventArgs(PlatformView));
+        await WebViewDispatcher.Main.InvokeAsync(() => view.OnInitialized(new BlazorWebViewInitializedEventArgs(PlatformView)));
         return new Uri(web.Urls.First().TrimEnd('/') + "/");
     }
 
