@@ -5,7 +5,7 @@ using System.Net;
 namespace JalraFen.ServerStub;
 
 /// <summary>The signed-in caller of an <c>api/*</c> request, as the bearer check found it.</summary>
-public sealed record Caller(Guid UserId, string DeviceId)
+public sealed record Caller(Guid UserId)
 {
     /// <summary>Lets an endpoint take a <see cref="Caller"/> parameter.</summary>
     public static ValueTask<Caller?> BindAsync(HttpContext context) =>
@@ -35,7 +35,7 @@ public static class StubHttp
                 && token.ExpiresAt > store.Now
                 && store.Devices.ContainsKey(token.DeviceId)
                 && store.Users.TryGetValue(token.UserId, out var user) && !user.IsBlocked
-                ? new Caller(token.UserId, token.DeviceId)
+                ? new Caller(token.UserId)
                 : null;
         }
     }
@@ -44,7 +44,7 @@ public static class StubHttp
     public static string ServerUrl(HttpRequest request) =>
         $"{request.Scheme}://{request.Host}{request.PathBase}/";
 
-    public static string Html(string title, string body) =>
+    private static string Html(string title, string body) =>
         $"<!DOCTYPE html><html lang=\"fr\"><head><meta charset=\"utf-8\"><title>{WebUtility.HtmlEncode(title)} · JalraFen</title></head>"
         + $"<body><main><h1>{WebUtility.HtmlEncode(title)}</h1>{body}</main></body></html>";
 
