@@ -78,6 +78,8 @@ public sealed class LocalNoteStore
             _directory = null;
             _state = new();
         }
+        // The pending count shown drops to 0 with the closed session.
+        PendingChanged?.Invoke();
     }
 
     public IReadOnlyList<NoteDto> ListNotes()
@@ -126,8 +128,8 @@ public sealed class LocalNoteStore
                 // A note created offline stays Created through later edits until it syncs, so it
                 // is not sent as an update to an id the server does not know.
                 _state.Pending[note.Id] = _state.Pending.TryGetValue(note.Id, out var previous)
-                    && previous.Kind == ChangeKind.Created
-                        ? pending with { Kind = ChangeKind.Created, ChangedAt = pending.ChangedAt }
+                    && previous.Kind == PendingKind.Create
+                        ? pending with { Kind = PendingKind.Create, ChangedAt = pending.ChangedAt }
                         : pending;
                 SaveState();
             }

@@ -151,7 +151,7 @@ public sealed class NoteSynchronizer(
         }
         catch (ApiNotFoundException)
         {
-            created = await remote.CreateAsync(new CreateNoteRequest(title, local.Content), cancellationToken);
+            created = await remote.CreateAsync(new CreateNoteRequest(title, local.Content, FolderId: null), cancellationToken);
         }
 
         // Create does not carry font or tags; a second save is made only when they differ from the

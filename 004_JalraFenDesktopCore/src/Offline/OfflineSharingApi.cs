@@ -18,7 +18,7 @@ public sealed class OfflineSharingApi(ISharingApi remote, LocalNoteStore store) 
         if (store.GetPending(noteId)?.Kind == PendingKind.Create)
         {
             // Créée hors ligne, pas encore envoyée : elle est la vôtre.
-            return new NoteAccessDto(IsOwner: true, Level: ShareLevelDto.Comment, AuthorEmail: string.Empty);
+            return new NoteAccessDto(IsAuthor: true, Level: ShareLevelDto.Comment, AuthorEmail: string.Empty);
         }
 
         try
@@ -30,8 +30,8 @@ public sealed class OfflineSharingApi(ISharingApi remote, LocalNoteStore store) 
             // Sans instantané de partage, la note est présumée vous appartenir.
             var share = store.GetShare(noteId);
             return share is null
-                ? new NoteAccessDto(IsOwner: true, Level: ShareLevelDto.Comment, AuthorEmail: string.Empty)
-                : new NoteAccessDto(IsOwner: false, Level: share.Value.Level, AuthorEmail: share.Value.AuthorEmail);
+                ? new NoteAccessDto(IsAuthor: true, Level: ShareLevelDto.Comment, AuthorEmail: string.Empty)
+                : new NoteAccessDto(IsAuthor: false, Level: share.Value.Level, AuthorEmail: share.Value.Author);
         }
     }
 

@@ -133,7 +133,8 @@ public sealed class SyncScheduler(
         {
             // Arrêt du planificateur.
         }
-        catch (Exception exception) when (exception is ApiException or HttpRequestException or SessionExpiredException or IOException)
+        catch (Exception exception) when (exception is ApiException or HttpRequestException or SessionExpiredException or IOException
+                                              or UnauthorizedAccessException)
         {
             // Échec transitoire : le prochain déclencheur retentera.
         }
