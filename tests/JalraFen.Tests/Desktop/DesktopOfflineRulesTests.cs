@@ -1,5 +1,4 @@
 using System.Net;
-using System.Net.Sockets;
 using JalraFen.Desktop.Core;
 using JalraFen.Desktop.Core.Auth;
 using JalraFen.Desktop.Core.Offline;
@@ -11,10 +10,7 @@ public class DesktopOfflineRulesTests
     [Fact]
     public async Task UnreachableServer_RestoreIsFalse_ConnectivityOffline_TokenKept()
     {
-        var listener = new TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
-        var port = ((IPEndPoint)listener.LocalEndpoint).Port;
-        listener.Stop();
+        var port = TestNetwork.FreePort();
         var tokens = new MemoryTokenStore { Token = "jeton" };
         var connectivity = new ConnectivityState();
         var auth = new DesktopAuthService(new DesktopOptions { ServerUrl = new Uri($"http://127.0.0.1:{port}/") },
