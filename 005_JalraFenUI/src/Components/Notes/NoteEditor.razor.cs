@@ -1575,7 +1575,7 @@ public class NoteEditor : ComponentBase, IAsyncDisposable
         try
         {
             var mention = await Branding.ShowAsync()
-                ? new { Text = L["BrandingMention"].Value, Href = Branding.Link("pdf") }
+                ? new { Text = L["BrandingMention"].Value, Url = Branding.Link("pdf") }
                 : null;
             await JS.InvokeVoidAsync(
                 "jalrafen.print.prepare", name, Markdown.ToHtml(content), mention,
