@@ -17,8 +17,12 @@ export function attach(root, dotNetRef) {
         over?.classList.add('an-drop-over');
     };
 
-    // Sources carry no draggable attribute of their own: it is set as the pointer goes down.
-    const onPointerDown = e => { const s = source(e); if (s) s.draggable = true; };
+    // Sources carry no draggable attribute of their own: it is set on every data-drag element,
+    // and again whenever the page renders new ones.
+    const mark = () => root.querySelectorAll('[data-drag]').forEach(el => { el.draggable = true; });
+    const observer = new MutationObserver(mark);
+    observer.observe(root, { childList: true, subtree: true, attributes: true, attributeFilter: ['data-drag'] });
+    mark();
     const onDragStart = e => {
         const s = source(e);
         if (!s) return;
@@ -58,10 +62,11 @@ export function attach(root, dotNetRef) {
         dotNetRef.invokeMethodAsync('Drop', drag, t.getAttribute('data-drop') || '');
     };
 
-    const events = { pointerdown: onPointerDown, dragstart: onDragStart, dragover: onDragOver, dragleave: onDragLeave, dragend: onDragEnd, drop: onDrop };
+    const events = { dragstart: onDragStart, dragover: onDragOver, dragleave: onDragLeave, dragend: onDragEnd, drop: onDrop };
     for (const [name, handler] of Object.entries(events)) root.addEventListener(name, handler);
     return {
         dispose() {
+            observer.disconnect();
             for (const [name, handler] of Object.entries(events)) root.removeEventListener(name, handler);
         },
     };
