@@ -56,6 +56,10 @@ public static class ServerStubApp
         api.MapAdmin();
         api.MapBilling();
         api.MapAppInfo();
+        api.MapMail();
+        api.MapExports();
+        api.MapAi();
+        api.MapTranscription();
         return app;
     }
 }
