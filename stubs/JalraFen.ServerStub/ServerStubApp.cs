@@ -56,6 +56,11 @@ public static class ServerStubApp
         api.MapAdmin();
         api.MapBilling();
         api.MapAppInfo();
+        api.MapNotes();
+        api.MapFolders();
+        api.MapTemplates();
+        api.MapTasks();
+        api.MapSharing();
         return app;
     }
 }

@@ -1,8 +1,12 @@
 // Stands in for the JalraFen server's notes database: notes, their versions, binders, attachments,
 // shares, comments, templates and the per-task state the Markdown cannot hold, in memory.
+using System.IO.Compression;
 using System.Net;
+using System.Security.Cryptography;
+using System.Text;
 using JalraFen.Contracts.Notes;
 using JalraFen.Contracts.Sharing;
+using JalraFen.Contracts.Tasks;
 using JalraFen.Contracts.Templates;
 
 namespace JalraFen.ServerStub;
@@ -20,11 +24,12 @@ public sealed partial class StubStore
     public Dictionary<Guid, StubTask> Tasks { get; } = [];
 
     // Who sees what: a note is its author's; a member of its workspace it is shared with reads it,
-    // comments on it or edits it at the share's level. Nobody else sees it (404).
+    // comments on it or edits it at the share's level, unless it is private. Nobody else sees it (404).
 
     /// <summary>
     /// The caller's access to a live or trashed note: the author holds Edit; a share recipient who is
-    /// still a member of the note's workspace holds the share's level; anyone else gets null.
+    /// still a member of the note's workspace holds the share's level (none on a private note);
+    /// anyone else gets null.
     /// </summary>
     internal ShareLevelDto? AccessOf(Caller caller, StubNote note)
     {
@@ -32,7 +37,8 @@ public sealed partial class StubStore
         {
             return ShareLevelDto.Edit;
         }
-        return Membership(note.WorkspaceId, caller.UserId) is not null
+        // A private note is its author's alone, whatever was shared before.
+        return !note.IsPrivate && Membership(note.WorkspaceId, caller.UserId) is not null
             && Shares.FirstOrDefault(s => s.NoteId == note.Id && s.RecipientId == caller.UserId) is { } share
             ? share.Level
             : null;
@@ -99,7 +105,157 @@ public sealed partial class StubStore
     /// <summary>Keeps the note's current text as a version (caller holds the lock).</summary>
     internal void KeepVersion(StubNote note) =>
         NoteVersions.Add(new StubNoteVersion(Guid.NewGuid(), note.Id, note.Version, note.Title, note.Content, Now));
+
+    /// <summary>
+    /// Stores a new text for the note: its task lines get their anchors, the version goes up and is
+    /// kept (caller holds the lock).
+    /// </summary>
+    internal void WriteNote(StubNote note, string title, string content)
+    {
+        note.Title = title;
+        note.Content = WithTaskAnchors(note.WorkspaceId, content);
+        note.Version++;
+        note.UpdatedAt = Now;
+        KeepVersion(note);
+    }
+
+    /// <summary>
+    /// Gives every task line an anchor: the one its text already has in the workspace's notes, so a
+    /// task carried into another note stays the same task, else a new one unused in the workspace.
+    /// </summary>
+    internal string WithTaskAnchors(Guid workspaceId, string content)
+    {
+        var known = new Dictionary<string, string>(StringComparer.Ordinal);
+        var used = new HashSet<string>(StringComparer.Ordinal);
+        foreach (var line in Notes.Values.Where(n => n.WorkspaceId == workspaceId).OrderByDescending(n => n.UpdatedAt)
+            .SelectMany(n => TaskMarkdown.Parse(n.Content)).Where(t => t.Anchor is not null))
+        {
+            known.TryAdd(line.GroupKey!, line.Anchor);
+            used.Add(line.Anchor);
+        }
+        return TaskMarkdown.EnsureAnchors(content, known, () =>
+        {
+            string anchor;
+            do
+            {
+                anchor = Convert.ToHexStringLower(RandomNumberGenerator.GetBytes(4));
+            }
+            while (!used.Add(anchor));
+            return anchor;
+        });
+    }
+
+    /// <summary>
+    /// The tasks of the workspace's notes the caller can read, each with its lines in those notes,
+    /// newest note first (caller holds the lock).
+    /// </summary>
+    internal List<StubTaskView> TasksOf(Caller caller, Guid workspaceId)
+    {
+        var lines = Notes.Values
+            .Where(n => n.WorkspaceId == workspaceId && !n.IsDeleted && AccessOf(caller, n) is not null)
+            .OrderByDescending(n => n.UpdatedAt)
+            .SelectMany(n => TaskMarkdown.Parse(n.Content).Where(t => t.Anchor is not null).Select(t => (Note: n, Line: t)));
+        return [.. lines.GroupBy(l => l.Line.Anchor).Select(g => new StubTaskView(TaskFor(workspaceId, g.Key), [.. g]))];
+    }
+
+    /// <summary>The task of an anchor in a workspace, created on first sight.</summary>
+    private StubTask TaskFor(Guid workspaceId, string anchor)
+    {
+        if (Tasks.Values.FirstOrDefault(t => t.WorkspaceId == workspaceId && t.Anchor == anchor) is not { } task)
+        {
+            task = new StubTask { Id = Guid.NewGuid(), WorkspaceId = workspaceId, Anchor = anchor };
+            Tasks[task.Id] = task;
+        }
+        return task;
+    }
+
+    /// <summary>Whether a task's owner means this user: "moi"/"me" in their own note, their handle or their email.</summary>
+    internal bool IsOwner(string? owner, StubUser user, StubNote note) =>
+        owner is not null
+        && ((TaskMarkdown.IsSelf(owner) && note.AuthorId == user.Id)
+            || string.Equals(owner, TaskMarkdown.HandleFor(user.Email), StringComparison.OrdinalIgnoreCase)
+            || string.Equals(owner, user.Email, StringComparison.OrdinalIgnoreCase));
+
+    /// <summary>Removes a note and everything hanging on it (caller holds the lock).</summary>
+    internal void DeleteNote(StubNote note)
+    {
+        Notes.Remove(note.Id);
+        NoteVersions.RemoveAll(v => v.NoteId == note.Id);
+        Shares.RemoveAll(s => s.NoteId == note.Id);
+        Comments.RemoveAll(c => c.NoteId == note.Id);
+        foreach (var attachment in AttachmentsOf(note.Id))
+        {
+            Attachments.Remove(attachment.Id);
+        }
+    }
+
+    /// <summary>The account's own notes, as Markdown, with their attachments.</summary>
+    partial void OnAccountExport(Guid userId, ZipArchive zip)
+    {
+        foreach (var note in Notes.Values.Where(n => n.AuthorId == userId))
+        {
+            var folder = $"notes/{note.Id:N}";
+            using (var writer = new StreamWriter(zip.CreateEntry($"{folder}/note.md").Open(), Encoding.UTF8))
+            {
+                writer.Write($"# {note.Title}\n\n{note.Content}");
+            }
+            foreach (var attachment in AttachmentsOf(note.Id))
+            {
+                using var entry = zip.CreateEntry($"{folder}/{attachment.Id:N}-{attachment.FileName}").Open();
+                entry.Write(attachment.Content);
+            }
+        }
+    }
+
+    /// <summary>The account's notes go with it, and so do its comments, shares and favourites.</summary>
+    partial void OnUserDeleted(Guid userId)
+    {
+        foreach (var note in Notes.Values.Where(n => n.AuthorId == userId).ToList())
+        {
+            DeleteNote(note);
+        }
+        Shares.RemoveAll(s => s.RecipientId == userId);
+        Comments.RemoveAll(c => c.AuthorId == userId);
+        foreach (var note in Notes.Values)
+        {
+            note.FavoriteOf.Remove(userId);
+        }
+    }
+
+    partial void OnWorkspaceDeleted(Guid workspaceId)
+    {
+        foreach (var note in Notes.Values.Where(n => n.WorkspaceId == workspaceId).ToList())
+        {
+            DeleteNote(note);
+        }
+        foreach (var folder in Folders.Values.Where(f => f.WorkspaceId == workspaceId).ToList())
+        {
+            Folders.Remove(folder.Id);
+        }
+        foreach (var template in Templates.Values.Where(t => t.WorkspaceId == workspaceId).ToList())
+        {
+            Templates.Remove(template.Id);
+        }
+        foreach (var task in Tasks.Values.Where(t => t.WorkspaceId == workspaceId).ToList())
+        {
+            Tasks.Remove(task.Id);
+        }
+    }
+
+    /// <summary>The notes' text, their kept versions and their attachments.</summary>
+    partial void AddStorageUsed(Guid workspaceId, ref long bytes)
+    {
+        foreach (var note in Notes.Values.Where(n => n.WorkspaceId == workspaceId))
+        {
+            bytes += Encoding.UTF8.GetByteCount(note.Content)
+                + NoteVersions.Where(v => v.NoteId == note.Id).Sum(v => (long)Encoding.UTF8.GetByteCount(v.Content))
+                + AttachmentsOf(note.Id).Sum(a => (long)a.Content.Length);
+        }
+    }
 }
+
+/// <summary>A task as one caller sees it: its lines in the notes they can read, newest note first.</summary>
+public sealed record StubTaskView(StubTask Task, IReadOnlyList<(StubNote Note, ParsedTask Line)> Lines);
 
 public sealed class StubNote
 {
@@ -130,7 +286,7 @@ public sealed class StubFolder
 {
     public Guid Id { get; init; }
     public Guid WorkspaceId { get; init; }
-    public Guid? ParentId { get; init; }
+    public Guid? ParentId { get; set; }
     public required string Name { get; set; }
 }
 
