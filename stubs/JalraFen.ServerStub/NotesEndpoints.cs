@@ -5,7 +5,6 @@
 using System.Globalization;
 using System.Net;
 using JalraFen.Contracts.Notes;
-using JalraFen.Contracts.Sharing;
 using JalraFen.Contracts.Tasks;
 
 namespace JalraFen.ServerStub;
@@ -247,7 +246,7 @@ public static class NotesEndpoints
         {
             lock (store.Sync)
             {
-                if (!TryAuthorNote(store, me, id, out var note, out var error))
+                if (!store.TryAuthorNote(me, id, out var note, out var error))
                 {
                     return error!;
                 }
@@ -280,7 +279,7 @@ public static class NotesEndpoints
         {
             lock (store.Sync)
             {
-                if (!TryAuthorNote(store, me, id, out var note, out var error))
+                if (!store.TryAuthorNote(me, id, out var note, out var error))
                 {
                     return error!;
                 }
@@ -424,26 +423,11 @@ public static class NotesEndpoints
         return TaskMarkdown.AddFollowUp(content, lines, "Actions");
     }
 
-    /// <summary>A note only its author may trash, restore, delete or move to another workspace.</summary>
-    private static bool TryAuthorNote(StubStore store, Caller me, Guid id, out StubNote note, out IResult? error)
-    {
-        if (!store.TryReadNote(me, id, out note, out error))
-        {
-            return false;
-        }
-        if (note.AuthorId != me.UserId)
-        {
-            error = StubHttp.Problem(HttpStatusCode.Forbidden, "Réservé à l'auteur de la note.");
-            return false;
-        }
-        return true;
-    }
-
     private static IResult SetTrashed(StubStore store, Caller me, Guid id, bool trashed)
     {
         lock (store.Sync)
         {
-            if (!TryAuthorNote(store, me, id, out var note, out var error))
+            if (!store.TryAuthorNote(me, id, out var note, out var error))
             {
                 return error!;
             }

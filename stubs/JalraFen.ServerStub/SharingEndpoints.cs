@@ -23,7 +23,7 @@ public static class SharingEndpoints
         {
             lock (store.Sync)
             {
-                return TryAuthorNote(store, me, noteId, out var note, out var error)
+                return store.TryAuthorNote(me, noteId, out var note, out var error)
                     ? Results.Ok(store.Shares.Where(s => s.NoteId == note.Id).Select(s => ToDto(store, s)).OrderBy(s => s.RecipientEmail).ToList())
                     : error!;
             }
@@ -33,7 +33,7 @@ public static class SharingEndpoints
         {
             lock (store.Sync)
             {
-                if (!TryAuthorNote(store, me, noteId, out var note, out var error))
+                if (!store.TryAuthorNote(me, noteId, out var note, out var error))
                 {
                     return error!;
                 }
@@ -60,7 +60,7 @@ public static class SharingEndpoints
         {
             lock (store.Sync)
             {
-                if (!TryAuthorNote(store, me, noteId, out var note, out var error))
+                if (!store.TryAuthorNote(me, noteId, out var note, out var error))
                 {
                     return error!;
                 }
@@ -125,21 +125,6 @@ public static class SharingEndpoints
                 return Results.NoContent();
             }
         });
-    }
-
-    /// <summary>A note whose shares only its author sees and changes.</summary>
-    private static bool TryAuthorNote(StubStore store, Caller me, Guid id, out StubNote note, out IResult? error)
-    {
-        if (!store.TryReadNote(me, id, out note, out error))
-        {
-            return false;
-        }
-        if (note.AuthorId != me.UserId)
-        {
-            error = StubHttp.Problem(HttpStatusCode.Forbidden, "Seul l'auteur de la note gère ses partages.");
-            return false;
-        }
-        return true;
     }
 
     private static ShareDto ToDto(StubStore store, StubShare share) =>

@@ -73,6 +73,24 @@ public sealed partial class StubStore
         return true;
     }
 
+    /// <summary>
+    /// A note only its author may trash, restore, delete, move to another workspace or share
+    /// (caller holds the lock): 404 when not visible, 403 for anyone else.
+    /// </summary>
+    internal bool TryAuthorNote(Caller caller, Guid noteId, out StubNote note, out IResult? error)
+    {
+        if (!TryReadNote(caller, noteId, out note, out error))
+        {
+            return false;
+        }
+        if (note.AuthorId != caller.UserId)
+        {
+            error = StubHttp.Problem(HttpStatusCode.Forbidden, "Réservé à l'auteur de la note.");
+            return false;
+        }
+        return true;
+    }
+
     /// <summary>The note's classification level as its workspace resolves it (null: no levels).</summary>
     internal ClassificationLevelDto? ClassificationLevelOf(StubNote note) =>
         ClassificationEndpoints.Settings(this, Workspaces[note.WorkspaceId], WorkspaceRoleDto.Member).Resolve(note.ClassificationId);
