@@ -91,9 +91,9 @@ public static partial class AiStandIn
                 items.Add(new($"« {task.Text} » n'a pas d'échéance : ajoutez due:AAAA-MM-JJ.", null));
             }
         }
-        foreach (var line in ProseLines(markdown).Where(l => l.Contains('?', StringComparison.Ordinal)))
+        foreach (var question in ProseLines(markdown).SelectMany(Clauses).Where(c => c.EndsWith('?')))
         {
-            items.Add(new($"Question restée ouverte : {Plain(line)}", null));
+            items.Add(new($"Question restée ouverte : {question}", null));
         }
         foreach (Match link in LinkPattern().Matches(markdown ?? string.Empty))
         {
@@ -109,39 +109,35 @@ public static partial class AiStandIn
         return new AiSupportDto([.. items.Take(MaxSupport)]);
     }
 
-    /// <summary>Actions: lines that are not tasks yet, with a verb and an @owner (owner and due:date parsed by TaskMarkdown).</summary>
-    public static AiActionsDto DetectActions(string markdown)
-    {
-        var actions = new List<AiActionDto>();
-        foreach (var line in ProseLines(markdown, keepHeadings: false))
-        {
-            if (TaskMarkdown.Parse("- [ ] " + Plain(line)) is not [var task] || task.Owner is null
-                || !task.Text.Split(' ').Any(w => VerbPattern().IsMatch(w)))
-            {
-                continue;
-            }
-            actions.Add(new AiActionDto(task.Text.TrimEnd('.', ';'), TaskMarkdown.OwnerToken(task.Owner, out _), task.Due));
-        }
-        return new AiActionsDto(actions);
-    }
+    /// <summary>Actions: sentences outside task lines with a verb and an @owner (owner and due:date parsed by TaskMarkdown).</summary>
+    public static AiActionsDto DetectActions(string markdown) =>
+        new([.. ProseLines(markdown).SelectMany(Clauses).Select(Action).OfType<AiActionDto>()]);
 
     /// <summary>A draft from rough notes: a title, their summary, the notes as points and the actions they name.</summary>
     public static AiDraftDto DraftFromQuickNotes(string notes, StubTemplate? template)
     {
-        var lines = ProseLines(notes, keepHeadings: false).Select(Plain).ToList();
-        return Draft(Title(lines.FirstOrDefault(), template, "Notes"), Summarize(notes), lines, DetectActions(notes), template);
+        var points = Points(notes);
+        return Draft(Title(points.FirstOrDefault(), template, "Notes"), Summarize(string.Join('\n', points)), points, DetectActions(notes), template);
     }
 
     /// <summary>A draft from a transcript ("[mm:ss] text" lines) and the person's own notes.</summary>
     public static AiDraftDto DraftFromTranscript(string transcript, string notes, StubTemplate? template)
     {
         var spoken = string.Join('\n', (transcript ?? string.Empty).Split('\n').Select(l => TimestampPattern().Replace(l, string.Empty)));
-        var points = ProseLines(notes, keepHeadings: false).Select(Plain)
-            .Concat((transcript ?? string.Empty).Split('\n').Select(l => l.Trim()).Where(l => l.Length > 0))
-            .ToList();
-        var actions = DetectActions(notes + "\n" + spoken);
-        return Draft(Title(points.FirstOrDefault(), template, "Compte rendu"), Summarize(spoken + "\n\n" + notes), points, actions, template);
+        var points = Points(notes).Concat(Points(transcript)).ToList();
+        return Draft(Title(points.FirstOrDefault(), template, "Compte rendu"), Summarize(spoken + "\n\n" + string.Join('\n', Points(notes))),
+            points, DetectActions(notes + "\n" + spoken), template);
     }
+
+    private static AiActionDto? Action(string sentence) =>
+        TaskMarkdown.Parse("- [ ] " + sentence.TrimEnd('.', ';')) is [{ Owner: not null } task]
+            && task.Text.Split(' ').Any(w => VerbPattern().IsMatch(w))
+            ? new AiActionDto(task.Text, TaskMarkdown.OwnerToken(task.Owner, out _), task.Due)
+            : null;
+
+    /// <summary>One point per line of the notes: its sentences that are not actions.</summary>
+    private static List<string> Points(string? notes) =>
+        [.. ProseLines(notes).Select(l => string.Join(' ', Clauses(l).Where(c => Action(c) is null))).Where(p => p.Length > 0)];
 
     private static AiDraftDto Draft(string title, string summary, IReadOnlyList<string> points, AiActionsDto actions, StubTemplate? template)
     {
@@ -177,15 +173,15 @@ public static partial class AiStandIn
     }
 
     /// <summary>The sentences of the note's prose (headings, tasks and code left out).</summary>
-    private static IEnumerable<string> Sentences(string markdown) =>
-        ProseLines(markdown, keepHeadings: false)
-            .SelectMany(l => SentenceEnd().Split(Plain(l)))
-            .Select(s => s.Trim())
-            .Where(s => s.Length > 0)
-            .Select(s => char.IsPunctuation(s[^1]) ? s : s + ".");
+    private static IEnumerable<string> Sentences(string? markdown) =>
+        ProseLines(markdown).SelectMany(Clauses).Select(s => char.IsPunctuation(s[^1]) ? s : s + ".");
 
-    /// <summary>The note's lines outside code fences, without task lines, anchors or blank lines.</summary>
-    private static IEnumerable<string> ProseLines(string? markdown, bool keepHeadings = true)
+    /// <summary>The sentences of one line, once its markup is gone.</summary>
+    private static IEnumerable<string> Clauses(string line) =>
+        SentenceEnd().Split(Plain(line)).Select(s => s.Trim()).Where(s => s.Length > 0);
+
+    /// <summary>The note's lines outside code fences, without headings, task lines, anchors or blank lines.</summary>
+    private static IEnumerable<string> ProseLines(string? markdown)
     {
         var fence = false;
         foreach (var raw in TaskMarkdown.StripAnchors(markdown ?? string.Empty).Split('\n'))
@@ -196,7 +192,7 @@ public static partial class AiStandIn
                 fence = !fence;
                 continue;
             }
-            if (fence || line.Length == 0 || TaskLine().IsMatch(line) || (!keepHeadings && line.StartsWith('#')))
+            if (fence || line.Length == 0 || TaskLine().IsMatch(line) || line.StartsWith('#'))
             {
                 continue;
             }
