@@ -81,7 +81,7 @@ public class DesktopServerTests(ServerFixture server) : IClassFixture<ServerFixt
         Assert.Equal((team.Id, 1), (auth.Session?.TenantId, changes));
     }
 
-    [Fact(Skip = "needs server stand-in part 2")]
+    [Fact]
     public async Task OfflineWork_IsPushedWhenTheServerIsBack_AndAConflictKeepsADatedCopy()
     {
         var auth = await SignedInAsync("d3@jalrafen.test");
@@ -111,7 +111,7 @@ public class DesktopServerTests(ServerFixture server) : IClassFixture<ServerFixt
         Assert.Equal("modifié ailleurs", store.GetNote(plan.Id)?.Content);
     }
 
-    [Fact(Skip = "needs server stand-in part 2")]
+    [Fact]
     public async Task AttachmentCache_ServesAnImageOffline_AfterOneOnlineRead()
     {
         var auth = await SignedInAsync("d4@jalrafen.test");

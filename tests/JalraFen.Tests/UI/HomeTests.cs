@@ -12,7 +12,7 @@ namespace JalraFen.Tests.UI;
 
 public class HomeTests(ServerFixture server) : BunitContext, IClassFixture<ServerFixture>
 {
-    [Fact(Skip = "needs server stand-in part 2")]
+    [Fact]
     public async Task Home_shows_the_recent_notes()
     {
         var http = await server.SignInAsync("home@jalrafen.test");
