@@ -55,7 +55,7 @@ namespace JalraFen.Desktop
             var hit = cache.TryGetCached(id.Value);
             if (hit is { } cached)
             {
-                e.SetResponse(200, "OK", cached.ContentType, new MemoryStream(cached.Bytes));
+                e.SetResponse(200, "OK", cached.Type, new MemoryStream(cached.Content));
                 return;
             }
 
@@ -66,8 +66,8 @@ namespace JalraFen.Desktop
 
         private static async Task<Stream> LoadAsync(JalraFen.Desktop.Core.Offline.AttachmentCache cache, Guid id)
         {
-            var hit = await cache.GetAsync(id);
-            return hit is { } h ? new MemoryStream(h.Bytes) : null!;
+            var hit = await cache.GetAsync(id, CancellationToken.None);
+            return hit is { } h ? new MemoryStream(h.Content) : null!;
         }
     }
 }

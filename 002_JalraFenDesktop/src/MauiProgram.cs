@@ -16,6 +16,7 @@ using JalraFen.Desktop.Services;
 using Microsoft.AspNetCore.Components.Authorization;
 using Microsoft.AspNetCore.Components.Web;
 using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Logging;
 using UiAccess = JalraFen.UI.Hosting;
 using UiComponents = JalraFen.UI.Components;
 
@@ -205,6 +206,8 @@ public static class MauiProgram
         // Start is called on the built provider because the host is a singleton that must be
         // running before the window opens, not created lazily on first use.
         app.Services.GetRequiredService<DesktopSessionHost>().Start();
+        // The update check runs in the background from the start (its first check waits a little).
+        app.Services.GetRequiredService<IAppUpdates>().Start();
         return app;
     }
 }
