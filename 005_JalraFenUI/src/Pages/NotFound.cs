@@ -24,15 +24,26 @@ public class NotFound : ComponentBase
             __builder2.AddContent(2, (string?)L["NotFoundTitle"]);
         }));
         __builder.CloseComponent();
-        __builder.AddMarkupContent(3, "\n\n<section class=\"an-card\" style=\"max-width: 640px\">\n    <h1 style=\"font-size: 22px\">");
-        // AddContent encodes the localized text, while the literal markup around it is emitted
-        // raw.
-        __builder.AddContent(4, (string?)L["NotFoundTitle"]);
-        __builder.AddMarkupContent(5, "</h1>\n    <p class=\"an-muted\">");
-        __builder.AddContent(6, (string?)L["NotFoundText"]);
+        // Each element is opened and closed in the render tree: a markup frame is parsed on its own
+        // by the browser renderer, so an element cannot open in one frame and close in another.
+        __builder.OpenElement(3, "section");
+        __builder.AddAttribute(4, "class", "an-card");
+        __builder.AddAttribute(5, "style", "max-width: 640px");
+        __builder.OpenElement(6, "h1");
+        __builder.AddAttribute(7, "style", "font-size: 22px");
+        // AddContent encodes the localized text.
+        __builder.AddContent(8, (string?)L["NotFoundTitle"]);
+        __builder.CloseElement();
+        __builder.OpenElement(9, "p");
+        __builder.AddAttribute(10, "class", "an-muted");
+        __builder.AddContent(11, (string?)L["NotFoundText"]);
+        __builder.CloseElement();
         // The root href "/" leads back to the home page.
-        __builder.AddMarkupContent(7, "</p>\n    <a class=\"an-btn\" href=\"/\">");
-        __builder.AddContent(8, (string?)L["BackHome"]);
-        __builder.AddMarkupContent(9, "</a>\n</section>");
+        __builder.OpenElement(12, "a");
+        __builder.AddAttribute(13, "class", "an-btn");
+        __builder.AddAttribute(14, "href", "/");
+        __builder.AddContent(15, (string?)L["BackHome"]);
+        __builder.CloseElement();
+        __builder.CloseElement();
     }
 }
