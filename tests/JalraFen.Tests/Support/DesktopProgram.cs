@@ -1,0 +1,75 @@
+using Bunit;
+using JalraFen.Desktop;
+using JalraFen.Desktop.Core;
+using JalraFen.Desktop.Core.Auth;
+using Microsoft.AspNetCore.Authorization;
+using Microsoft.AspNetCore.Components.Authorization;
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Maui.Hosting;
+
+namespace JalraFen.Tests.Support;
+
+/// <summary>
+/// The desktop program as MauiProgram builds it, in a home of its own, against the server stand-in,
+/// signed in as one email. It sets process-wide variables: use it only in the
+/// <c>DesktopProgramTests</c> collection, whose tests never run in parallel.
+/// </summary>
+public sealed class DesktopProgram : IAsyncDisposable
+{
+    private static readonly string[] Settings = ["HOME", "XDG_DATA_HOME", "XDG_CONFIG_HOME", "JALRAFEN_SERVER", "JALRAFEN_SAVE_DIR"];
+    private readonly Dictionary<string, string?> saved = Settings.ToDictionary(s => s, Environment.GetEnvironmentVariable);
+
+    private DesktopProgram(ServerFixture server, string? home)
+    {
+        Home = home ?? Directory.CreateTempSubdirectory("jalrafen-home").FullName;
+        Environment.SetEnvironmentVariable("HOME", Home);
+        // As on Windows, the local application data folder exists before the program starts.
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", Directory.CreateDirectory(Path.Combine(Home, "data")).FullName);
+        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(Home, "config"));
+        Environment.SetEnvironmentVariable("JALRAFEN_SAVE_DIR", Path.Combine(Home, "saved"));
+        Environment.SetEnvironmentVariable("JALRAFEN_SERVER", server.BaseAddress.AbsoluteUri);
+        App = MauiProgram.CreateMauiApp();
+    }
+
+    public string Home { get; }
+
+    public MauiApp App { get; }
+
+    public IServiceProvider Services => App.Services;
+
+    /// <summary>Starts the program, signed out unless its home (a new one by default) holds a session.</summary>
+    public static DesktopProgram Start(ServerFixture server, string? home = null) => new(server, home);
+
+    /// <summary>Starts the program and signs it in as <paramref name="email"/> (a stored session restored).</summary>
+    public static async Task<DesktopProgram> StartAsync(ServerFixture server, string email)
+    {
+        var tokens = await server.GetTokensAsync(email);
+        var program = Start(server);
+        await program.Services.GetRequiredService<DesktopSessionHost>().Startup;
+        await program.Services.GetRequiredService<ITokenStore>().WriteAsync(tokens.RefreshToken, CancellationToken.None);
+        Assert.True(await program.Services.GetRequiredService<DesktopAuthService>().TryRestoreAsync(CancellationToken.None));
+        return program;
+    }
+
+    /// <summary>A bunit context whose services are the program's own (JS interop left loose).</summary>
+    public BunitContext CreateContext()
+    {
+        var context = new BunitContext();
+        context.JSInterop.Mode = JSRuntimeMode.Loose;
+        context.Services.AddFallbackServiceProvider(Services);
+        // bunit puts placeholders in place of the app's session-backed provider and authorization.
+        context.Services.AddSingleton(Services.GetRequiredService<AuthenticationStateProvider>());
+        context.Services.AddSingleton(Services.GetRequiredService<IAuthorizationService>());
+        context.Services.AddSingleton(Services.GetRequiredService<IAuthorizationPolicyProvider>());
+        return context;
+    }
+
+    public async ValueTask DisposeAsync()
+    {
+        await App.DisposeAsync();
+        foreach (var (name, value) in saved)
+        {
+            Environment.SetEnvironmentVariable(name, value);
+        }
+    }
+}
