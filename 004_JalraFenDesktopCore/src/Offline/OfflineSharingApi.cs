@@ -23,7 +23,11 @@ public sealed class OfflineSharingApi(ISharingApi remote, LocalNoteStore store) 
 
         try
         {
-            return await remote.GetAccessAsync(noteId, cancellationToken);
+            var access = await remote.GetAccessAsync(noteId, cancellationToken);
+            // The server's answer is the latest snapshot: a level raised since the last sync pass
+            // lets the note be saved (OfflineNotesApi.SaveAsync checks the snapshot).
+            store.SetShare(noteId, access.IsAuthor ? null : access.Level, access.AuthorEmail);
+            return access;
         }
         catch (OfflineException)
         {

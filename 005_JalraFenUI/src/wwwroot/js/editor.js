@@ -15,8 +15,10 @@ function replace(textarea, start, end, text, selStart, selEnd) {
     textarea.setSelectionRange(selStart, selEnd);
 }
 
-// Ctrl/Cmd + B, I, K, S and Enter go back to NoteEditor.OnShortcut.
+// Ctrl/Cmd + B, I, K, S and Enter go back to NoteEditor.OnShortcut. Null when the textarea left
+// the page before the call came (a shared note turning read-only shows only the preview).
 export function attach(textarea, dotNetRef) {
+    if (!textarea) return null;
     const onKeyDown = e => {
         if (!(e.ctrlKey || e.metaKey) || e.altKey || e.shiftKey) return;
         const key = e.key === 'Enter' ? 'enter' : e.key.toLowerCase();
