@@ -47,6 +47,7 @@ public static class ServerStubApp
         });
 
         app.MapAuth();
+        app.MapInvitationPage();
         // One Map call per area; each area's endpoints live in their own file.
         var api = app.MapGroup("api");
         api.MapAccount();

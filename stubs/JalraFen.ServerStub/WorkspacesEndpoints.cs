@@ -196,6 +196,29 @@ public static class WorkspacesEndpoints
         });
     }
 
+    /// <summary>
+    /// The page the invitation link opens on the server. The server's own web app is not here: the
+    /// page tells the person to open the same path in the JalraFen program, whose InvitationPage accepts.
+    /// </summary>
+    public static void MapInvitationPage(this IEndpointRouteBuilder app)
+    {
+        app.MapGet("invitations/{token}", (string token, StubStore store) =>
+        {
+            lock (store.Sync)
+            {
+                var invitation = store.Invitations.FirstOrDefault(i => i.Token == token && !i.Revoked);
+                if (invitation is null || !store.Workspaces.TryGetValue(invitation.WorkspaceId, out var workspace))
+                {
+                    return StubHttp.Page("Invitation introuvable", "<p>Ce lien d'invitation a été révoqué ou n'existe pas.</p>", 404);
+                }
+                var path = WebUtility.HtmlEncode($"invitations/{Uri.EscapeDataString(token)}");
+                return StubHttp.Page("Invitation",
+                    $"<p>Invitation à rejoindre l'espace « {WebUtility.HtmlEncode(workspace.Name)} », pour {WebUtility.HtmlEncode(invitation.Email)}.</p>"
+                    + $"<p>Ouvrez-la dans JalraFen : ajoutez <code>{path}</code> à l'adresse que le programme affiche au démarrage, connecté avec cette adresse e-mail.</p>");
+            }
+        });
+    }
+
     private static WorkspaceSummaryDto Summary(StubWorkspace workspace, WorkspaceRoleDto role, StubUser user) =>
         new(workspace.Id, workspace.Name, workspace.IsPersonal, user.CurrentWorkspaceId == workspace.Id, role);
 

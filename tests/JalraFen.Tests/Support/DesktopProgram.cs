@@ -2,7 +2,9 @@ using Bunit;
 using JalraFen.Desktop;
 using JalraFen.Desktop.Core;
 using JalraFen.Desktop.Core.Auth;
+using JalraFen.UI.Hosting;
 using Microsoft.AspNetCore.Authorization;
+using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Authorization;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Maui.Hosting;
@@ -61,6 +63,9 @@ public sealed class DesktopProgram : IAsyncDisposable
         context.Services.AddSingleton(Services.GetRequiredService<AuthenticationStateProvider>());
         context.Services.AddSingleton(Services.GetRequiredService<IAuthorizationService>());
         context.Services.AddSingleton(Services.GetRequiredService<IAuthorizationPolicyProvider>());
+        // The shell is scoped to the page, as in the web view: it navigates with bunit's NavigationManager.
+        var shell = typeof(MauiProgram).Assembly.GetType("JalraFen.Desktop.Services.DesktopAppShell", true)!;
+        context.Services.AddScoped(sp => (IAppShell)ActivatorUtilities.CreateInstance(Services, shell, sp.GetRequiredService<NavigationManager>()));
         return context;
     }
 
