@@ -24,26 +24,26 @@ public class SharingTests(ServerFixture server) : IClassFixture<ServerFixture>
         var note = await owner.Services.GetRequiredService<INotesApi>().CreateAsync(new CreateNoteRequest("Budget", "# Budget", null, null, DateTimeOffset.Now, null));
 
         var dialog = context.Render<ShareDialog>(p => p.Add(x => x.NoteId, note.Id).Add(x => x.NoteTitle, note.Title).Add(x => x.IsAuthor, true));
-        dialog.WaitForElement("select.an-select").Change("Read");
+        await dialog.On("select.an-select", e => e.Change("Read"));
         dialog.WaitForAssertion(() => Assert.Equal("Partage mis à jour.", dialog.Find("[role=status]").TextContent));
         Assert.Contains(await new HttpNotesApi(members[0]).ListAsync(new NoteQuery(View: NoteListView.Shared)), n => n.Id == note.Id);
         var memberSharing = new HttpSharingApi(members[0]);
         await Assert.ThrowsAsync<ApiForbiddenException>(() => memberSharing.AddCommentAsync(note.Id, new AddCommentRequest("Lu.")));
 
-        dialog.Find("select.an-select").Change("Comment");
+        await dialog.On("select.an-select", e => e.Change("Comment"));
         dialog.WaitForAssertion(() => Assert.Equal("Partage mis à jour.", dialog.Find("[role=status]").TextContent));
         Assert.Equal(ShareLevelDto.Comment, (await memberSharing.GetAccessAsync(note.Id)).Level);
         using var member = new BunitContext();
         member.Services.AddLocalization();
         member.Services.AddSingleton<ISharingApi>(memberSharing);
         var panel = member.Render<CommentsPanel>(p => p.Add(x => x.NoteId, note.Id).Add(x => x.CanComment, true));
-        panel.WaitForElement("textarea").Input("D'accord pour le budget.");
-        panel.Find("form").Submit();
+        await panel.On("textarea", e => e.Input("D'accord pour le budget."));
+        await panel.On("form", e => e.Submit());
         panel.WaitForAssertion(() => Assert.Contains("D'accord pour le budget.", panel.Find("li").TextContent));
 
         // The author moderates the thread: the comment is deleted.
         var ownerPanel = context.Render<CommentsPanel>(p => p.Add(x => x.NoteId, note.Id).Add(x => x.CanModerate, true));
-        ownerPanel.WaitForElement("li button").Click();
+        await ownerPanel.On("li button", e => e.Click());
         ownerPanel.WaitForAssertion(() => Assert.Empty(ownerPanel.FindAll("li")));
         Assert.Empty(await memberSharing.ListCommentsAsync(note.Id));
     }

@@ -24,13 +24,13 @@ public class WorkspaceTests(ServerFixture server) : IClassFixture<ServerFixture>
         var auth = owner.Services.GetRequiredService<DesktopAuthService>();
         var personal = auth.Session!.TenantId;
         var page = context.Render<WorkspacePage>();
-        page.WaitForElement("#team-name").Change("Équipe U13");
-        page.Find("form:has(#team-name)").Submit();
+        await page.On("#team-name", e => e.Change("Équipe U13"));
+        await page.On("form:has(#team-name)", e => e.Submit());
         page.WaitForAssertion(() => Assert.NotEqual(personal, auth.Session!.TenantId));
 
         page = context.Render<WorkspacePage>();
-        page.WaitForElement("#invite-email").Change("u13-member@acme.test");
-        page.Find("form:has(#invite-email)").Submit();
+        await page.On("#invite-email", e => e.Change("u13-member@acme.test"));
+        await page.On("form:has(#invite-email)", e => e.Submit());
         var link = page.WaitForElement("code.an-break").TextContent;
         Assert.StartsWith(server.BaseAddress + "invitations/", link);
         (await server.CreateClient().GetAsync(link)).EnsureSuccessStatusCode();
@@ -38,7 +38,7 @@ public class WorkspaceTests(ServerFixture server) : IClassFixture<ServerFixture>
         // The second person opens /invitations/{token} in their own program and joins.
         using var member = MemberContext(await server.SignInAsync("u13-member@acme.test"));
         var invitation = member.Render<InvitationPage>(p => p.Add(x => x.Token, link.Split("/invitations/")[1]));
-        invitation.Find("button.primary").Click();
+        await invitation.On("button.primary", e => e.Click());
         invitation.WaitForAssertion(() => Assert.EndsWith("/workspace", member.Services.GetRequiredService<NavigationManager>().Uri));
 
         page = context.Render<WorkspacePage>();
@@ -55,23 +55,23 @@ public class WorkspaceTests(ServerFixture server) : IClassFixture<ServerFixture>
         using var context = owner.CreateContext();
 
         var page = context.Render<WorkspacePage>();
-        page.WaitForElement("li:has(button:contains('Révoquer'))").QuerySelector("button")!.Click();
+        await page.On("button:contains('Révoquer')", e => e.Click());
         page.WaitForAssertion(() => Assert.DoesNotContain("u13b-pending@acme.test", page.Markup));
-        page.Find("button[aria-label='Retirer u13b-stays@acme.test']").Click();
-        page.Find("li:has(button.danger) button.danger").Click();
+        await page.On("button[aria-label='Retirer u13b-stays@acme.test']", e => e.Click());
+        await page.On("li button.danger", e => e.Click());
         page.WaitForAssertion(() => Assert.DoesNotContain("u13b-stays@acme.test", page.Markup));
 
         using var leaving = MemberContext(members[1]);
         var memberPage = leaving.Render<WorkspacePage>();
-        memberPage.WaitForElement("section.an-row button").Click();
-        memberPage.Find("section.an-row button.danger").Click();
+        await memberPage.On("section.an-row button", e => e.Click());
+        await memberPage.On("section.an-row button.danger", e => e.Click());
         memberPage.WaitForAssertion(() => Assert.EndsWith("/workspace", leaving.Services.GetRequiredService<NavigationManager>().Uri));
         Assert.True((await new HttpWorkspacesApi(members[1]).GetCurrentAsync()).IsPersonal);
 
         // The owner switches back to the personal workspace from the switcher: the session's tenant follows.
         var personal = (await new HttpWorkspacesApi(ownerHttp).ListMineAsync()).Single(w => w.IsPersonal).Id;
         var switcher = context.Render<WorkspaceSwitcher>();
-        switcher.WaitForElement("select").Change(personal.ToString());
+        await switcher.On("select", e => e.Change(personal.ToString()));
         switcher.WaitForAssertion(() => Assert.Equal(personal, owner.Services.GetRequiredService<DesktopAuthService>().Session!.TenantId));
     }
 

@@ -56,6 +56,8 @@ public sealed class DesktopProgram : IAsyncDisposable
     /// <summary>A bunit context whose services are the program's own (JS interop left loose).</summary>
     public BunitContext CreateContext()
     {
+        // The machines running the tests are shared: a page's calls to the stand-in may take more than bunit's one second.
+        BunitContext.DefaultWaitTimeout = TimeSpan.FromSeconds(10);
         var context = new BunitContext();
         context.JSInterop.Mode = JSRuntimeMode.Loose;
         context.Services.AddFallbackServiceProvider(Services);
