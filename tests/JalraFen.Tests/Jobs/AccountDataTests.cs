@@ -25,7 +25,7 @@ public class AccountDataTests(ServerFixture server) : IClassFixture<ServerFixtur
         var card = context.Render<AccountDataCard>();
         card.WaitForAssertion(() => Assert.Equal(2, card.FindAll("li").Count));
 
-        card.FindAll("li button")[1].Click();
+        await card.FindAll("li button")[1].ClickAsync(new());
 
         card.WaitForAssertion(() => Assert.Single(card.FindAll("li")));
         lock (server.Store.Sync)
@@ -41,13 +41,14 @@ public class AccountDataTests(ServerFixture server) : IClassFixture<ServerFixtur
         await using var app = await DesktopProgram.StartAsync(server, "leaving@jalrafen.test");
         using var context = app.CreateContext();
         var card = context.Render<AccountDataCard>();
-        card.Find("fieldset button.danger").Click();
+        card.WaitForElement("li");
+        await card.Find("fieldset button.danger").ClickAsync(new());
 
-        card.Find("input[type=email]").Change("someone@else.test");
-        card.Find("form").Submit();
-        card.WaitForAssertion(() => Assert.Equal("L'adresse saisie ne correspond pas à ce compte.", card.Find("[role=alert]").TextContent));
-        card.Find("input[type=email]").Change("leaving@jalrafen.test");
-        card.Find("form").Submit();
+        await card.Find("input[type=email]").ChangeAsync(new() { Value = "someone@else.test" });
+        await card.Find("form").SubmitAsync();
+        Assert.Equal("L'adresse saisie ne correspond pas à ce compte.", card.Find("[role=alert]").TextContent);
+        await card.Find("input[type=email]").ChangeAsync(new() { Value = "leaving@jalrafen.test" });
+        await card.Find("form").SubmitAsync();
 
         card.WaitForAssertion(() => Assert.Null(app.Services.GetRequiredService<DesktopAuthService>().Session));
         lock (server.Store.Sync)

@@ -17,9 +17,10 @@ public class AdminTests(ServerFixture server) : IClassFixture<ServerFixture>
         using var context = app.CreateContext();
         var page = context.Render<AdminPage>();
         var row = () => page.FindAll("tbody tr").Single(r => r.TextContent.Contains("blocked@jalrafen.test"));
-        page.WaitForAssertion(() => row().QuerySelector("button")!.Click());
+        page.WaitForAssertion(() => row());
+        await row().QuerySelector("button")!.ClickAsync(new());
 
-        row().QuerySelector("button.danger")!.Click();
+        await row().QuerySelector("button.danger")!.ClickAsync(new());
 
         page.WaitForAssertion(() => Assert.Contains("Débloquer", row().TextContent));
         var refused = await Assert.ThrowsAsync<HttpRequestException>(() => server.GetTokensAsync("blocked@jalrafen.test"));

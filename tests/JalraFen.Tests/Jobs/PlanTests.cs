@@ -37,9 +37,9 @@ public class PlanTests(ServerFixture server) : IClassFixture<ServerFixture>
         }
         using var context = app.CreateContext();
         var page = context.Render<PlanPage>();
-        page.WaitForAssertion(() => page.Find("section[aria-labelledby='sub-title'] button").Click());
+        await page.WaitForElement("section[aria-labelledby='sub-title'] button").ClickAsync(new());
 
-        page.Find("section[aria-labelledby='sub-title'] button.danger").Click();
+        await page.Find("section[aria-labelledby='sub-title'] button.danger").ClickAsync(new());
 
         page.WaitForAssertion(() => Assert.Equal("Les paiements ne sont pas activés sur ce serveur.", page.Find("[role=alert]").TextContent));
     }
