@@ -299,7 +299,7 @@ public sealed class OfflineNotesApi(
             .Take(MaxListSize)
             .Select(n => new NoteSummaryDto(
                 n.Id, n.Title, NoteExcerpt.From(n.Content), n.FolderId,
-                n.Tags, n.IsFavorite, n.UpdatedAt, n.IsCompleted))];
+                n.Tags, n.IsFavorite, n.UpdatedAt, n.IsCompleted, n.ClassificationId, n.IsPrivate))];
     }
 
     private async Task<NoteDto> RemoteThenCacheAsync(Guid id, Func<Task<NoteDto>> call)

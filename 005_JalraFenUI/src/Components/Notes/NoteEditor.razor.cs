@@ -1042,6 +1042,9 @@ public class NoteEditor : ComponentBase, IAsyncDisposable
         {
             return;
         }
+        // Claimed before the awaits below, so a render that lands meanwhile does not attach a
+        // second shortcut handler to the same textarea.
+        attachedTextareaId = textarea.Id;
 
         module ??= await JS.InvokeAsync<IJSObjectReference>(
             "import", "./_content/JalraFen.UI/js/editor.js");
@@ -1071,7 +1074,6 @@ public class NoteEditor : ComponentBase, IAsyncDisposable
         }
         shortcuts = await module.InvokeAsync<IJSObjectReference>(
             "attach", textarea, selfReference);
-        attachedTextareaId = textarea.Id;
     }
 
     private void Load(NoteDto loaded)
@@ -1479,6 +1481,8 @@ public class NoteEditor : ComponentBase, IAsyncDisposable
         {
             SetMode(EditorMode.Preview);
         }
+        // Ctrl+Enter calls this from JS, outside a UI event: nothing else renders the outcome.
+        await InvokeAsync(StateHasChanged);
     }
 
     private async Task ReopenAsync()
