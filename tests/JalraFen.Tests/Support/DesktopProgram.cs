@@ -19,7 +19,7 @@ public sealed class DesktopProgram : IAsyncDisposable
     private static readonly string[] Settings = ["HOME", "XDG_DATA_HOME", "XDG_CONFIG_HOME", "JALRAFEN_SERVER", "JALRAFEN_SAVE_DIR"];
     private readonly Dictionary<string, string?> saved = Settings.ToDictionary(s => s, Environment.GetEnvironmentVariable);
 
-    private DesktopProgram(ServerFixture server, string? home)
+    private DesktopProgram(ServerFixture server, string? home, Uri? address = null)
     {
         Home = home ?? Directory.CreateTempSubdirectory("jalrafen-home").FullName;
         Environment.SetEnvironmentVariable("HOME", Home);
@@ -27,7 +27,7 @@ public sealed class DesktopProgram : IAsyncDisposable
         Environment.SetEnvironmentVariable("XDG_DATA_HOME", Directory.CreateDirectory(Path.Combine(Home, "data")).FullName);
         Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(Home, "config"));
         Environment.SetEnvironmentVariable("JALRAFEN_SAVE_DIR", Path.Combine(Home, "saved"));
-        Environment.SetEnvironmentVariable("JALRAFEN_SERVER", server.BaseAddress.AbsoluteUri);
+        Environment.SetEnvironmentVariable("JALRAFEN_SERVER", (address ?? server.BaseAddress).AbsoluteUri);
         App = MauiProgram.CreateMauiApp();
     }
 
@@ -40,11 +40,14 @@ public sealed class DesktopProgram : IAsyncDisposable
     /// <summary>Starts the program, signed out unless its home (a new one by default) holds a session.</summary>
     public static DesktopProgram Start(ServerFixture server, string? home = null) => new(server, home);
 
-    /// <summary>Starts the program and signs it in as <paramref name="email"/> (a stored session restored).</summary>
-    public static async Task<DesktopProgram> StartAsync(ServerFixture server, string email)
+    /// <summary>
+    /// Starts the program and signs it in as <paramref name="email"/> (a stored session restored); it
+    /// reaches the server at <paramref name="address"/> when given (e.g. a <see cref="TcpRelay"/>).
+    /// </summary>
+    public static async Task<DesktopProgram> StartAsync(ServerFixture server, string email, Uri? address = null)
     {
         var tokens = await server.GetTokensAsync(email);
-        var program = Start(server);
+        var program = new DesktopProgram(server, null, address);
         await program.Services.GetRequiredService<DesktopSessionHost>().Startup;
         await program.Services.GetRequiredService<ITokenStore>().WriteAsync(tokens.RefreshToken, CancellationToken.None);
         Assert.True(await program.Services.GetRequiredService<DesktopAuthService>().TryRestoreAsync(CancellationToken.None));
