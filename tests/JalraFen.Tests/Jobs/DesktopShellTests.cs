@@ -10,7 +10,6 @@ using JalraFen.Desktop.Core;
 using JalraFen.Tests.Desktop;
 using JalraFen.Tests.Support;
 using JalraFen.UI.Components;
-using JalraFen.UI.Hosting;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.FileProviders;
@@ -35,9 +34,6 @@ public class LanguageJobTests(ServerFixture server) : IClassFixture<ServerFixtur
             {
                 home = app.Home;
                 using var context = app.CreateContext();
-                // The shell as the program registers it, on bunit's navigation in place of the web view's.
-                var shell = app.Services.GetRequiredService<IAppShell>().GetType();
-                context.Services.AddScoped(_ => (IAppShell)ActivatorUtilities.CreateInstance(context.Services, shell));
                 await context.Render<LanguageSwitcher>().Find("button[lang=en]").ClickAsync(new());
 
                 var settings = Path.Combine(app.Services.GetRequiredService<DesktopOptions>().DataDirectory, "settings.json");
