@@ -116,7 +116,7 @@ public sealed class OfflineNotesApi(
     {
         ArgumentNullException.ThrowIfNull(request);
         id = _store.Resolve(id);
-        // A share entry with any level other than Write blocks edits; notes with no share entry
+        // A share entry with any level other than Edit blocks edits; notes with no share entry
         // are the user's own and pass.
         if (_store.GetShare(id) is { Item1: not JalraFen.Contracts.Sharing.ShareLevelDto.Edit })
         {
