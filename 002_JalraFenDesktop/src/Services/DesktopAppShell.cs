@@ -35,7 +35,7 @@ internal sealed class DesktopAppShell : IAppShell, IDisposable
         this.browser = browser;
         this.options = options;
         this.navigation = navigation;
-        // Close does not raise PendingChanged, so a session change also refreshes the count shown.
+        // A session change opens or closes the local store, so the count shown follows it too.
         connectivity.Changed += OnConnectivityChanged;
         store.PendingChanged += OnChanged;
         updates.Changed += OnChanged;
