@@ -25,7 +25,8 @@ public sealed class LoopbackAuthorizationReceiver : IAuthorizationReceiver
 
     private static async Task<Uri> WaitAsync(HttpListener listener, string path, CancellationToken cancellationToken)
     {
-        using var stop = cancellationToken.Register(listener.Stop);
+        // Closed at once on cancel, so a new attempt can listen on the same port right away.
+        using var stop = cancellationToken.Register(listener.Close);
         try
         {
             while (true)
