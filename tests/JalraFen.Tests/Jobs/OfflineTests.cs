@@ -29,8 +29,10 @@ public class OfflineTests(ServerFixture server) : IClassFixture<ServerFixture>
         context.Services.GetRequiredService<NavigationManager>().NavigateTo("notes/" + note.Id);
         var layout = context.Render<Routes>();
 
+        // The note is open (and so kept locally) before the network drops.
+        var source = layout.WaitForElement("textarea.an-source");
         relay.Down = true;
-        layout.WaitForElement("textarea.an-source").Input("écrit hors ligne");
+        source.Input("écrit hors ligne");
 
         layout.WaitForAssertion(() => Assert.Equal("1", layout.Find(".an-sync-badge").TextContent), TimeSpan.FromSeconds(5));
         Assert.Contains("offline", layout.Find(".an-sync").ClassName);
