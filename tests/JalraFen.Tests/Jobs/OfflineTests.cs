@@ -30,9 +30,9 @@ public class OfflineTests(ServerFixture server) : IClassFixture<ServerFixture>
         var layout = context.Render<Routes>();
 
         // The note is open (and so kept locally) before the network drops.
-        var source = layout.WaitForElement("textarea.an-source");
+        layout.WaitForElement("textarea.an-source");
         relay.Down = true;
-        source.Input("écrit hors ligne");
+        await layout.On("textarea.an-source", e => e.Input("écrit hors ligne"));
 
         layout.WaitForAssertion(() => Assert.Equal("1", layout.Find(".an-sync-badge").TextContent), TimeSpan.FromSeconds(5));
         Assert.Contains("offline", layout.Find(".an-sync").ClassName);
@@ -40,7 +40,7 @@ public class OfflineTests(ServerFixture server) : IClassFixture<ServerFixture>
         Assert.True((await notes.ListAsync(new NoteQuery())).Single().IsPrivate);
 
         relay.Down = false;
-        layout.Find(".an-sync").Click();
+        await layout.On(".an-sync", e => e.Click());
 
         layout.WaitForAssertion(() => Assert.Empty(layout.FindAll(".an-sync-badge")), TimeSpan.FromSeconds(5));
         var elsewhere = new HttpNotesApi(await server.SignInAsync("d3-ui@jalrafen.test"));
