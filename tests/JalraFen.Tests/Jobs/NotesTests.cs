@@ -37,8 +37,13 @@ public class NotesTests(ServerFixture server) : IClassFixture<ServerFixture>
         page.WaitForAssertion(() => Assert.True(page.FindAll("input[name=prepare-previous]")[1].HasAttribute("checked")));
         page.Find(".an-prepare-foot button.primary").Click();
 
-        page.WaitForAssertion(() => Assert.Equal(2, page.FindAll(".an-note-item").Count));
-        var created = Guid.Parse(new Uri(navigation.Uri).Segments[^1]);
+        // The page lists the new note, then opens it.
+        var created = Guid.Empty;
+        page.WaitForAssertion(() =>
+        {
+            Assert.Equal(2, page.FindAll(".an-note-item").Count);
+            Assert.True(Guid.TryParse(new Uri(navigation.Uri).Segments[^1], out created));
+        });
         Assert.Equal("Décisions prises", (await notes.GetAsync(created)).Content.Trim());
     }
 
