@@ -42,7 +42,7 @@ public class AccountDataTests(ServerFixture server) : IClassFixture<ServerFixtur
         using var context = app.CreateContext();
         var card = context.Render<AccountDataCard>();
         card.WaitForElement("li");
-        await card.Find("fieldset button.danger").ClickAsync(new());
+        await card.On("fieldset button.danger", e => e.ClickAsync(new()));
 
         await card.Find("input[type=email]").ChangeAsync(new() { Value = "someone@else.test" });
         await card.Find("form").SubmitAsync();

@@ -25,8 +25,8 @@ public class AiTests(ServerFixture server) : IClassFixture<ServerFixture>
         var page = context.Render<SettingsPage>();
         page.WaitForAssertion(() => Assert.False(page.Find("section[aria-labelledby=ai-title] fieldset").HasAttribute("disabled")));
         await page.FindAll("section[aria-labelledby=ai-title] .an-tag-cloud button").Single(b => b.TextContent == "Mistral AI").ClickAsync(new());
-        page.Find("section[aria-labelledby=ai-title] input[type=password]").Input("sk-test-1234");
-        await page.Find("section[aria-labelledby=ai-title] .an-btn.primary").ClickAsync(new());
+        await page.On("section[aria-labelledby=ai-title] input[type=password]", e => e.Input("sk-test-1234"));
+        await page.On("section[aria-labelledby=ai-title] .an-btn.primary", e => e.ClickAsync(new()));
 
         chip.WaitForAssertion(() => Assert.Equal("mistral · mistral-small-latest", chip.Find(".an-chip.ok").GetAttribute("title")));
     }
@@ -39,9 +39,9 @@ public class AiTests(ServerFixture server) : IClassFixture<ServerFixture>
         using var context = program.CreateContext();
         var editor = context.Render<NoteEditor>(p => p.Add(e => e.NoteId, note.Id));
 
-        await editor.WaitForElement("button[aria-label=Assistant]").ClickAsync(new());
-        await editor.WaitForElement(".an-ai-actions button").ClickAsync(new());
-        await editor.WaitForElement(".an-ai-buttons button").ClickAsync(new());
+        await editor.On("button[aria-label=Assistant]", e => e.ClickAsync(new()));
+        await editor.On(".an-ai-actions button", e => e.ClickAsync(new()));
+        await editor.On(".an-ai-buttons button", e => e.ClickAsync(new()));
 
         Assert.EndsWith("## Résumé\n\nRéunion avec le client. Le budget est validé.\n", editor.Find("textarea.an-source").GetAttribute("value"));
     }
@@ -55,10 +55,10 @@ public class AiTests(ServerFixture server) : IClassFixture<ServerFixture>
         using var context = program.CreateContext();
         var editor = context.Render<NoteEditor>(p => p.Add(e => e.NoteId, note.Id));
 
-        await editor.WaitForElement("button[aria-label=Assistant]").ClickAsync(new());
-        await editor.WaitForElement(".an-ai-actions button:last-child").ClickAsync(new());
+        await editor.On("button[aria-label=Assistant]", e => e.ClickAsync(new()));
+        await editor.On(".an-ai-actions button:last-child", e => e.ClickAsync(new()));
         await editor.WaitForElements(".an-ai-list input[type=checkbox]")[1].ChangeAsync(new() { Value = false });
-        await editor.Find(".an-ai-panel .an-card button").ClickAsync(new());
+        await editor.On(".an-ai-panel .an-card button", e => e.ClickAsync(new()));
 
         Assert.Matches(@"## Actions\n- \[ \] Réserver la salle \^t-\w+\n- \[ \] Marie doit envoyer le devis @marie due:2099-01-15\n\n## Suite",
             editor.Find("textarea.an-source").GetAttribute("value"));

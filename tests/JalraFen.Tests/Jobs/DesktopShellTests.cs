@@ -105,7 +105,7 @@ public class UpdateJobTests(ReleasedServer server) : IClassFixture<ReleasedServe
 
         routes.WaitForAssertion(() => Assert.Equal("La version 2.0.0 est prête à être installée.", routes.Find(".an-update span").TextContent),
             TimeSpan.FromSeconds(60));
-        await routes.Find(".an-update button").ClickAsync(new());
+        await routes.On(".an-update button", e => e.ClickAsync(new()));
         Assert.Equal(0, locator.ExitCode);
     }
 }

@@ -15,4 +15,12 @@ internal static class Events
         cut.WaitForElement(selector);
         return cut.InvokeAsync(() => action(cut.FindAll(selector)[at ?? 0]));
     }
+
+    /// <summary>The same, for an event whose handler is awaited (ClickAsync…).</summary>
+    public static Task On<T>(this IRenderedComponent<T> cut, string selector, Func<AngleSharp.Dom.IElement, Task> action, Index? at = null)
+        where T : IComponent
+    {
+        cut.WaitForElement(selector);
+        return cut.InvokeAsync(() => action(cut.FindAll(selector)[at ?? 0]));
+    }
 }

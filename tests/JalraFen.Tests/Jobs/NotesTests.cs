@@ -29,13 +29,13 @@ public class NotesTests(ServerFixture server) : IClassFixture<ServerFixture>
         navigation.NavigateTo("notes?folder=" + binder.Id);
         var page = context.Render<NotesPage>();
 
-        page.WaitForElement(".an-notes-nav button.primary").Click();
-        page.WaitForElement(".an-pick").Click();
+        await page.On(".an-notes-nav button.primary", e => e.Click());
+        await page.On(".an-pick", e => e.Click());
         // The binder has a previous note, so the dialog asks what to carry over: its text.
         page.WaitForElement("input[name=prepare-previous]");
-        page.FindAll("input[name=prepare-previous]")[1].Change(true);
+        await page.On("input[name=prepare-previous]", e => e.Change(true), 1);
         page.WaitForAssertion(() => Assert.True(page.FindAll("input[name=prepare-previous]")[1].HasAttribute("checked")));
-        page.Find(".an-prepare-foot button.primary").Click();
+        await page.On(".an-prepare-foot button.primary", e => e.Click());
 
         // The page lists the new note, then opens it.
         var created = Guid.Empty;
@@ -55,7 +55,7 @@ public class NotesTests(ServerFixture server) : IClassFixture<ServerFixture>
         using var context = program.CreateContext();
         var editor = context.Render<NoteEditor>(p => p.Add(e => e.NoteId, note.Id));
 
-        editor.WaitForElement("textarea.an-source").Input("## Objectifs");
+        await editor.On("textarea.an-source", e => e.Input("## Objectifs"));
         editor.WaitForAssertion(() => Assert.Equal("Modifications non enregistrées", editor.Find(".an-save-status").TextContent));
         editor.WaitForAssertion(() => Assert.Equal("Enregistré", editor.Find(".an-save-status").TextContent), TimeSpan.FromSeconds(5));
         var elsewhere = new HttpNotesApi(await server.SignInAsync("u2-edit@jalrafen.test"));
@@ -79,10 +79,10 @@ public class NotesTests(ServerFixture server) : IClassFixture<ServerFixture>
         using var context = program.CreateContext();
         var tree = context.Render<FolderTree>(p => p.Add(t => t.Folders, listed).Add(t => t.FolderHref, id => "notes?folder=" + id));
 
-        tree.Find("button[aria-label='Nouveau sous-classeur']").Click();
-        tree.WaitForElement(".an-tree-edit input").Change("Alpha");
+        await tree.On("button[aria-label='Nouveau sous-classeur']", e => e.Click());
+        await tree.On(".an-tree-edit input", e => e.Change("Alpha"));
         tree.WaitForAssertion(() => Assert.Equal("Alpha", tree.Find(".an-tree-edit input").GetAttribute("value")));
-        tree.Find(".an-tree-edit").Submit();
+        await tree.On(".an-tree-edit", e => e.Submit());
 
         tree.WaitForAssertion(() => Assert.Empty(tree.FindAll(".an-tree-edit")));
         Assert.Contains(await folders.ListAsync(), f => f is { Name: "Alpha" } && f.ParentId == parent.Id);
@@ -100,8 +100,8 @@ public class NotesTests(ServerFixture server) : IClassFixture<ServerFixture>
         var history = context.Render<VersionHistory>(p => p.Add(h => h.NoteId, note.Id).Add(h => h.OnRestored, n => restored = n));
 
         history.WaitForAssertion(() => Assert.Equal(2, history.FindAll(".an-history-item").Count));
-        history.FindAll(".an-history-item")[1].Click();
-        history.WaitForElement(".an-history-actions button.primary").Click();
+        await history.On(".an-history-item", e => e.Click(), 1);
+        await history.On(".an-history-actions button.primary", e => e.Click());
 
         history.WaitForAssertion(() => Assert.Equal("v1", restored?.Content));
         Assert.Equal("v1", (await notes.GetAsync(note.Id)).Content);
@@ -139,11 +139,11 @@ public class NotesTests(ServerFixture server) : IClassFixture<ServerFixture>
         using var context = program.CreateContext();
         var editor = context.Render<NoteEditor>(p => p.Add(e => e.NoteId, note.Id));
 
-        editor.WaitForElement("button.an-cls-chip").Click();
-        editor.WaitForElement(".an-cls-option").Click();
-        editor.WaitForElement(".an-cls-reason textarea").Input("Publié sur le site");
+        await editor.On("button.an-cls-chip", e => e.Click());
+        await editor.On(".an-cls-option", e => e.Click());
+        await editor.On(".an-cls-reason textarea", e => e.Input("Publié sur le site"));
         editor.WaitForAssertion(() => Assert.False(editor.Find(".an-cls-reason button[type=submit]").HasAttribute("disabled")));
-        editor.Find(".an-cls-reason").Submit();
+        await editor.On(".an-cls-reason", e => e.Submit());
 
         editor.WaitForAssertion(() => Assert.Contains(levels[0].Name, editor.Find(".an-cls-chip").TextContent));
         Assert.Equal(levels[0].Id, (await notes.GetAsync(note.Id)).ClassificationId);
@@ -182,7 +182,7 @@ public class NotesTests(ServerFixture server) : IClassFixture<ServerFixture>
     [InlineData(true, "Secret", "Public", true)]
     [InlineData(true, "Public", "Secret", false)]
     [InlineData(false, "Secret", "Public", false)]
-    public void ClassificationBadge_AsksAReasonOnlyForADowngradeThePolicyCovers(bool policy, string from, string to, bool asks)
+    public async Task ClassificationBadge_AsksAReasonOnlyForADowngradeThePolicyCovers(bool policy, string from, string to, bool asks)
     {
         ClassificationLevelDto[] levels = [new(Guid.NewGuid(), "Public", ClassificationColorDto.Green, "PUBLIC", null, true, false),
             new(Guid.NewGuid(), "Secret", ClassificationColorDto.Red, "SECRET", null, false, false)];
@@ -193,16 +193,16 @@ public class NotesTests(ServerFixture server) : IClassFixture<ServerFixture>
         var badge = context.Render<ClassificationBadge>(p => p.Add(b => b.Settings, settings).Add(b => b.CanChange, true)
             .Add(b => b.ClassificationId, levels.Single(l => l.Name == from).Id).Add(b => b.OnChange, sent.Add));
 
-        badge.Find("button.an-cls-chip").Click();
+        await badge.On("button.an-cls-chip", e => e.Click());
         badge.FindAll(".an-cls-option").Single(o => o.TextContent.Contains(to, StringComparison.Ordinal)).Click();
 
         Assert.Equal(asks ? 0 : 1, sent.Count);
         if (asks)
         {
-            badge.Find(".an-cls-reason textarea").Input("bof");
+            await badge.On(".an-cls-reason textarea", e => e.Input("bof"));
             Assert.True(badge.Find(".an-cls-reason button[type=submit]").HasAttribute("disabled"));
-            badge.Find(".an-cls-reason textarea").Input("  Publié sur le site ");
-            badge.Find(".an-cls-reason").Submit();
+            await badge.On(".an-cls-reason textarea", e => e.Input("  Publié sur le site "));
+            await badge.On(".an-cls-reason", e => e.Submit());
             Assert.Equal("Publié sur le site", Assert.Single(sent).Reason);
         }
     }

@@ -37,9 +37,9 @@ public class PlanTests(ServerFixture server) : IClassFixture<ServerFixture>
         }
         using var context = app.CreateContext();
         var page = context.Render<PlanPage>();
-        await page.WaitForElement("section[aria-labelledby='sub-title'] button").ClickAsync(new());
+        await page.On("section[aria-labelledby='sub-title'] button", e => e.ClickAsync(new()));
 
-        await page.Find("section[aria-labelledby='sub-title'] button.danger").ClickAsync(new());
+        await page.On("section[aria-labelledby='sub-title'] button.danger", e => e.ClickAsync(new()));
 
         page.WaitForAssertion(() => Assert.Equal("Les paiements ne sont pas activés sur ce serveur.", page.Find("[role=alert]").TextContent));
     }

@@ -25,9 +25,9 @@ public class QuickNotesTests(ServerFixture server) : IClassFixture<ServerFixture
 
         var page = context.Render<QuickNotesPage>();
         page.WaitForElement("input[type=file]");
-        page.Find("textarea").Input("Budget validé pour le chantier.");
+        await page.On("textarea", e => e.Input("Budget validé pour le chantier."));
         page.FindComponent<InputFile>().UploadFiles(InputFileContent.CreateFromBinary(Wav(seconds: 3), "reunion.wav", contentType: "audio/wav"));
-        await page.WaitForElement(".an-quick-result .an-btn.primary").ClickAsync(new());
+        await page.On(".an-quick-result .an-btn.primary", e => e.ClickAsync(new()));
 
         var navigation = context.Services.GetRequiredService<NavigationManager>();
         page.WaitForAssertion(() => Assert.Contains("/notes/", navigation.Uri));

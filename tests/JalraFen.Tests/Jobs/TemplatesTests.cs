@@ -22,9 +22,9 @@ public class TemplatesTests(ServerFixture server) : IClassFixture<ServerFixture>
         using var context = program.CreateContext();
 
         var page = context.Render<TemplatesPage>(p => p.Add(t => t.TemplateId, created.Id));
-        page.WaitForElement("textarea.an-source").Input("## Décisions\n");
-        page.Find("label.an-field input[required]").Input("Compte rendu");
-        await page.Find(".an-editor-actions .primary").ClickAsync(new());
+        await page.On("textarea.an-source", e => e.Input("## Décisions\n"));
+        await page.On("label.an-field input[required]", e => e.Input("Compte rendu"));
+        await page.On(".an-editor-actions .primary", e => e.ClickAsync(new()));
 
         page.WaitForAssertion(() => Assert.Equal("Compte rendu", page.Find("a.an-note-item .an-ellipsis").TextContent));
         var saved = await templates.GetAsync(created.Id);
@@ -45,12 +45,12 @@ public class TemplatesTests(ServerFixture server) : IClassFixture<ServerFixture>
         var created = await templates.CreateAsync(new CreateTemplateRequest("Réunion"));
         using var context = program.CreateContext();
         var page = context.Render<TemplatesPage>(p => p.Add(t => t.TemplateId, created.Id));
-        page.WaitForElement("textarea.an-source").Input("Ma version");
+        await page.On("textarea.an-source", e => e.Input("Ma version"));
 
         await templates.SaveAsync(created.Id, new SaveTemplateRequest("Réunion", "", "Version d'ailleurs", NoteFontDto.Sans, [], [], "", created.Version));
-        await page.Find(".an-editor-actions .primary").ClickAsync(new());
+        await page.On(".an-editor-actions .primary", e => e.ClickAsync(new()));
 
-        await page.WaitForElement(".an-banner.warn button").ClickAsync(new());
+        await page.On(".an-banner.warn button", e => e.ClickAsync(new()));
         page.WaitForAssertion(() => Assert.Equal("Version d'ailleurs", page.Find("textarea.an-source").GetAttribute("value")));
         Assert.Empty(page.FindAll(".an-banner"));
     }
