@@ -14,7 +14,6 @@ namespace JalraFen.Tests.Desktop;
 public class DesktopServerTests(ServerFixture server) : IClassFixture<ServerFixture>
 {
     private readonly ConnectivityState connectivity = new();
-    private readonly TestNetwork network = new();
 
     [Fact]
     public async Task SignIn_Restore_SignOut_AndARevokedDevice()
@@ -85,7 +84,8 @@ public class DesktopServerTests(ServerFixture server) : IClassFixture<ServerFixt
     public async Task OfflineWork_IsPushedWhenTheServerIsBack_AndAConflictKeepsADatedCopy()
     {
         var auth = await SignedInAsync("d3@jalrafen.test");
-        var http = Api(auth, network.Handler());
+        using var network = new TcpRelay(server.BaseAddress);
+        var http = Api(auth, address: network.Address);
         var remote = new HttpNotesApi(http);
         var store = OpenStore(auth);
         var notes = new OfflineNotesApi(remote, store, auth, TimeProvider.System);
@@ -115,7 +115,8 @@ public class DesktopServerTests(ServerFixture server) : IClassFixture<ServerFixt
     public async Task AttachmentCache_ServesAnImageOffline_AfterOneOnlineRead()
     {
         var auth = await SignedInAsync("d4@jalrafen.test");
-        var http = Api(auth, network.Handler());
+        using var network = new TcpRelay(server.BaseAddress);
+        var http = Api(auth, address: network.Address);
         var note = await new HttpNotesApi(http).CreateAsync(new CreateNoteRequest("Image", "", null));
         byte[] png = [0x89, 0x50, 0x4E, 0x47, 0x0D, 0x0A, 0x1A, 0x0A, 1, 2, 3];
         var attachment = await new HttpAttachmentsApi(http).UploadAsync(note.Id, "point.png", png);
@@ -141,10 +142,10 @@ public class DesktopServerTests(ServerFixture server) : IClassFixture<ServerFixt
     }
 
     /// <summary>The API client as the desktop joins it: bearer handler over the network.</summary>
-    private HttpClient Api(DesktopAuthService auth, HttpMessageHandler? inner = null) =>
+    private HttpClient Api(DesktopAuthService auth, HttpMessageHandler? inner = null, Uri? address = null) =>
         new(new BearerTokenHandler(auth, connectivity) { InnerHandler = inner ?? new SocketsHttpHandler() })
         {
-            BaseAddress = server.BaseAddress,
+            BaseAddress = address ?? server.BaseAddress,
         };
 
     private static LocalNoteStore OpenStore(DesktopAuthService auth)
