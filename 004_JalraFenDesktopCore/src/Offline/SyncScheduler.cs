@@ -50,21 +50,24 @@ public sealed class SyncScheduler(
         // cancelled.
         this._connectivity.Changed -= this.OnConnectivityChanged;
         this._store.PendingChanged -= this.OnPendingChanged;
-        if (this.loop is not null)
+        if (this.loop is { } lifetime)
         {
-            await this.loop.CancelAsync();
+            // Taken at once, so a second Stop (sign-out, then disposal) or a new Start never
+            // reaches this loop again.
+            var running = this.running;
+            this.loop = null;
+            await lifetime.CancelAsync();
             try
             {
                 // Waits for the loop to finish before disposing its token source, which the
                 // running delay still uses.
-                await (this.running ?? Task.CompletedTask);
+                await (running ?? Task.CompletedTask);
             }
             catch (OperationCanceledException)
             {
             }
 
-            this.loop.Dispose();
-            this.loop = null;
+            lifetime.Dispose();
         }
 
         this.debounce?.Dispose();
