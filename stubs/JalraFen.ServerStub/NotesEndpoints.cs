@@ -109,6 +109,8 @@ public static class NotesEndpoints
                     CreatedAt = store.Now,
                     TemplateId = template?.Id,
                 };
+                // A new note starts at its workspace's default level, as the editor shows it.
+                note.ClassificationId = store.ClassificationLevelOf(note)?.Id;
                 store.Notes[note.Id] = note;
                 store.WriteNote(note, title, content);
                 store.Audit(workspace.Id, me.UserId, "note.created", note.Title);

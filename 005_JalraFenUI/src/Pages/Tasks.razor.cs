@@ -807,6 +807,7 @@ public class TasksPage : ComponentBase, IDisposable
     {
         bool done = task.Status == TaskStatusDto.Done;
         __builder.OpenElement(0, "tr");
+        __builder.SetKey(task.Id);
         __builder.AddAttribute(1, "class", done ? "done" : null);
         __builder.OpenElement(2, "td");
         __builder.OpenElement(3, "input");

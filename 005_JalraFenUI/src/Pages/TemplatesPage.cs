@@ -284,6 +284,7 @@ public class TemplatesPage : ComponentBase
 
     private async Task CreateAsync()
     {
+        error = null;
         try
         {
             var created = await TemplatesApi.CreateAsync(
@@ -300,8 +301,7 @@ public class TemplatesPage : ComponentBase
         catch (ApiException ex)
         {
             // Only ApiException is shown in the form; any other failure escapes to the framework.
-            // The error is never cleared here, so it stays visible after a later successful
-            // create.
+            // The error is cleared when the next create starts.
             error = ex.Message;
         }
     }

@@ -151,6 +151,22 @@ public class NotesTests(ServerFixture server) : IClassFixture<ServerFixture>
         Assert.Contains(activity.Entries, e => e is { Action: "note.classified", Target: "Budget : Publié sur le site" });
     }
 
+    [Fact]
+    public async Task U6_LevelFilter_ListsANewNoteUnderItsWorkspacesDefaultLevel()
+    {
+        await using var program = await DesktopProgram.StartAsync(server, "u6-filter@jalrafen.test");
+        var levels = (await program.Services.GetRequiredService<IClassificationApi>().GetAsync()).Levels;
+        await program.Services.GetRequiredService<INotesApi>().CreateAsync(new CreateNoteRequest("Réunion", "", null));
+        using var context = program.CreateContext();
+        var page = context.Render<NotesPage>();
+
+        page.WaitForElement(".an-note-item");
+        await page.On("select.an-select.sm", e => e.Change(levels.Single(l => l.IsDefault).Id.ToString()));
+        page.WaitForAssertion(() => Assert.Contains("Réunion", Assert.Single(page.FindAll(".an-note-item")).TextContent));
+        await page.On("select.an-select.sm", e => e.Change(levels.First(l => !l.IsDefault).Id.ToString()));
+        page.WaitForAssertion(() => Assert.Empty(page.FindAll(".an-note-item")));
+    }
+
     [Theory]
     [InlineData(false, "modifié ailleurs")]
     [InlineData(true, "ma version")]
