@@ -93,11 +93,11 @@ public static class AiEndpoints
 
         api.MapPost("ai/quick-notes", (QuickNotesRequest request, Caller me, StubStore store) =>
             OnDraft(store, me, request.TemplateId, "Notes rapides", (ai, template) =>
-                AiStandIn.DraftFromQuickNotes(Input(ai, request.Notes), template)));
+                AiStandIn.DraftFromQuickNotes(Input(ai, request.Notes), template, store.Users[me.UserId].Email, store.Now)));
 
         api.MapPost("ai/transcript-minutes", (TranscriptDraftRequest request, Caller me, StubStore store) =>
             OnDraft(store, me, request.TemplateId, "Transcription", (ai, template) =>
-                AiStandIn.DraftFromTranscript(Input(ai, request.Transcript), Input(ai, request.Notes), template)));
+                AiStandIn.DraftFromTranscript(Input(ai, request.Transcript), Input(ai, request.Notes), template, store.Users[me.UserId].Email, store.Now)));
     }
 
     /// <summary>The settings a request makes: its values, with the stored key when it gives none.</summary>

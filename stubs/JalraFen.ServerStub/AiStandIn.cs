@@ -114,19 +114,19 @@ public static partial class AiStandIn
         new([.. ProseLines(markdown).SelectMany(Clauses).Select(Action).OfType<AiActionDto>()]);
 
     /// <summary>A draft from rough notes: a title, their summary, the notes as points and the actions they name.</summary>
-    public static AiDraftDto DraftFromQuickNotes(string notes, StubTemplate? template)
+    public static AiDraftDto DraftFromQuickNotes(string notes, StubTemplate? template, string user, DateTimeOffset local)
     {
         var points = Points(notes);
-        return Draft(Title(points.FirstOrDefault(), template, "Notes"), Summarize(string.Join('\n', points)), points, DetectActions(notes), template);
+        return Draft(Title(points.FirstOrDefault(), template, "Notes"), Summarize(string.Join('\n', points)), points, DetectActions(notes), template, user, local);
     }
 
     /// <summary>A draft from a transcript ("[mm:ss] text" lines) and the person's own notes.</summary>
-    public static AiDraftDto DraftFromTranscript(string transcript, string notes, StubTemplate? template)
+    public static AiDraftDto DraftFromTranscript(string transcript, string notes, StubTemplate? template, string user, DateTimeOffset local)
     {
         var spoken = string.Join('\n', (transcript ?? string.Empty).Split('\n').Select(l => TimestampPattern().Replace(l, string.Empty)));
         var points = Points(notes).Concat(Points(transcript)).ToList();
         return Draft(Title(points.FirstOrDefault(), template, "Compte rendu"), Summarize(spoken + "\n\n" + string.Join('\n', Points(notes))),
-            points, DetectActions(notes + "\n" + spoken), template);
+            points, DetectActions(notes + "\n" + spoken), template, user, local);
     }
 
     private static AiActionDto? Action(string sentence) =>
@@ -139,11 +139,13 @@ public static partial class AiStandIn
     private static List<string> Points(string? notes) =>
         [.. ProseLines(notes).Select(l => string.Join(' ', Clauses(l).Where(c => Action(c) is null))).Where(p => p.Length > 0)];
 
-    private static AiDraftDto Draft(string title, string summary, IReadOnlyList<string> points, AiActionsDto actions, StubTemplate? template)
+    private static AiDraftDto Draft(string title, string summary, IReadOnlyList<string> points, AiActionsDto actions, StubTemplate? template,
+        string user, DateTimeOffset local)
     {
-        // The template's sections when it has some: the summary under the first, the points under the
-        // second; the actions go under its Actions heading, or a new one (TaskMarkdown.AddFollowUp).
-        var headings = template is null ? [] : TemplateSections.Headings(template.Body);
+        // The template's sections when it has some, its variables filled as for a new note from it: the
+        // summary under the first, the points under the second; the actions go under its Actions
+        // heading, or a new one (TaskMarkdown.AddFollowUp).
+        var headings = template is null ? [] : TemplateSections.Headings(NotesEndpoints.Fill(template.Body, title, user, local));
         if (headings.Count == 0)
         {
             headings = ["Résumé", "Points abordés"];

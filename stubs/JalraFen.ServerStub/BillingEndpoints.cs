@@ -1,7 +1,8 @@
 // Stands in for the JalraFen server's billing surface (api/billing) and its payment provider: it
-// always answers unpaid. Payments are not enabled, so checkout, seats, cancel and resume are refused;
-// a plan granted by an admin shows as complimentary. Only a test's own call on StubStore may set a
-// paid plan.
+// always answers unpaid: Free, with no source, for every workspace, whatever an admin granted (the
+// grant stays what the admin endpoints store and list). Payments are not enabled, so checkout, seats,
+// cancel and resume are refused. Only a test's own call on StubStore.BilledPlans sets a granted or
+// paid plan that billing reports.
 using System.Net;
 using JalraFen.Contracts.Billing;
 using JalraFen.Contracts.Sharing;
@@ -54,7 +55,8 @@ public static class BillingEndpoints
     private static PlanStatusDto Status(StubStore store, Guid userId)
     {
         var (_, workspace, role) = store.Current(userId);
-        var (tier, seats, source, until) = store.PlanOf(workspace);
+        var (tier, source) = store.BilledPlans.GetValueOrDefault(workspace.Id, (PlanTierDto.Free, PlanSourceDto.None));
+        const int seats = 1;
         var offer = Offers.First(o => o.Tier == tier);
         var monthStart = new DateTimeOffset(store.Now.Year, store.Now.Month, 1, 0, 0, 0, TimeSpan.Zero);
         var usage = new PlanUsageDto(
@@ -66,7 +68,7 @@ public static class BillingEndpoints
             store.MembersOf(workspace.Id).Count(),
             offer.MaxMembers ?? seats);
         return new PlanStatusDto(tier, source, BillingPeriodDto.Monthly, seats, PendingSeats: null, PastDue: false,
-            CancelAtPeriodEnd: false, until, workspace.IsPersonal, CanManage: role == WorkspaceRoleDto.Owner,
+            CancelAtPeriodEnd: false, null, workspace.IsPersonal, CanManage: role == WorkspaceRoleDto.Owner,
             PaymentsEnabled: false, usage, Offers, Invoices: []);
     }
 }

@@ -379,7 +379,7 @@ public static class NotesEndpoints
         (tag ?? string.Empty).Trim().TrimStart('#').Trim().ToLowerInvariant().Replace(' ', '-');
 
     /// <summary>The template variables {{titre}}, {{utilisateur}}, {{date}}, {{heure}} and {{dateheure}}.</summary>
-    private static string Fill(string body, string title, string user, DateTimeOffset local) =>
+    internal static string Fill(string body, string title, string user, DateTimeOffset local) =>
         body
             .Replace("{{titre}}", title, StringComparison.OrdinalIgnoreCase)
             .Replace("{{utilisateur}}", user, StringComparison.OrdinalIgnoreCase)

@@ -37,6 +37,11 @@ public sealed partial class StubStore
     public List<StubAuditEntry> AuditTrail { get; } = [];
     public List<AdminLogEntryDto> AdminLog { get; } = [];
     public Dictionary<Guid, StubClassification> Classifications { get; } = [];
+    /// <summary>
+    /// The plan billing reports per workspace, set only by a test's own call; any other workspace is
+    /// billed Free, whatever an admin granted.
+    /// </summary>
+    public Dictionary<Guid, (PlanTierDto Tier, PlanSourceDto Source)> BilledPlans { get; } = [];
     public StubRegistration Registration { get; } = new();
 
     public static string NewToken() => Base64Url.EncodeToString(RandomNumberGenerator.GetBytes(32));

@@ -33,7 +33,7 @@ public class PlanTests(ServerFixture server) : IClassFixture<ServerFixture>
         lock (server.Store.Sync)
         {
             var workspace = server.Store.Current(server.Store.FindUser("paid@jalrafen.test")!.Id).Workspace;
-            (workspace.Plan, workspace.PlanSource) = (PlanTierDto.Pro, PlanSourceDto.Paid);
+            server.Store.BilledPlans[workspace.Id] = (PlanTierDto.Pro, PlanSourceDto.Paid);
         }
         using var context = app.CreateContext();
         var page = context.Render<PlanPage>();
@@ -45,7 +45,7 @@ public class PlanTests(ServerFixture server) : IClassFixture<ServerFixture>
     }
 
     [Fact]
-    public async Task PlanPage_ShowsAPlanGrantedByTheAdmin_AsComplimentary()
+    public async Task PlanPage_StaysFree_AfterAnAdminGrant_ThatTheAdminListShows()
     {
         await using var app = await DesktopProgram.StartAsync(server, "granted@jalrafen.test");
         var admin = new HttpAdminApi(await server.SignInAsync(ServerFixture.AdminEmail));
@@ -55,6 +55,7 @@ public class PlanTests(ServerFixture server) : IClassFixture<ServerFixture>
 
         var page = context.Render<PlanPage>();
 
-        page.WaitForAssertion(() => Assert.Equal(["Pro", "offert"], page.FindAll("header .an-chip").Select(c => c.TextContent)));
+        page.WaitForAssertion(() => Assert.Equal(["Gratuit"], page.FindAll("header .an-chip").Select(c => c.TextContent)));
+        Assert.Contains(await admin.ListWorkspacesAsync(), w => w.Id == workspace.Id && w is { Plan: "Pro", PlanSource: "Complimentary" });
     }
 }
