@@ -105,8 +105,11 @@ public static class TemplateSections
             return null;
         }
 
-        // Closing hashes are removed: "## Notes ##" gives "Notes".
-        return stripped[(level + 1)..].Trim().TrimEnd('#').Trim();
+        // Closing hashes are removed: "## Notes ##" gives "Notes". Hashes not set apart by a space
+        // belong to the text: "## C#" gives "C#".
+        var text = stripped[(level + 1)..].Trim();
+        var closed = text.TrimEnd('#');
+        return closed.Length == 0 || closed[^1] == ' ' ? closed.Trim() : text;
     }
 
     /// <summary>Содержательный сигнал строки: без маркеров списков, чекбоксов, нумерации, пробелов и символов '-', ':', '|'.</summary>

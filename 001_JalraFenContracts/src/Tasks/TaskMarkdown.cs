@@ -82,7 +82,7 @@ public static partial class TaskMarkdown
     /// <remarks>
     /// Known anchors are looked up by the task's normalized text. A task with
     /// no anchor, or whose anchor an earlier task already holds, takes the
-    /// known anchor for its text when unused, otherwise a fresh one.
+    /// known anchor for its text when no task holds it, otherwise a fresh one.
     /// </remarks>
     public static string EnsureAnchors(
         string markdown,
@@ -119,9 +119,10 @@ public static partial class TaskMarkdown
                 continue;
             }
 
-            // A known anchor is reused only when still free, so two tasks with the same text never
-            // share one; the second gets a fresh draw.
+            // A known anchor is reused only when still free and held by no task of the note, so two
+            // tasks with the same text never share one and a new task never takes an older one's.
             var anchor = knownAnchors.TryGetValue(task.GroupKey, out var known) && !taken.Contains(known)
+                && tasks.All(t => t.Anchor != known)
                 ? known
                 : NextFree(taken, newAnchor);
             taken.Add(anchor);

@@ -46,6 +46,9 @@ public class TaskMarkdownTests
         var result = TaskMarkdown.EnsureAnchors(markdown, known, draws.Dequeue);
 
         Assert.Equal("- [ ] Un ^t-aaaaaaaa\n- [ ] Deux ^t-bbbbbbbb\n- [ ] Trois ^t-cccccccc\r\n- [ ] Quatre ^t-dddddddd", result);
+        // A new task written above an anchored one with the same text leaves the older task its anchor.
+        Assert.Equal("- [ ] Un ^t-bbbbbbbb\n- [ ] Un ^t-aaaaaaaa",
+            TaskMarkdown.EnsureAnchors("- [ ] Un\n- [ ] Un ^t-aaaaaaaa", new Dictionary<string, string> { ["un"] = "aaaaaaaa" }, () => "bbbbbbbb"));
     }
 
     [Fact]
