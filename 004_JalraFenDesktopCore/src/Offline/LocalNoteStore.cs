@@ -144,6 +144,8 @@ public sealed class LocalNoteStore
     {
         lock (_sync)
         {
+            // A temporary id from an offline creation is mapped to the server id, as in GetNote.
+            id = Resolve(id);
             File.Delete(NotePath(id));
             _state.Pending.Remove(id);
             _state.Shared.Remove(id);

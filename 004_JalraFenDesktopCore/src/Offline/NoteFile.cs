@@ -54,10 +54,10 @@ public static class NoteFile
         {
             return null;
         }
-        // The search starts at 3 so the newline of the opening "---\n" can match, which means an
-        // empty header "---\n---\n" is still found.
+        // The search starts at 3 so the newline of the opening "---\n" can match: an empty header
+        // "---\n---\n" is found at 3, and read as unreadable like a missing one, since it has no id.
         var end = text.IndexOf("\n---\n", 3, StringComparison.Ordinal);
-        if (end < 0)
+        if (end < 4)
         {
             return null;
         }

@@ -94,7 +94,7 @@ public class DesktopServerTests(ServerFixture server) : IClassFixture<ServerFixt
         var plan = await notes.CreateAsync(new CreateNoteRequest("Plan", "v1", null));
 
         network.Down = true;
-        await notes.CreateAsync(new CreateNoteRequest("Hors ligne", "écrite sans réseau", null));
+        var offline = await notes.CreateAsync(new CreateNoteRequest("Hors ligne", "écrite sans réseau", null));
         await notes.SaveAsync(plan.Id, new SaveNoteRequest("Plan", "modifié hors ligne", plan.Font, plan.Tags, plan.Version));
         Assert.Equal((false, 2), (connectivity.IsOnline, store.PendingCount));
         // Meanwhile the same note is changed from another device.
@@ -109,6 +109,9 @@ public class DesktopServerTests(ServerFixture server) : IClassFixture<ServerFixt
         Assert.Contains("Hors ligne", titles);
         Assert.Contains(titles, t => t.StartsWith("Plan (conflit hors ligne ", StringComparison.Ordinal));
         Assert.Equal("modifié ailleurs", store.GetNote(plan.Id)?.Content);
+        // The note created offline is deleted through the id it was created with.
+        store.DeleteNote(offline.Id);
+        Assert.Null(store.GetNote(offline.Id));
     }
 
     [Fact]
