@@ -25,8 +25,8 @@ internal sealed class WindowsPdfExporter(ILogger<WindowsPdfExporter> logger) : I
         MainThread.InvokeOnMainThreadAsync(() => SaveOnUiThreadAsync(title));
 
     /// <summary>
-    /// Every path returns true, including a cancelled picker and a failed write; callers cannot
-    /// tell these results apart from success.
+    /// Returns false when the PDF could not be written; every other path returns true, including a
+    /// cancelled picker.
     /// </summary>
     private async Task<bool> SaveOnUiThreadAsync(string title)
     {
@@ -63,7 +63,7 @@ internal sealed class WindowsPdfExporter(ILogger<WindowsPdfExporter> logger) : I
         if (!await core.PrintToPdfAsync(file.Path, settings))
         {
             logger.LogWarning("Export PDF : échec de l'écriture du fichier.");
-            return true;
+            return false;
         }
 
         // The finished PDF is opened in the default viewer only after it was written successfully.
