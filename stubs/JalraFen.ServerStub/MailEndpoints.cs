@@ -100,8 +100,7 @@ public static class MailEndpoints
                 {
                     return error!;
                 }
-                var recipients = (request.To ?? []).SelectMany(t => t.Split([',', ';'], StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries))
-                    .Distinct(StringComparer.OrdinalIgnoreCase).ToList();
+                var recipients = (request.To ?? []).Distinct(StringComparer.OrdinalIgnoreCase).ToList();
                 if (recipients.Count == 0)
                 {
                     return StubHttp.Problem(HttpStatusCode.BadRequest, "Indiquez au moins un destinataire.");

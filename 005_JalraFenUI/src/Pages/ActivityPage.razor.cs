@@ -34,6 +34,7 @@ public class ActivityPage : ComponentBase
     private string category = string.Empty;
     private string userId = string.Empty;
     private int page;
+    private ActivityQuery applied = new();
     private bool hasMore;
     private bool busy;
     private string? error;
@@ -346,8 +347,11 @@ public class ActivityPage : ComponentBase
     /// </summary>
     private Task ApplyAsync() => RunAsync(async () =>
     {
+        var query = Query(0);
+        var loaded = await ActivityApi.ListAsync(query);
+        // Taken only once the rows are replaced, so "load more" goes on from the filters they show.
         page = 0;
-        var loaded = await ActivityApi.ListAsync(Query(0));
+        applied = query;
         // Copies the page into a new list, because MoreAsync appends to entries.
         entries = [.. loaded.Entries];
         members = loaded.Members;
@@ -355,14 +359,14 @@ public class ActivityPage : ComponentBase
     });
 
     /// <summary>
-    /// Asks for the page after the last one loaded and appends it to the loaded rows. The page
-    /// counter moves only after the call succeeds, so a failed request leaves it where it was and
-    /// the next click asks for the same page again. The button only renders once entries is
-    /// non-null and hasMore is set.
+    /// Asks for the page after the last one loaded, with the filters last applied, and appends it
+    /// to the loaded rows. The page counter moves only after the call succeeds, so a failed request
+    /// leaves it where it was and the next click asks for the same page again. The button only
+    /// renders once entries is non-null and hasMore is set.
     /// </summary>
     private Task MoreAsync() => RunAsync(async () =>
     {
-        var loaded = await ActivityApi.ListAsync(Query(page + 1));
+        var loaded = await ActivityApi.ListAsync(applied with { Page = page + 1 });
         // Increment after the await. If it came before, an ApiException would skip a page on
         // retry.
         page++;

@@ -99,13 +99,13 @@ public partial class AdminPage
         }
     }
 
-    private async Task LoadAccountsAsync() =>
-        accounts = await AdminApi.ListAccountsAsync(new AdminAccountQuery(search, filter));
+    private async Task LoadAccountsAsync(CancellationToken cancellationToken = default) =>
+        accounts = await AdminApi.ListAccountsAsync(new AdminAccountQuery(search, filter), cancellationToken);
 
     private Task SetFilterAsync(AdminAccountFilter value)
     {
         filter = value;
-        return RunAsync(LoadAccountsAsync);
+        return RunAsync(() => LoadAccountsAsync());
     }
 
     /// <summary>Text search, debounced — no request per keystroke.</summary>
@@ -125,14 +125,15 @@ public partial class AdminPage
         try
         {
             await Task.Delay(300, token);
-            await RunAsync(LoadAccountsAsync);
+            // The token reaches the request too, so a newer search drops an older one still in flight.
+            await RunAsync(() => LoadAccountsAsync(token));
             // The delayed search completes outside a UI event handler, so the render must be
             // requested explicitly.
             await InvokeAsync(StateHasChanged);
         }
         catch (OperationCanceledException)
         {
-            // A newer keystroke restarted the timer — nothing to fetch here.
+            // A newer keystroke restarted the timer — nothing to fetch or show here.
         }
     }
 

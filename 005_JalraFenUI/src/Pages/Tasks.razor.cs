@@ -345,14 +345,15 @@ public class TasksPage : ComponentBase, IDisposable
 
     private void RenderBinders(RenderTreeBuilder b, IReadOnlyList<TaskDto> rows)
     {
-        // Under "all" binders are grouped by workspace first. Empty folders are never added,
-        // because the cached folder list may not match the other workspaces.
+        // Under "all" binders are grouped by workspace first. Empty folders are added only for the
+        // active workspace, because the cached folder list is that workspace's.
         bool allWorkspaces = workspaceFilter == AllWorkspacesValue;
+        bool activeWorkspace = workspaceFilter == (workspaces.FirstOrDefault(w => w.IsActive)?.Id.ToString() ?? string.Empty);
         var roots = TaskBinderTree.Build(
             rows,
             L["NoBinder"].Value,
             allWorkspaces ? (Func<TaskWorkspaceDto, string>)(w => w.IsPersonal ? L["PersonalWorkspace"].Value : w.Name) : null,
-            showEmptyBinders && !allWorkspaces ? folders : null);
+            showEmptyBinders && activeWorkspace ? folders : null);
 
         b.OpenElement(400, "div");
         b.AddAttribute(401, "class", "an-row sm an-binders-tools");
@@ -537,11 +538,11 @@ public class TasksPage : ComponentBase, IDisposable
     protected override async Task OnInitializedAsync()
     {
         await LoadAsync();
-        // This runs after LoadAsync and outside the try, so a failure to list assignees propagates
-        // out of initialization. The member merge below never runs in that case.
-        assignees = await TasksApi.ListAssigneesAsync();
         try
         {
+            // A failure to list assignees lands in the catch below too; the member merge then
+            // never runs.
+            assignees = await TasksApi.ListAssigneesAsync();
             workspaces = await WorkspacesApi.ListMineAsync();
             // The filter starts on the active workspace's id, so the select shows it as chosen.
             // That id is only known after the first LoadAsync has already run with an empty
@@ -560,14 +561,14 @@ public class TasksPage : ComponentBase, IDisposable
         }
         catch (Exception ex) when (ex is ApiException or HttpRequestException)
         {
-            // Any failure in the workspace reads, including ListMineAsync, lands here. The
-            // workspace list then keeps whatever it had, which is empty on first load. With one or
-            // fewer entries the workspace select is not drawn.
+            // Any failure in the assignee and workspace reads, including ListMineAsync, lands here.
+            // The workspace list then keeps whatever it had, which is empty on first load. With one
+            // or fewer entries the workspace select is not drawn.
             people = assignees;
         }
     }
 
-    private async Task LoadAsync()
+    private async Task LoadAsync(CancellationToken cancellationToken = default)
     {
         // Under "all" the Guid is always null and the scope flag alone selects every workspace. A
         // Guid and the flag are never sent together.
@@ -575,7 +576,15 @@ public class TasksPage : ComponentBase, IDisposable
         // Any workspace value that is not "all" and does not parse as a Guid, including the empty
         // string, sends no workspace id. The query then falls back to the server's default scope.
         var workspace = scope ? null : Guid.TryParse(workspaceFilter, out var one) ? one : (Guid?)null;
-        tasks = await TasksApi.ListAsync(new TaskQuery(listView, assignee, search, scope, workspace));
+        try
+        {
+            tasks = await TasksApi.ListAsync(new TaskQuery(listView, assignee, search, scope, workspace), cancellationToken);
+        }
+        catch (Exception ex) when (ex is ApiException or HttpRequestException)
+        {
+            // Every load, from a view, a filter or a search, shows its failure in the banner.
+            error = ex.Message;
+        }
     }
 
     private async Task SetViewAsync(TaskListView view)
@@ -687,8 +696,8 @@ public class TasksPage : ComponentBase, IDisposable
         searchTimer?.Cancel();
         searchTimer?.Dispose();
         searchTimer = new CancellationTokenSource();
-        // The call is fire-and-forget. Cancellation is swallowed inside SearchLaterAsync, so an
-        // aborted wait never surfaces as an unobserved fault.
+        // The call is fire-and-forget. Cancellation is swallowed inside SearchLaterAsync and
+        // LoadAsync shows a failed fetch in the banner, so neither surfaces as an unobserved fault.
         _ = SearchLaterAsync(searchTimer.Token);
     }
 
@@ -699,7 +708,8 @@ public class TasksPage : ComponentBase, IDisposable
         try
         {
             await Task.Delay(TimeSpan.FromMilliseconds(250), token);
-            await LoadAsync();
+            // The token reaches the fetch too, so a newer search drops an older one still in flight.
+            await LoadAsync(token);
             // This continuation does not run inside a Blazor event handler, so the render has to
             // be requested explicitly on the renderer's context.
             await InvokeAsync(StateHasChanged);
@@ -720,7 +730,7 @@ public class TasksPage : ComponentBase, IDisposable
             await TasksApi.SetStatusAsync(task.Id, new SetTaskStatusRequest(status, task.Workspace?.Id));
             await LoadAsync();
         }
-        catch (ApiException ex)
+        catch (Exception ex) when (ex is ApiException or HttpRequestException)
         {
             error = ex.Message;
         }
@@ -742,7 +752,7 @@ public class TasksPage : ComponentBase, IDisposable
             await TasksApi.UpdateAsync(task.Id, new UpdateTaskRequest(assigneeName, dueDate, task.Workspace?.Id));
             await LoadAsync();
         }
-        catch (ApiException ex)
+        catch (Exception ex) when (ex is ApiException or HttpRequestException)
         {
             error = ex.Message;
         }

@@ -277,9 +277,10 @@ public class TemplatesPage : ComponentBase
     {
         creating = true;
         focusPending = true;
-        // Cleared on every open, so a name typed and then cancelled does not come back the next
-        // time.
+        // Cleared on every open, so a name typed and then cancelled, or the error of a failed
+        // create, does not come back the next time.
         newName = string.Empty;
+        error = null;
     }
 
     private async Task CreateAsync()

@@ -486,8 +486,9 @@ public class WorkspacePage : ComponentBase
     }
 
     /// <summary>
-    /// Load failures go to `loadError`, not `error`, because while `current` is null the page
-    /// renders only the loading paragraph and never the alert banner.
+    /// Load failures go to `loadError`, because while `current` is null the page renders only the
+    /// loading paragraph and never the alert banner; and to `error`, which that banner shows when
+    /// `current` loaded and the list of workspaces failed.
     /// </summary>
     protected override async Task OnInitializedAsync()
     {
@@ -497,7 +498,7 @@ public class WorkspacePage : ComponentBase
         }
         catch (ApiException ex)
         {
-            loadError = ex.Message;
+            loadError = error = ex.Message;
         }
     }
 

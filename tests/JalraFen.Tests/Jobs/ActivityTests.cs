@@ -27,6 +27,8 @@ public class ActivityTests(ServerFixture server) : IClassFixture<ServerFixture>
         var page = context.Render<ActivityPage>();
 
         page.WaitForAssertion(() => Assert.Equal(100, page.FindAll("tbody tr").Count));
+        // A filter changed but not applied leaves "load more" on the rows shown.
+        await page.On("form select", e => e.Change("workspace"));
         await page.On("button:contains('Afficher plus')", e => e.Click());
         page.WaitForAssertion(() => Assert.True(page.FindAll("tbody tr").Count > 100));
 

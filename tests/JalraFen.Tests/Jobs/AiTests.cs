@@ -1,4 +1,5 @@
 using Bunit;
+using JalraFen.Contracts.Account;
 using JalraFen.Contracts.Ai;
 using JalraFen.Contracts.Notes;
 using JalraFen.Tests.Desktop;
@@ -62,6 +63,23 @@ public class AiTests(ServerFixture server) : IClassFixture<ServerFixture>
 
         Assert.Matches(@"## Actions\n- \[ \] Réserver la salle \^t-\w+\n- \[ \] Marie doit envoyer le devis @marie due:2099-01-15\n\n## Suite",
             editor.Find("textarea.an-source").GetAttribute("value"));
+    }
+
+    [Fact]
+    public async Task U9_TheAssistantOpenedOnceThisComputerIsSignedOut_SaysWhy()
+    {
+        await using var program = await DesktopProgram.StartAsync(server, "u9-revoked@jalrafen.test");
+        var note = await program.Services.GetRequiredService<INotesApi>().CreateAsync(new CreateNoteRequest("Point projet", "Budget validé.", null));
+        using var context = program.CreateContext();
+        var editor = context.Render<NoteEditor>(p => p.Add(e => e.NoteId, note.Id));
+        editor.WaitForElement("textarea.an-source");
+
+        // The device is revoked from the account's list of devices.
+        var devices = program.Services.GetRequiredService<IAccountDataApi>();
+        await devices.RevokeDeviceAsync(Assert.Single(await devices.ListDevicesAsync()).Id);
+        await editor.On("button[aria-label=Assistant]", e => e.ClickAsync(new()));
+
+        editor.WaitForAssertion(() => Assert.Equal("Session expirée : reconnectez-vous.", editor.Find(".an-ai-panel [role=alert]").TextContent));
     }
 
     /// <summary>The workspace's AI set up, and a note with the given text.</summary>

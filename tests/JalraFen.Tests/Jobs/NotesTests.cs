@@ -6,6 +6,7 @@ using JalraFen.Contracts.Notes;
 using JalraFen.StandIns;
 using JalraFen.Tests.Desktop;
 using JalraFen.Tests.Support;
+using JalraFen.UI.Components;
 using JalraFen.UI.Components.Notes;
 using JalraFen.UI.Pages;
 using Microsoft.AspNetCore.Components;
@@ -89,9 +90,28 @@ public class NotesTests(ServerFixture server) : IClassFixture<ServerFixture>
     }
 
     [Fact]
+    public async Task U3_ANoteDroppedOnABinder_ShowsInItsOpenEditorTheTextSavedElsewhere()
+    {
+        await using var program = await DesktopProgram.StartAsync(server, "u3-drop@jalrafen.test");
+        var binder = await program.Services.GetRequiredService<IFoldersApi>().CreateAsync(new CreateFolderRequest("Archives", null));
+        var note = await program.Services.GetRequiredService<INotesApi>().CreateAsync(new CreateNoteRequest("Plan", "v1", null));
+        using var context = program.CreateContext();
+        var page = context.Render<NotesPage>(p => p.Add(x => x.NoteId, note.Id));
+        page.WaitForElement("textarea.an-source");
+        var elsewhere = new HttpNotesApi(await server.SignInAsync("u3-drop@jalrafen.test"));
+        await elsewhere.SaveAsync(note.Id, new SaveNoteRequest("Plan", "modifié ailleurs", note.Font, note.Tags, note.Version));
+
+        await page.InvokeAsync(() => page.FindComponent<DragDropScope>().Instance.Drop(note.Id.ToString(), binder.Id.ToString()));
+
+        page.WaitForAssertion(() => Assert.Equal("modifié ailleurs", page.Find("textarea.an-source").GetAttribute("value")));
+        Assert.Equal(binder.Id, (await elsewhere.GetAsync(note.Id)).FolderId);
+    }
+
+    [Fact]
     public async Task U4_VersionHistory_RestoresAnOlderVersion()
     {
-        await using var program = await DesktopProgram.StartAsync(server, "u4@jalrafen.test");
+        using var relay = new TcpRelay(server.BaseAddress);
+        await using var program = await DesktopProgram.StartAsync(server, "u4@jalrafen.test", relay.Address);
         var notes = program.Services.GetRequiredService<INotesApi>();
         var note = await notes.CreateAsync(new CreateNoteRequest("Plan", "v1", null));
         await notes.SaveAsync(note.Id, new SaveNoteRequest("Plan", "v2", note.Font, note.Tags, note.Version));
@@ -105,6 +125,10 @@ public class NotesTests(ServerFixture server) : IClassFixture<ServerFixture>
 
         history.WaitForAssertion(() => Assert.Equal("v1", restored?.Content));
         Assert.Equal("v1", (await notes.GetAsync(note.Id)).Content);
+        // A version the server cannot send is said in the dialog.
+        relay.Down = true;
+        await history.On(".an-history-item", e => e.Click());
+        history.WaitForAssertion(() => Assert.Contains("hors ligne", history.Find("[role=alert]").TextContent, StringComparison.OrdinalIgnoreCase));
     }
 
     [Fact]

@@ -47,6 +47,10 @@ public class SendingTests(ServerFixture server) : IClassFixture<ServerFixture>
         await dialog.On("form", e => e.Submit());
         dialog.WaitForAssertion(() => Assert.Contains("quelqu-un@ailleurs.example refusé", dialog.Find("[role=alert]").TextContent));
         Assert.Equal(["u8-member@acme.test"], server.Store.Outbox[^1].To);
+
+        await dialog.On("input[type=text]", e => e.Change("u8-member@acme.test; u8-owner@acme.test"));
+        await dialog.On("form", e => e.Submit());
+        dialog.WaitForAssertion(() => Assert.Equal(["u8-member@acme.test", "u8-owner@acme.test"], server.Store.Outbox[^1].To));
     }
 
     [Fact]

@@ -5,6 +5,7 @@ using JalraFen.Contracts.Notes;
 using JalraFen.Contracts.Sharing;
 using JalraFen.Tests.Desktop;
 using JalraFen.Tests.Support;
+using JalraFen.UI.Components.Notes;
 using JalraFen.UI.Components.Sharing;
 using JalraFen.Desktop.Core.Offline;
 using Microsoft.Extensions.DependencyInjection;
@@ -66,5 +67,25 @@ public class SharingTests(ServerFixture server) : IClassFixture<ServerFixture>
         await member.Services.GetRequiredService<INotesApi>().SaveAsync(note.Id, new SaveNoteRequest(note.Title, "Version 2", note.Font, [], note.Version));
 
         Assert.Equal("Version 2", (await ownerNotes.GetAsync(note.Id)).Content);
+    }
+
+    [Fact]
+    public async Task U7_AnAutosaveRefusedOnceTheShareIsLoweredToRead_KeepsTheEditUnsaved_AndSaysWhy()
+    {
+        var (ownerHttp, _) = await Team.CreateAsync(server, "u7r-owner@acme.test", "u7r-member@acme.test");
+        var ownerSharing = new HttpSharingApi(ownerHttp);
+        var note = await new HttpNotesApi(ownerHttp).CreateAsync(new CreateNoteRequest("Plan", "Version 1", null, null, DateTimeOffset.Now, null));
+        var memberId = (await new HttpWorkspacesApi(ownerHttp).GetCurrentAsync()).Members.Single(m => !m.IsMe).UserId;
+        await ownerSharing.ShareAsync(note.Id, new ShareRequest(memberId, ShareLevelDto.Edit));
+        await using var member = await DesktopProgram.StartAsync(server, "u7r-member@acme.test");
+        using var context = member.CreateContext();
+        var editor = context.Render<NoteEditor>(p => p.Add(e => e.NoteId, note.Id));
+        editor.WaitForElement("textarea.an-source");
+
+        await ownerSharing.ShareAsync(note.Id, new ShareRequest(memberId, ShareLevelDto.Read));
+        await editor.On("textarea.an-source", e => e.Input("Version 2"));
+
+        editor.WaitForAssertion(() => Assert.Equal("Modifications non enregistrées", editor.Find(".an-save-status.bad").TextContent), TimeSpan.FromSeconds(5));
+        Assert.Equal("Cette note vous est partagée en lecture seule.", editor.Find(".an-banner.bad").TextContent);
     }
 }

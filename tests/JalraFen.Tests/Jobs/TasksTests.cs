@@ -52,4 +52,17 @@ public class TasksTests(ServerFixture server) : IClassFixture<ServerFixture>
         page.WaitForAssertion(() => Assert.Equal(["Commander le béton"], Column("InProgress")));
         Assert.Empty(Column("Todo"));
     }
+
+    [Fact]
+    public async Task U11_TheTasksPageOpenedWhileTheServerIsOut_SaysWhy()
+    {
+        using var relay = new TcpRelay(server.BaseAddress);
+        await using var program = await DesktopProgram.StartAsync(server, "u11-offline@jalrafen.test", relay.Address);
+        using var context = program.CreateContext();
+
+        relay.Down = true;
+        var page = context.Render<TasksPage>();
+
+        page.WaitForAssertion(() => Assert.Contains("hors ligne", page.Find("[role=alert]").TextContent, StringComparison.OrdinalIgnoreCase));
+    }
 }

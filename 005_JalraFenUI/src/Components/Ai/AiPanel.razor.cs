@@ -71,7 +71,14 @@ public partial class AiPanel
 
     protected override async Task OnInitializedAsync()
     {
-        status = await AiApi.GetStatusAsync();
+        try
+        {
+            status = await AiApi.GetStatusAsync();
+        }
+        catch (Exception ex) when (ex is ApiException or HttpRequestException)
+        {
+            error = ex.Message;
+        }
     }
 
     private Task SummarizeAsync() => RunAsync("summary", async () =>

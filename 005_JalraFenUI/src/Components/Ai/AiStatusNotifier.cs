@@ -9,7 +9,9 @@ public sealed class AiStatusNotifier
     public event Func<Task>? Changed;
 
     /// <summary>
-    /// With no subscribers, this returns an already-completed task instead of null.
+    /// Runs every subscriber and completes when all of them have; with no subscribers, this
+    /// returns an already-completed task instead of null.
     /// </summary>
-    public Task NotifyAsync() => Changed?.Invoke() ?? Task.CompletedTask;
+    public Task NotifyAsync() =>
+        Task.WhenAll(Changed?.GetInvocationList().Cast<Func<Task>>().Select(handler => handler()) ?? []);
 }

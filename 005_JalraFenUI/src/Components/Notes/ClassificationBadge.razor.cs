@@ -64,9 +64,9 @@ public class ClassificationBadge : ComponentBase
                 builder.AddAttribute(5, "aria-haspopup", "menu");
                 builder.AddAttribute(6, "aria-expanded", open ? "true" : "false");
                 builder.AddAttribute(7, "title", L["ClassificationChange"].Value);
-                // Toggling leaves pending unchanged, so reopening the menu shows a reason form
-                // that was never confirmed or cancelled.
-                builder.AddAttribute(8, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => open = !open));
+                // Toggling drops a downgrade still waiting for its reason, so a reopened menu
+                // starts from the note's current level and flag.
+                builder.AddAttribute(8, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => { open = !open; pending = null; }));
                 builder.OpenComponent<Icon>(9);
                 builder.AddComponentParameter(10, "Name", "shield");
                 builder.CloseComponent();
@@ -114,7 +114,7 @@ public class ClassificationBadge : ComponentBase
         builder.OpenElement(25, "div");
         builder.AddAttribute(26, "class", "an-cls-backdrop");
         // Full-area backdrop: a click outside the menu closes it without applying anything.
-        builder.AddAttribute(27, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => open = false));
+        builder.AddAttribute(27, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => { open = false; pending = null; }));
         builder.CloseElement();
         builder.AddMarkupContent(28, "\n");
 

@@ -1229,7 +1229,7 @@ public class NoteEditor : ComponentBase, IAsyncDisposable
             dirty = true;
             SetStatus("Unsaved", "bad");
         }
-        catch (ApiValidationException ex)
+        catch (ApiException ex)
         {
             // the editor keeps the user's text instead of pretending it was saved
             dirty = true;
@@ -1259,13 +1259,18 @@ public class NoteEditor : ComponentBase, IAsyncDisposable
     public void ApplyExternalChange(NoteDto updated)
     {
         ArgumentNullException.ThrowIfNull(updated);
-        // A change for another note is ignored. The text on screen is kept, so unsaved typing
-        // survives and is saved on top of the new version.
+        // A change for another note is ignored. The text on screen is kept when it holds unsaved
+        // typing, which survives and is saved on top of the new version.
         if (note is null || updated.Id != note.Id)
         {
             return;
         }
-        // Adopt the version and the note; the visible text is left alone.
+        // Adopt the version and the note; the visible text too when nothing on screen is unsaved,
+        // so the next save does not write the older text over the new version.
+        if (!dirty)
+        {
+            Load(updated);
+        }
         version = updated.Version;
         note = updated;
         StateHasChanged();

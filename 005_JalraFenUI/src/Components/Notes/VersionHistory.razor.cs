@@ -61,8 +61,8 @@ public class VersionHistory : ComponentBase
         RenderPreview(builder);
         builder.CloseElement();
 
-        // Only RestoreAsync sets this, and nothing clears it, so the message stays until the
-        // dialog closes.
+        // The load, SelectAsync and RestoreAsync set this, and nothing clears it, so the message
+        // stays until the dialog closes.
         if (error is not null)
         {
             builder.OpenElement(67, "p");
@@ -105,8 +105,8 @@ public class VersionHistory : ComponentBase
         builder.OpenElement(25, "ul");
         builder.AddAttribute(26, "class", "an-history-list");
 
-        // A null list means the load in OnInitializedAsync has not finished. An empty list means
-        // the note has no versions.
+        // A null list means the load in OnInitializedAsync has not finished, or failed. An empty
+        // list means the note has no versions.
         if (versions is null)
         {
             builder.OpenElement(27, "li");
@@ -208,12 +208,26 @@ public class VersionHistory : ComponentBase
     /// </summary>
     protected override async Task OnInitializedAsync()
     {
-        versions = await NotesApi.ListVersionsAsync(NoteId);
+        try
+        {
+            versions = await NotesApi.ListVersionsAsync(NoteId);
+        }
+        catch (ApiException ex)
+        {
+            error = ex.Message;
+        }
     }
 
     private async Task SelectAsync(Guid versionId)
     {
-        selected = await NotesApi.GetVersionAsync(NoteId, versionId);
+        try
+        {
+            selected = await NotesApi.GetVersionAsync(NoteId, versionId);
+        }
+        catch (ApiException ex)
+        {
+            error = ex.Message;
+        }
     }
 
     private async Task RestoreAsync()

@@ -202,12 +202,14 @@ public class ConnectionsCard : ComponentBase
         builder.CloseRegion();
     }
 
-    protected override Task OnInitializedAsync() => RunAsync(LoadAsync);
+    protected override Task OnInitializedAsync() => RunAsync(() => LoadAsync());
 
-    private async Task LoadAsync()
+    /// <summary>Reloads the connections; only the form of <paramref name="kind"/>, when given, is
+    /// refilled, so unsaved edits in the other fieldsets stay.</summary>
+    private async Task LoadAsync(ConnectorKindDto? kind = null)
     {
         connections = await ExportsApi.ListConnectionsAsync();
-        foreach (ConnectionDto c in connections)
+        foreach (ConnectionDto c in connections.Where(c => kind is null || c.Kind == kind))
         {
             // Secret is left empty on purpose, so a saved password or token is never put back into
             // the browser. The Secret placeholder shows only that one is kept.
@@ -231,7 +233,7 @@ public class ConnectionsCard : ComponentBase
         // Reload before testing so that the Connected chip and the Test and Disconnect buttons
         // reflect the saved row. The test then runs against what the server stored, not against
         // the form.
-        await LoadAsync();
+        await LoadAsync(kind);
         results[kind] = await ExportsApi.TestConnectionAsync(kind);
     });
 
@@ -245,7 +247,7 @@ public class ConnectionsCard : ComponentBase
         // Clear the local form as well as the server row. LoadAsync only overwrites the forms of
         // kinds that still exist, so the deleted kind would otherwise keep its old values.
         forms[kind] = new ConnectionForm();
-        await LoadAsync();
+        await LoadAsync(kind);
     });
 
     /// <summary>

@@ -997,7 +997,7 @@ public class ShareDialog : ComponentBase
     {
         // The server sends from its stored note, hence the flush before sending.
         await Flush();
-        await MailApi.SendNoteAsync(NoteId, new SendNoteEmailRequest([to], subject,
+        await MailApi.SendNoteAsync(NoteId, new SendNoteEmailRequest([.. Recipients], subject,
             string.IsNullOrWhiteSpace(summary) ? null : summary, false, format));
         message = L["EmailSent"];
     });

@@ -314,6 +314,7 @@ public class TemplateEditor : ComponentBase, IAsyncDisposable
         __builder.AddAttribute(48, "type", "button");
         __builder.AddAttribute(49, "class", "an-btn sm");
         __builder.AddAttribute<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(50, "onclick", Microsoft.AspNetCore.Components.EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(this, ReloadAsync));
+        __builder.AddAttribute(50, "disabled", busy);
         __builder.AddContent(51, L["Reload"]);
         __builder.CloseElement();
         __builder.CloseElement();
@@ -341,6 +342,8 @@ public class TemplateEditor : ComponentBase, IAsyncDisposable
         __builder.AddAttribute(64, "type", "button");
         __builder.AddAttribute(65, "class", "an-btn danger sm");
         __builder.AddAttribute<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(66, "onclick", Microsoft.AspNetCore.Components.EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(this, DeleteAsync));
+        // Disabled while a call runs, like the actions above, so a double click deletes once.
+        __builder.AddAttribute(66, "disabled", busy);
         __builder.AddContent(67, L["Delete"]);
         __builder.CloseElement();
         __builder.AddMarkupContent(68, "\n                ");
