@@ -133,7 +133,7 @@ public partial class AdminPage
         }
         catch (OperationCanceledException)
         {
-            // A newer keystroke restarted the timer — nothing to fetch or show here.
+            // A newer keystroke restarted the timer — nothing to fetch here.
         }
     }
 
