@@ -5,7 +5,7 @@ using System.Threading.Tasks;
 
 namespace JalraFen.Contracts.Admin;
 
-/// <summary>Roles recognised by this slice beyond <c>JalraFen.Identity</c>'s authorisation roles.</summary>
+/// <summary>Roles recognised beyond <c>JalraFen.Identity</c>'s authorisation roles.</summary>
 public static class AdminRoles
 {
     /// <summary>The platform administrator — signs in to the console in <c>JalraFen.Admin</c>.</summary>

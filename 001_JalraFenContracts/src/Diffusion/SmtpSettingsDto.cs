@@ -22,7 +22,7 @@ public sealed record SaveSmtpSettingsRequest(
     string FromAddress,
     string FromName);
 
-/// <summary>Готовность почтовой отправки (DIFF-03): общий SMTP настроен.</summary>
+/// <summary>Готовность почтовой отправки: общий SMTP настроен.</summary>
 public sealed record MailStatusDto(bool SmtpConfigured);
 
 /// <summary>Запрос «отправить заметку по почте».</summary>

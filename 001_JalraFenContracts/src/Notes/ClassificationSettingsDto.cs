@@ -5,7 +5,7 @@ namespace JalraFen.Contracts.Notes;
 /// <summary>
 /// The classification taxonomy an organisation offers, with the calling member's capability.
 /// The server is authoritative (the gate also protects callers who bypass the UI); the edit controls
-/// render only for those who can change the value (issue #8).
+/// render only for those who can change the value.
 /// </summary>
 public sealed record ClassificationSettingsDto(
     IReadOnlyList<ClassificationLevelDto> Levels,

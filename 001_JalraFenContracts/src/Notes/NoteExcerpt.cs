@@ -29,7 +29,7 @@ public static partial class NoteExcerpt
 
         // Anchors are stripped before the diagram pass, and any diagram block left becomes one
         // space so words either side stay apart.
-        var text = DiagramBlock().Replace(JalraFen.Contracts.Tasks.TaskMarkdown.StripAnchors(markdown), " ");
+        var text = DiagramBlock().Replace(TaskMarkdown.StripAnchors(markdown), " ");
         var result = new System.Text.StringBuilder(Length);
         var atStart = true;
 
