@@ -3,6 +3,7 @@ using System;
 using System.IO;
 using System.Threading.Tasks;
 using Microsoft.AspNetCore.Components.WebView.Maui;
+using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Maui;
 using Microsoft.Maui.Controls;
 namespace JalraFen.Desktop
@@ -47,13 +48,12 @@ namespace JalraFen.Desktop
             if (id is null)
                 return;
 
-            var cache = Microsoft.Extensions.DependencyInjection.ServiceProviderServiceExtensions.GetRequiredService<JalraFen.Desktop.Core.Offline.AttachmentCache>(IPlatformApplication.Current.Services);
+            var cache = IPlatformApplication.Current.Services.GetRequiredService<JalraFen.Desktop.Core.Offline.AttachmentCache>();
             // Marked handled before the lookup, so an attachment request is always answered from
             // the cache, never the network.
             e.Handled = true;
 
-            var hit = cache.TryGetCached(id.Value);
-            if (hit is { } cached)
+            if (cache.TryGetCached(id.Value) is { } cached)
             {
                 e.SetResponse(200, "OK", cached.Type, new MemoryStream(cached.Content));
                 return;
@@ -66,8 +66,7 @@ namespace JalraFen.Desktop
 
         private static async Task<Stream> LoadAsync(JalraFen.Desktop.Core.Offline.AttachmentCache cache, Guid id)
         {
-            var hit = await cache.GetAsync(id, CancellationToken.None);
-            return hit is { } h ? new MemoryStream(h.Content) : null!;
+            return await cache.GetAsync(id, CancellationToken.None) is { } hit ? new MemoryStream(hit.Content) : null!;
         }
     }
 }

@@ -17,7 +17,7 @@ using Microsoft.AspNetCore.Components.Authorization;
 using Microsoft.AspNetCore.Components.Web;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
-using UiAccess = JalraFen.UI.Hosting;
+using UiHosting = JalraFen.UI.Hosting;
 using UiComponents = JalraFen.UI.Components;
 
 namespace JalraFen.Desktop;
@@ -87,9 +87,6 @@ public static class MauiProgram
         services.AddSingleton<IAppUpdates, DesktopUpdateService>();
         services.AddSingleton<INotePdfExporter, WindowsPdfExporter>();
 
-        // The receiver is still null when the lambda captures it, so DesktopAuthService is built
-        // with a null receiver.
-        IAuthorizationReceiver? receiver = null;
         // Token calls use their own HttpClient without BearerTokenHandler. This keeps sign-in and
         // refresh requests from passing back through the handler that depends on this same
         // service.
@@ -100,7 +97,7 @@ public static class MauiProgram
             sp.GetRequiredService<ConnectivityState>(),
             new HttpClient { Timeout = TimeSpan.FromSeconds(20) },
             TimeProvider.System,
-            receiver));
+            receiver: null));
 
         // One shared authenticated HttpClient for the API clients.
         services.AddSingleton(sp => new HttpClient(new BearerTokenHandler(
@@ -196,11 +193,11 @@ public static class MauiProgram
         services.AddSingleton<DesktopAuthenticationStateProvider>();
         services.AddSingleton<AuthenticationStateProvider>(sp => sp.GetRequiredService<DesktopAuthenticationStateProvider>());
         // Services the shared UI expects from its host.
-        services.AddScoped<UiAccess.IAppShell, DesktopAppShell>();
+        services.AddScoped<UiHosting.IAppShell, DesktopAppShell>();
         services.AddScoped<UiComponents.Ai.AiStatusNotifier>();
         services.AddScoped<JalraFen.UI.Markdown.MarkdownRenderer>();
-        services.AddScoped<UiAccess.Branding>();
-        services.AddScoped<UiAccess.ClassificationStore>();
+        services.AddScoped<UiHosting.Branding>();
+        services.AddScoped<UiHosting.ClassificationStore>();
 
         var app = builder.Build();
         // Start is called on the built provider because the host is a singleton that must be

@@ -79,8 +79,8 @@ internal sealed class DesktopUpdateService : IAppUpdates, IDisposable
     {
         try
         {
-            var releases = await appInfo.GetDesktopReleaseAsync(cancellationToken);
-            if (releases?.UpdateUrl is not { } updateUrl)
+            var release = await appInfo.GetDesktopReleaseAsync(cancellationToken);
+            if (release?.UpdateUrl is not { } updateUrl)
                 return;
 
             var channel = RuntimeInformation.ProcessArchitecture == Architecture.Arm64 ? "win-arm64" : "win-x64";
