@@ -357,10 +357,9 @@ public sealed class HttpTasksApi(HttpClient client) : ITasksApi
         // View always comes first, so each optional parameter below can be appended with a leading
         // '&'.
         var url = $"api/tasks?view={query.View}";
-        // The null-forgiving operator is sound because IsNullOrWhiteSpace has just ruled out null.
         // Whitespace-only assignees are not sent.
-        if (!string.IsNullOrWhiteSpace(query.Assignee)) url += "&assignee=" + Uri.EscapeDataString(query.Assignee!);
-        if (!string.IsNullOrWhiteSpace(query.Search)) url += "&q=" + Uri.EscapeDataString(query.Search!);
+        if (!string.IsNullOrWhiteSpace(query.Assignee)) url += "&assignee=" + Uri.EscapeDataString(query.Assignee);
+        if (!string.IsNullOrWhiteSpace(query.Search)) url += "&q=" + Uri.EscapeDataString(query.Search);
         // The all-workspaces flag takes precedence over any WorkspaceId. When it is set, the
         // workspace id is never sent, even if present.
         if (query.AllWorkspaces) url += "&all=true";
