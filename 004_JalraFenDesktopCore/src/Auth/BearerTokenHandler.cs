@@ -44,9 +44,8 @@ public sealed class BearerTokenHandler : DelegatingHandler
 
     private async Task<HttpResponseMessage> SendWithTokenAsync(HttpRequestMessage request, CancellationToken cancellationToken)
     {
-        var headers = request.Headers;
         var token = await _auth.GetAccessTokenAsync(cancellationToken);
-        headers.Authorization = new AuthenticationHeaderValue("Bearer", token);
+        request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", token);
 
         try
         {

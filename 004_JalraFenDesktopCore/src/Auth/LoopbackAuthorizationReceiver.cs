@@ -41,9 +41,9 @@ public sealed class LoopbackAuthorizationReceiver : IAuthorizationReceiver
                     throw new OperationCanceledException(cancellationToken);
                 }
 
-                var request = context.Request.Url!;
+                var url = context.Request.Url!;
                 // Other requests of the browser (favicon…) are answered 404 and the wait goes on.
-                var found = request.AbsolutePath == path;
+                var found = url.AbsolutePath == path;
                 context.Response.StatusCode = found ? 200 : 404;
                 if (found)
                 {
@@ -53,7 +53,7 @@ public sealed class LoopbackAuthorizationReceiver : IAuthorizationReceiver
                 context.Response.Close();
                 if (found)
                 {
-                    return request;
+                    return url;
                 }
             }
         }

@@ -7,7 +7,7 @@ using JalraFen.Desktop.Core.Auth;
 namespace JalraFen.Desktop.Core.Offline;
 
 /// <summary>
-/// Décorateur de <see cref="INotesApi" /> offrant le mode hors-ligne (DESK-06) :
+/// Décorateur de <see cref="INotesApi" /> offrant le mode hors-ligne :
 /// lectures depuis le réseau avec repli sur le cache, écritures mises en file quand
 /// le réseau est absent. Les opérations sans sens hors-ligne (versions, restauration
 /// de note) passent directement par le réseau.
@@ -19,8 +19,8 @@ public sealed class OfflineNotesApi(
     TimeProvider clock) : INotesApi
 {
     private readonly INotesApi _remote = remote;
-    private readonly Core.Offline.LocalNoteStore _store = store;
-    private readonly Core.Auth.DesktopAuthService _auth = auth;
+    private readonly LocalNoteStore _store = store;
+    private readonly DesktopAuthService _auth = auth;
     private readonly TimeProvider _clock = clock;
 
     /// <summary>Nombre maximal de notes de la liste hors-ligne.</summary>
@@ -118,7 +118,7 @@ public sealed class OfflineNotesApi(
         id = _store.Resolve(id);
         // A share entry with any level other than Edit blocks edits; notes with no share entry
         // are the user's own and pass.
-        if (_store.GetShare(id) is { Item1: not JalraFen.Contracts.Sharing.ShareLevelDto.Edit })
+        if (_store.GetShare(id) is { Level: not JalraFen.Contracts.Sharing.ShareLevelDto.Edit })
         {
             throw new ApiForbiddenException("Cette note vous est partagée en lecture seule.");
         }
@@ -145,7 +145,7 @@ public sealed class OfflineNotesApi(
             throw new ApiConflictException("La note a été modifiée ailleurs.");
         }
 
-        var local = _clock.GetUtcNow();
+        var now = _clock.GetUtcNow();
         var updated = note with
         {
             Title = string.IsNullOrWhiteSpace(request.Title) ? note.Title : request.Title.Trim(),
@@ -155,11 +155,11 @@ public sealed class OfflineNotesApi(
                 .Select(NormalizeTag)
                 .Where(t => t.Length > 0)
                 .Distinct()],
-            UpdatedAt = local,
+            UpdatedAt = now,
         };
         // note.Version, not the request's version, is recorded as the base the server must still
         // hold when the change is replayed.
-        _store.SaveNote(updated, new PendingChange(PendingKind.Update, note.Version, local));
+        _store.SaveNote(updated, new PendingChange(PendingKind.Update, note.Version, now));
         return updated;
     }
 
@@ -341,7 +341,7 @@ public sealed class OfflineNotesApi(
             title,
             content,
             request.FolderId,
-            template?.Font ?? JalraFen.Contracts.Notes.NoteFontDto.Sans,
+            template?.Font ?? NoteFontDto.Sans,
             template?.DefaultTags ?? [],
             false,
             false,

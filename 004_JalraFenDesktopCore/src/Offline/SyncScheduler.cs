@@ -4,7 +4,7 @@ using JalraFen.Desktop.Core.Auth;
 namespace JalraFen.Desktop.Core.Offline;
 
 /// <summary>
-/// Synchronisation en arrière-plan (DESK-06) : au lancement, au retour du réseau,
+/// Synchronisation en arrière-plan : au lancement, au retour du réseau,
 /// après les écritures locales (rafale regroupée sur trois secondes) et sur la
 /// relance manuelle « Synchroniser maintenant ». Les déclencheurs passent tous
 /// par <see cref="NoteSynchronizer.SyncAsync" />.
