@@ -19,19 +19,18 @@ using JalraFen.UI.Components;
 using JalraFen.UI.Components.Notes;
 using JalraFen.UI.Components.Tasks;
 using JalraFen.UI.Localization;
-using FolderIcon = JalraFen.UI.Components.Icon;
 
 namespace JalraFen.UI.Pages;
 
 /// <summary>
-/// One place for every task: scan, answer, move between columns (p. 27). Rows carry editable
-/// assignee and due date, the way a watcher fills a register in without leaving the page (p. 26).
+/// One place for every task: scan, answer, move between columns. Rows carry editable
+/// assignee and due date, the way a watcher fills a register in without leaving the page.
 /// </summary>
 [Authorize]
 [Route("/tasks")]
 public class TasksPage : ComponentBase, IDisposable
 {
-    /// <summary>Value of the <c>Workspace</c> query parameter that means «every workspace» (p. 30 p. 262-264) .</summary>
+    /// <summary>Value of the <c>Workspace</c> query parameter that means «every workspace».</summary>
     private const string AllWorkspacesValue = "all";
 
     [Inject] private IStringLocalizer<Strings> L { get; set; } = null!;
@@ -45,15 +44,15 @@ public class TasksPage : ComponentBase, IDisposable
     private string assignee { get; set; } = string.Empty;
     private string search { get; set; } = string.Empty;
 
-    /// <summary>Which binders the page shows folded (p. 208).</summary>
+    /// <summary>Which binders the page shows folded.</summary>
     private readonly FolderTreeState binderState = new();
     private IReadOnlyList<WorkspaceSummaryDto> workspaces { get; set; } = [];
     private IReadOnlyList<string> people { get; set; } = [];
 
     /// <summary>
     /// Workspace dimension of the page. Empty means the current one; <see cref="AllWorkspacesValue"/>
-    /// means every joined workspace at once with the source tagged (p. 30 p. 262.2) . Kept across reloads
-    /// so switching the status view does not throw the scope away (p. 31 p. 271.24) .
+    /// means every joined workspace at once with the source tagged. Kept across reloads
+    /// so switching the status view does not throw the scope away.
     /// </summary>
     private string workspaceFilter { get; set; } = string.Empty;
 
@@ -71,7 +70,7 @@ public class TasksPage : ComponentBase, IDisposable
 
     /// <summary>
     /// Binders show only open tasks by default; this toggle switches an empty binder in and out on
-    /// the list page without touching the saved layout, which is a different thing (p. 26).
+    /// the list page without touching the saved layout, which is a different thing.
     /// </summary>
     private bool showEmptyBinders;
 
@@ -85,7 +84,7 @@ public class TasksPage : ComponentBase, IDisposable
     private const string BindersKey = "tasks.binders.collapsed";
 
     /// <summary>
-    /// Which column the phone scans: phones page through columns (p. 27). Each column is a complete list,
+    /// Which column the phone scans: phones page through columns. Each column is a complete list,
     /// so whatever is there stays readable the way one register page does.
     /// </summary>
     private TaskStatusDto phoneColumn;
@@ -261,7 +260,7 @@ public class TasksPage : ComponentBase, IDisposable
         b.OpenElement(150, "label");
         b.AddAttribute(151, "class", "an-search sm");
         b.AddAttribute(152, "style", "max-width: 280px");
-        b.OpenComponent<FolderIcon>(153);
+        b.OpenComponent<Icon>(153);
         b.AddComponentParameter(154, "Name", "search");
         b.CloseComponent();
         b.AddMarkupContent(155, " ");
@@ -550,7 +549,7 @@ public class TasksPage : ComponentBase, IDisposable
             workspaceFilter = workspaces.FirstOrDefault(w => w.IsActive)?.Id.ToString() ?? string.Empty;
 
             // The datalist names people the tenant has seen, not people who can open tasks: sharing is per
-            // note (p. 34), so typing a guest here would still land the task on your list and be useless.
+            // note, so typing a guest here would still land the task on your list and be useless.
             // The member list is what the page can actually resolve, so it is merged in; a failed read
             // falls back to the assignee list rather than losing it.
             IEnumerable<string> members = (await WorkspacesApi.GetCurrentAsync()).Members.Select(m => m.Email);
@@ -572,13 +571,13 @@ public class TasksPage : ComponentBase, IDisposable
     {
         // Under "all" the Guid is always null and the scope flag alone selects every workspace. A
         // Guid and the flag are never sent together.
-        var scope = workspaceFilter == AllWorkspacesValue;
+        var allWorkspaces = workspaceFilter == AllWorkspacesValue;
         // Any workspace value that is not "all" and does not parse as a Guid, including the empty
         // string, sends no workspace id. The query then falls back to the server's default scope.
-        var workspace = scope ? null : Guid.TryParse(workspaceFilter, out var one) ? one : (Guid?)null;
+        var workspace = allWorkspaces ? null : Guid.TryParse(workspaceFilter, out var parsed) ? parsed : (Guid?)null;
         try
         {
-            tasks = await TasksApi.ListAsync(new TaskQuery(listView, assignee, search, scope, workspace), cancellationToken);
+            tasks = await TasksApi.ListAsync(new TaskQuery(listView, assignee, search, allWorkspaces, workspace), cancellationToken);
         }
         catch (Exception ex) when (ex is ApiException or HttpRequestException)
         {
@@ -627,21 +626,21 @@ public class TasksPage : ComponentBase, IDisposable
         catch (Exception ex) when (ex is JSException or InvalidOperationException or TaskCanceledException) { }
     }
 
-    /// <summary>Folds one binder and remembers the fold on this device (p. 26.1, p. 26.2).</summary>
+    /// <summary>Folds one binder and remembers the fold on this device.</summary>
     private Task ToggleBinderAsync(Guid id)
     {
         binderState.Toggle(id);
         return SavePrefAsync(BindersKey, binderState.Serialize());
     }
 
-    /// <summary>Folds every binder at once, trimming what is drawn rather than only what is fetched (p. 26.4).</summary>
+    /// <summary>Folds every binder at once, trimming what is drawn rather than only what is fetched.</summary>
     private Task CollapseAllBindersAsync(IReadOnlyList<TaskBinderNode> roots)
     {
         binderState.CollapseAll(TaskBinderTree.Flatten(roots).Select(n => n.Id));
         return SavePrefAsync(BindersKey, binderState.Serialize());
     }
 
-    /// <summary>Undoes <see cref="CollapseAllBindersAsync"/> for every node that could fold (p. 26.5).</summary>
+    /// <summary>Undoes <see cref="CollapseAllBindersAsync"/> for every node that could fold.</summary>
     private Task ExpandAllBindersAsync()
     {
         binderState.ExpandAllIds();
@@ -671,7 +670,7 @@ public class TasksPage : ComponentBase, IDisposable
         if (listView == TaskListView.All)
         {
             // The board is the working view: it shows open work by default and lets you widen it to
-            // done, rather than echo the list's default of one day of completions (p. 28).
+            // done, rather than echo the list's default of one day of completions.
             listView = TaskListView.Open;
             await LoadAsync();
         }
@@ -685,7 +684,7 @@ public class TasksPage : ComponentBase, IDisposable
 
     /// <summary>
     /// A scan series, so what the page contains can change while you look at it: typing reloads it
-    /// after a pause rather than on every key (p. 26, p. 31).
+    /// after a pause rather than on every key.
     /// </summary>
     private void OnSearchInput(ChangeEventArgs e)
     {
@@ -741,7 +740,7 @@ public class TasksPage : ComponentBase, IDisposable
     }
 
     /// <summary>
-    /// Each row keeps the workspace its task lives in, so an edit lands in the right one (p. 30 p. 262.3) .
+    /// Each row keeps the workspace its task lives in, so an edit lands in the right one.
     /// </summary>
     private async Task UpdateAsync(TaskDto task, string? assigneeName, DateOnly? dueDate)
     {
@@ -762,7 +761,7 @@ public class TasksPage : ComponentBase, IDisposable
         }
     }
 
-    /// <summary>Assignee and due date move on change, which fires on commit (p. 8).</summary>
+    /// <summary>Assignee and due date move on change, which fires on commit.</summary>
     private Task OnAssigneeChangedAsync(TaskDto task, ChangeEventArgs e)
     {
         var value = e.Value?.ToString()?.Trim() ?? string.Empty;
@@ -849,13 +848,13 @@ public class TasksPage : ComponentBase, IDisposable
 
     /// <summary>
     /// One board binder: its lane, header and rows, then each child lane nested below. A repeated
-    /// FragmentBuilder rather than a child component, which would need too many parameters (p. 137, p. 208).
+    /// RenderFragment rather than a child component, which would need too many parameters.
     /// </summary>
     private RenderFragment RenderBinder(TaskBinderNode node, int depth) => __builder =>
     {
         // Fold state is looked up by node id. Ids not present in the saved state count as open.
         bool open = !binderState.IsCollapsed(node.Id);
-        // A workspace outranks its folder, which outranks a tag; a binder with no folder is neither (p. 30).
+        // A workspace outranks its folder, which outranks a tag; a binder with no folder is neither.
         string icon = node.Kind switch
         {
             TaskBinderKind.Workspace => "users",
@@ -869,16 +868,16 @@ public class TasksPage : ComponentBase, IDisposable
         __builder.AddAttribute(4, "class", "an-binder-head " + (open ? null : "collapsed"));
         __builder.AddAttribute(5, "aria-expanded", open ? "true" : "false");
         __builder.AddAttribute(6, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => ToggleBinderAsync(node.Id)));
-        // The chevron is the fold affordance, named apart from the leading folder or code icon (p. 26.1).
+        // The chevron is the fold affordance, named apart from the leading folder or code icon.
         __builder.OpenElement(7, "span");
         __builder.AddAttribute(8, "class", "an-binder-chev");
         __builder.AddAttribute(9, "aria-hidden", "true");
-        __builder.OpenComponent<FolderIcon>(10);
+        __builder.OpenComponent<Icon>(10);
         __builder.AddComponentParameter(11, "Name", "chevron-down");
         __builder.CloseComponent();
         __builder.CloseElement();
         __builder.AddMarkupContent(12, " ");
-        __builder.OpenComponent<FolderIcon>(13);
+        __builder.OpenComponent<Icon>(13);
         __builder.AddComponentParameter(14, "Name", icon);
         __builder.CloseComponent();
         __builder.AddMarkupContent(15, " ");
@@ -887,7 +886,7 @@ public class TasksPage : ComponentBase, IDisposable
         __builder.AddContent(18, node.Name);
         __builder.CloseElement();
         __builder.AddMarkupContent(19, " ");
-        // Every count names what it counts (p. 26.3): nothing scans as one number with a folder icon.
+        // Every count names what it counts: nothing scans as one number with a folder icon.
         __builder.OpenElement(20, "span");
         __builder.AddAttribute(21, "class", "an-binder-counts");
         __builder.OpenElement(22, "span");
@@ -941,8 +940,8 @@ public class TasksPage : ComponentBase, IDisposable
     /// <summary>
     /// Where a task came from, in plain words written by the watcher, not markup. Under scope=all
     /// the workspace is the question that decides which notes are loaded at all, so it leads, in
-    /// its own wording because a folder and a workspace are not the same word (p. 30 p. 262.1, p. 271.15) .
-    /// A note left behind in another workspace is still shown — by snapshot only (p. 90.8) .
+    /// its own wording because a folder and a workspace are not the same word.
+    /// A note left behind in another workspace is still shown — by snapshot only.
     /// </summary>
     private RenderFragment RenderSources(TaskDto task) => __builder =>
     {
@@ -953,7 +952,7 @@ public class TasksPage : ComponentBase, IDisposable
             __builder.OpenElement(2, "span");
             __builder.AddAttribute(3, "class", "an-chip workspace");
             __builder.AddAttribute(4, "title", L["Workspace"]);
-            __builder.OpenComponent<FolderIcon>(5);
+            __builder.OpenComponent<Icon>(5);
             __builder.AddComponentParameter(6, "Name", workspace.IsPersonal ? "user" : "users");
             __builder.CloseComponent();
             __builder.AddContent(7, workspace.IsPersonal ? L["PersonalWorkspace"] : workspace.Name);
@@ -961,7 +960,7 @@ public class TasksPage : ComponentBase, IDisposable
         }
         foreach (var source in task.Sources)
         {
-            // A note outside the current workspace has nothing to open while it is switched to (p. 30 p. 264.11) ;
+            // A note outside the current workspace has nothing to open while it is switched to;
             // its name is kept, as text rather than a broken link.
             if (task.Workspace is { IsCurrent: false })
             {
@@ -992,7 +991,7 @@ public class TasksPage : ComponentBase, IDisposable
         {
             __builder.OpenElement(0, "span");
             __builder.AddAttribute(1, "class", "an-chip " + (task.AssignedToMe ? "me" : null));
-            __builder.OpenComponent<FolderIcon>(2);
+            __builder.OpenComponent<Icon>(2);
             __builder.AddComponentParameter(3, "Name", "user");
             __builder.CloseComponent();
             __builder.AddContent(4, task.AssigneeName);
