@@ -33,7 +33,7 @@ public class LanguageSwitcher : ComponentBase
         __builder.AddAttribute(1, "class", "an-seg");
         __builder.AddAttribute(2, "role", "group");
         // The group label is localized, so it follows the culture the host applies.
-        __builder.AddAttribute(3, "aria-label", (string)L["Language"]);
+        __builder.AddAttribute(3, "aria-label", L["Language"]);
 
         foreach (var culture in Strings.SupportedCultures)
         {

@@ -36,8 +36,7 @@ public class ThemeSwitcher : ComponentBase
     {
         if (firstRender)
         {
-            var stored = await JS.InvokeAsync<string>("jalrafen.theme.get");
-            current = stored;
+            current = await JS.InvokeAsync<string>("jalrafen.theme.get");
             // The value arrives after the render already happened, so a second render is requested
             // to update aria-pressed.
             StateHasChanged();
@@ -59,7 +58,7 @@ public class ThemeSwitcher : ComponentBase
         __builder.OpenElement(0, "div");
         __builder.AddAttribute(1, "class", "an-seg");
         __builder.AddAttribute(2, "role", "group");
-        __builder.AddAttribute(3, "aria-label", (string)L["Theme"]);
+        __builder.AddAttribute(3, "aria-label", L["Theme"]);
 
         // Each mode pairs the value passed to interop with the resource key for its label; the
         // order here is the button order.
@@ -71,7 +70,7 @@ public class ThemeSwitcher : ComponentBase
             __builder.AddAttribute(6, "aria-pressed", current == mode ? "true" : "false");
             __builder.AddAttribute(7, "onclick",
                 EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(this, () => SetAsync(mode)));
-            __builder.AddContent(8, (string)L[key]);
+            __builder.AddContent(8, L[key]);
             __builder.CloseElement();
         }
         __builder.CloseElement();

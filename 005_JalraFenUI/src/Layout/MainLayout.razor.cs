@@ -1,4 +1,5 @@
 using System.Globalization;
+using JalraFen.Contracts.Admin;
 using JalraFen.UI.Components;
 using JalraFen.UI.Components.Ai;
 using JalraFen.UI.Components.Sharing;
@@ -57,7 +58,7 @@ public class MainLayout : LayoutComponentBase, IDisposable
         // would not run as an in-app navigation.
         Microsoft.AspNetCore.Components.Web.WebRenderTreeBuilderExtensions.AddEventPreventDefaultAttribute(__builder, 16, "onsubmit", true);
         __builder.OpenComponent<JalraFen.UI.Components.Icon>(17);
-        __builder.AddComponentParameter(18, "Name", (object)("search"));
+        __builder.AddComponentParameter(18, "Name", "search");
         __builder.CloseComponent();
         __builder.AddMarkupContent(19, "\r\n            ");
         __builder.OpenElement(20, "label");
@@ -69,7 +70,7 @@ public class MainLayout : LayoutComponentBase, IDisposable
         __builder.OpenElement(25, "input");
         __builder.AddAttribute(26, "id", "global-search");
         __builder.AddAttribute(27, "type", "search");
-        __builder.AddAttribute(28, "placeholder", (string)(L["Search"]));
+        __builder.AddAttribute(28, "placeholder", L["Search"]);
         __builder.AddAttribute(29, "value", Microsoft.AspNetCore.Components.BindConverter.FormatValue(searchText));
         // The binding updates searchText on change, not on each keystroke, so the field and Search
         // only see the committed text.
@@ -88,16 +89,16 @@ public class MainLayout : LayoutComponentBase, IDisposable
         __builder.AddAttribute(37, "class", "an-body");
         __builder.OpenElement(38, "nav");
         __builder.AddAttribute(39, "class", "an-sidebar");
-        __builder.AddAttribute(40, "aria-label", (string)(L["MainNavigation"]));
+        __builder.AddAttribute(40, "aria-label", L["MainNavigation"]);
         __builder.OpenComponent<Microsoft.AspNetCore.Components.Routing.NavLink>(41);
-        __builder.AddComponentParameter(42, "class", (object)("an-rail"));
-        __builder.AddComponentParameter(43, "href", (object)(""));
+        __builder.AddComponentParameter(42, "class", "an-rail");
+        __builder.AddComponentParameter(43, "href", "");
         // Match All keeps Home from counting as active on every page, since the empty href is a
         // prefix of every route.
-        __builder.AddComponentParameter(44, "Match", (object)(NavLinkMatch.All));
+        __builder.AddComponentParameter(44, "Match", NavLinkMatch.All);
         __builder.AddAttribute(45, "ChildContent", (Microsoft.AspNetCore.Components.RenderFragment)((__builder2) => {
             __builder2.OpenComponent<JalraFen.UI.Components.Icon>(46);
-            __builder2.AddComponentParameter(47, "Name", (object)("home"));
+            __builder2.AddComponentParameter(47, "Name", "home");
             __builder2.CloseComponent();
             __builder2.OpenElement(48, "span");
             __builder2.AddContent(49, L["NavHome"]);
@@ -106,11 +107,11 @@ public class MainLayout : LayoutComponentBase, IDisposable
         __builder.CloseComponent();
         __builder.AddMarkupContent(50, "\r\n            ");
         __builder.OpenComponent<Microsoft.AspNetCore.Components.Routing.NavLink>(51);
-        __builder.AddComponentParameter(52, "class", (object)("an-rail"));
-        __builder.AddComponentParameter(53, "href", (object)("notes"));
+        __builder.AddComponentParameter(52, "class", "an-rail");
+        __builder.AddComponentParameter(53, "href", "notes");
         __builder.AddAttribute(54, "ChildContent", (Microsoft.AspNetCore.Components.RenderFragment)((__builder2) => {
             __builder2.OpenComponent<JalraFen.UI.Components.Icon>(55);
-            __builder2.AddComponentParameter(56, "Name", (object)("notes"));
+            __builder2.AddComponentParameter(56, "Name", "notes");
             __builder2.CloseComponent();
             __builder2.OpenElement(57, "span");
             __builder2.AddContent(58, L["NavNotes"]);
@@ -119,11 +120,11 @@ public class MainLayout : LayoutComponentBase, IDisposable
         __builder.CloseComponent();
         __builder.AddMarkupContent(59, "\r\n            ");
         __builder.OpenComponent<Microsoft.AspNetCore.Components.Routing.NavLink>(60);
-        __builder.AddComponentParameter(61, "class", (object)("an-rail"));
-        __builder.AddComponentParameter(62, "href", (object)("tasks"));
+        __builder.AddComponentParameter(61, "class", "an-rail");
+        __builder.AddComponentParameter(62, "href", "tasks");
         __builder.AddAttribute(63, "ChildContent", (Microsoft.AspNetCore.Components.RenderFragment)((__builder2) => {
             __builder2.OpenComponent<JalraFen.UI.Components.Icon>(64);
-            __builder2.AddComponentParameter(65, "Name", (object)("tasks"));
+            __builder2.AddComponentParameter(65, "Name", "tasks");
             __builder2.CloseComponent();
             __builder2.OpenElement(66, "span");
             __builder2.AddContent(67, L["NavTasks"]);
@@ -132,11 +133,11 @@ public class MainLayout : LayoutComponentBase, IDisposable
         __builder.CloseComponent();
         __builder.AddMarkupContent(68, "\r\n            ");
         __builder.OpenComponent<Microsoft.AspNetCore.Components.Routing.NavLink>(69);
-        __builder.AddComponentParameter(70, "class", (object)("an-rail"));
-        __builder.AddComponentParameter(71, "href", (object)("workspace"));
+        __builder.AddComponentParameter(70, "class", "an-rail");
+        __builder.AddComponentParameter(71, "href", "workspace");
         __builder.AddAttribute(72, "ChildContent", (Microsoft.AspNetCore.Components.RenderFragment)((__builder2) => {
             __builder2.OpenComponent<JalraFen.UI.Components.Icon>(73);
-            __builder2.AddComponentParameter(74, "Name", (object)("users"));
+            __builder2.AddComponentParameter(74, "Name", "users");
             __builder2.CloseComponent();
             __builder2.OpenElement(75, "span");
             __builder2.AddContent(76, L["NavWorkspace"]);
@@ -145,11 +146,11 @@ public class MainLayout : LayoutComponentBase, IDisposable
         __builder.CloseComponent();
         __builder.AddMarkupContent(77, "\r\n            ");
         __builder.OpenComponent<Microsoft.AspNetCore.Components.Routing.NavLink>(78);
-        __builder.AddComponentParameter(79, "class", (object)("an-rail"));
-        __builder.AddComponentParameter(80, "href", (object)("templates"));
+        __builder.AddComponentParameter(79, "class", "an-rail");
+        __builder.AddComponentParameter(80, "href", "templates");
         __builder.AddAttribute(81, "ChildContent", (Microsoft.AspNetCore.Components.RenderFragment)((__builder2) => {
             __builder2.OpenComponent<JalraFen.UI.Components.Icon>(82);
-            __builder2.AddComponentParameter(83, "Name", (object)("templates"));
+            __builder2.AddComponentParameter(83, "Name", "templates");
             __builder2.CloseComponent();
             __builder2.OpenElement(84, "span");
             __builder2.AddContent(85, L["NavTemplates"]);
@@ -158,11 +159,11 @@ public class MainLayout : LayoutComponentBase, IDisposable
         __builder.CloseComponent();
         __builder.AddMarkupContent(86, "\r\n            ");
         __builder.OpenComponent<Microsoft.AspNetCore.Components.Routing.NavLink>(87);
-        __builder.AddComponentParameter(88, "class", (object)("an-rail"));
-        __builder.AddComponentParameter(89, "href", (object)("settings"));
+        __builder.AddComponentParameter(88, "class", "an-rail");
+        __builder.AddComponentParameter(89, "href", "settings");
         __builder.AddAttribute(90, "ChildContent", (Microsoft.AspNetCore.Components.RenderFragment)((__builder2) => {
             __builder2.OpenComponent<JalraFen.UI.Components.Icon>(91);
-            __builder2.AddComponentParameter(92, "Name", (object)("settings"));
+            __builder2.AddComponentParameter(92, "Name", "settings");
             __builder2.CloseComponent();
             __builder2.OpenElement(93, "span");
             __builder2.AddContent(94, L["NavSettings"]);
@@ -173,14 +174,14 @@ public class MainLayout : LayoutComponentBase, IDisposable
         // The admin link renders only for users in the PlatformAdmin role. This governs only what
         // is shown; the admin page does its own checks, if any.
         __builder.OpenComponent<Microsoft.AspNetCore.Components.Authorization.AuthorizeView>(96);
-        __builder.AddComponentParameter(97, "Roles", (object)Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<string>("PlatformAdmin"));
+        __builder.AddComponentParameter(97, "Roles", Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<string>(AdminRoles.PlatformAdmin));
         __builder.AddAttribute(98, "ChildContent", (Microsoft.AspNetCore.Components.RenderFragment<Microsoft.AspNetCore.Components.Authorization.AuthenticationState>)((context) => (__builder2) => {
             __builder2.OpenComponent<Microsoft.AspNetCore.Components.Routing.NavLink>(99);
-            __builder2.AddComponentParameter(100, "class", (object)("an-rail"));
-            __builder2.AddComponentParameter(101, "href", (object)("admin"));
+            __builder2.AddComponentParameter(100, "class", "an-rail");
+            __builder2.AddComponentParameter(101, "href", "admin");
             __builder2.AddAttribute(102, "ChildContent", (Microsoft.AspNetCore.Components.RenderFragment)((__builder3) => {
                 __builder3.OpenComponent<JalraFen.UI.Components.Icon>(103);
-                __builder3.AddComponentParameter(104, "Name", (object)("shield"));
+                __builder3.AddComponentParameter(104, "Name", "shield");
                 __builder3.CloseComponent();
                 __builder3.OpenElement(105, "span");
                 __builder3.AddContent(106, L["NavAdmin"]);
@@ -202,7 +203,7 @@ public class MainLayout : LayoutComponentBase, IDisposable
             __builder.AddAttribute(112, "class", "an-banner ok an-update");
             __builder.AddAttribute(113, "role", "status");
             __builder.OpenComponent<JalraFen.UI.Components.Icon>(114);
-            __builder.AddComponentParameter(115, "Name", (object)("download"));
+            __builder.AddComponentParameter(115, "Name", "download");
             __builder.CloseComponent();
             __builder.AddMarkupContent(116, "\r\n                    ");
             __builder.OpenElement(117, "span");
@@ -226,14 +227,14 @@ public class MainLayout : LayoutComponentBase, IDisposable
         __builder.AddMarkupContent(126, "\r\n\r\n    ");
         __builder.OpenElement(127, "nav");
         __builder.AddAttribute(128, "class", "an-tabbar");
-        __builder.AddAttribute(129, "aria-label", (string)(L["MainNavigation"]));
+        __builder.AddAttribute(129, "aria-label", L["MainNavigation"]);
         __builder.OpenComponent<Microsoft.AspNetCore.Components.Routing.NavLink>(130);
-        __builder.AddComponentParameter(131, "class", (object)("an-tab"));
-        __builder.AddComponentParameter(132, "href", (object)(""));
-        __builder.AddComponentParameter(133, "Match", (object)(NavLinkMatch.All));
+        __builder.AddComponentParameter(131, "class", "an-tab");
+        __builder.AddComponentParameter(132, "href", "");
+        __builder.AddComponentParameter(133, "Match", NavLinkMatch.All);
         __builder.AddAttribute(134, "ChildContent", (Microsoft.AspNetCore.Components.RenderFragment)((__builder2) => {
             __builder2.OpenComponent<JalraFen.UI.Components.Icon>(135);
-            __builder2.AddComponentParameter(136, "Name", (object)("home"));
+            __builder2.AddComponentParameter(136, "Name", "home");
             __builder2.CloseComponent();
             __builder2.OpenElement(137, "span");
             __builder2.AddContent(138, L["NavHome"]);
@@ -242,11 +243,11 @@ public class MainLayout : LayoutComponentBase, IDisposable
         __builder.CloseComponent();
         __builder.AddMarkupContent(139, "\r\n        ");
         __builder.OpenComponent<Microsoft.AspNetCore.Components.Routing.NavLink>(140);
-        __builder.AddComponentParameter(141, "class", (object)("an-tab"));
-        __builder.AddComponentParameter(142, "href", (object)("notes"));
+        __builder.AddComponentParameter(141, "class", "an-tab");
+        __builder.AddComponentParameter(142, "href", "notes");
         __builder.AddAttribute(143, "ChildContent", (Microsoft.AspNetCore.Components.RenderFragment)((__builder2) => {
             __builder2.OpenComponent<JalraFen.UI.Components.Icon>(144);
-            __builder2.AddComponentParameter(145, "Name", (object)("notes"));
+            __builder2.AddComponentParameter(145, "Name", "notes");
             __builder2.CloseComponent();
             __builder2.OpenElement(146, "span");
             __builder2.AddContent(147, L["NavNotes"]);
@@ -255,11 +256,11 @@ public class MainLayout : LayoutComponentBase, IDisposable
         __builder.CloseComponent();
         __builder.AddMarkupContent(148, "\r\n        ");
         __builder.OpenComponent<Microsoft.AspNetCore.Components.Routing.NavLink>(149);
-        __builder.AddComponentParameter(150, "class", (object)("an-tab"));
-        __builder.AddComponentParameter(151, "href", (object)("tasks"));
+        __builder.AddComponentParameter(150, "class", "an-tab");
+        __builder.AddComponentParameter(151, "href", "tasks");
         __builder.AddAttribute(152, "ChildContent", (Microsoft.AspNetCore.Components.RenderFragment)((__builder2) => {
             __builder2.OpenComponent<JalraFen.UI.Components.Icon>(153);
-            __builder2.AddComponentParameter(154, "Name", (object)("tasks"));
+            __builder2.AddComponentParameter(154, "Name", "tasks");
             __builder2.CloseComponent();
             __builder2.OpenElement(155, "span");
             __builder2.AddContent(156, L["NavTasks"]);
@@ -268,11 +269,11 @@ public class MainLayout : LayoutComponentBase, IDisposable
         __builder.CloseComponent();
         __builder.AddMarkupContent(157, "\r\n        ");
         __builder.OpenComponent<Microsoft.AspNetCore.Components.Routing.NavLink>(158);
-        __builder.AddComponentParameter(159, "class", (object)("an-tab"));
-        __builder.AddComponentParameter(160, "href", (object)("workspace"));
+        __builder.AddComponentParameter(159, "class", "an-tab");
+        __builder.AddComponentParameter(160, "href", "workspace");
         __builder.AddAttribute(161, "ChildContent", (Microsoft.AspNetCore.Components.RenderFragment)((__builder2) => {
             __builder2.OpenComponent<JalraFen.UI.Components.Icon>(162);
-            __builder2.AddComponentParameter(163, "Name", (object)("users"));
+            __builder2.AddComponentParameter(163, "Name", "users");
             __builder2.CloseComponent();
             __builder2.OpenElement(164, "span");
             __builder2.AddContent(165, L["NavWorkspace"]);
@@ -291,7 +292,7 @@ public class MainLayout : LayoutComponentBase, IDisposable
         __builder.AddAttribute(171, "aria-controls", "an-more-sheet");
         __builder.AddAttribute(172, "onclick", Microsoft.AspNetCore.Components.EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(this, () => moreOpen = !moreOpen));
         __builder.OpenComponent<JalraFen.UI.Components.Icon>(173);
-        __builder.AddComponentParameter(174, "Name", (object)("more"));
+        __builder.AddComponentParameter(174, "Name", "more");
         __builder.CloseComponent();
         __builder.OpenElement(175, "span");
         __builder.AddContent(176, L["More"]);
@@ -313,17 +314,17 @@ public class MainLayout : LayoutComponentBase, IDisposable
             __builder.AddAttribute(183, "class", "an-sheet");
             __builder.AddAttribute(184, "role", "dialog");
             __builder.AddAttribute(185, "aria-modal", "true");
-            __builder.AddAttribute(186, "aria-label", (string)(L["More"]));
+            __builder.AddAttribute(186, "aria-label", L["More"]);
             __builder.OpenElement(187, "div");
             __builder.AddAttribute(188, "class", "an-sheet-head");
             __builder.AddMarkupContent(189, "<span class=\"an-sheet-grip\" aria-hidden=\"true\"></span>\r\n                ");
             __builder.OpenElement(190, "button");
             __builder.AddAttribute(191, "type", "button");
             __builder.AddAttribute(192, "class", "an-icon-btn");
-            __builder.AddAttribute(193, "aria-label", (string)(L["Close"]));
+            __builder.AddAttribute(193, "aria-label", L["Close"]);
             __builder.AddAttribute(194, "onclick", Microsoft.AspNetCore.Components.EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(this, () => moreOpen = false));
             __builder.OpenComponent<JalraFen.UI.Components.Icon>(195);
-            __builder.AddComponentParameter(196, "Name", (object)("close"));
+            __builder.AddComponentParameter(196, "Name", "close");
             __builder.CloseComponent();
             __builder.CloseElement();
             __builder.CloseElement();
@@ -337,52 +338,52 @@ public class MainLayout : LayoutComponentBase, IDisposable
             __builder.AddMarkupContent(201, "\r\n            ");
             __builder.OpenElement(202, "nav");
             __builder.AddAttribute(203, "class", "an-sheet-links");
-            __builder.AddAttribute(204, "aria-label", (string)(L["More"]));
+            __builder.AddAttribute(204, "aria-label", L["More"]);
             // A click anywhere in the link list, including on a link, closes the sheet.
             // OnLocationChanged closes it too if a navigation follows.
             __builder.AddAttribute(205, "onclick", Microsoft.AspNetCore.Components.EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(this, () => moreOpen = false));
             __builder.OpenComponent<Microsoft.AspNetCore.Components.Routing.NavLink>(206);
-            __builder.AddComponentParameter(207, "class", (object)("an-sheet-link"));
-            __builder.AddComponentParameter(208, "href", (object)("quick-notes"));
+            __builder.AddComponentParameter(207, "class", "an-sheet-link");
+            __builder.AddComponentParameter(208, "href", "quick-notes");
             __builder.AddAttribute(209, "ChildContent", (Microsoft.AspNetCore.Components.RenderFragment)((__builder2) => {
                 __builder2.OpenComponent<JalraFen.UI.Components.Icon>(210);
-                __builder2.AddComponentParameter(211, "Name", (object)("sparkle"));
+                __builder2.AddComponentParameter(211, "Name", "sparkle");
                 __builder2.CloseComponent();
                 __builder2.AddContent(212, L["QuickNotes"]);
             }));
             __builder.CloseComponent();
             __builder.AddMarkupContent(213, "\r\n                ");
             __builder.OpenComponent<Microsoft.AspNetCore.Components.Routing.NavLink>(214);
-            __builder.AddComponentParameter(215, "class", (object)("an-sheet-link"));
-            __builder.AddComponentParameter(216, "href", (object)("templates"));
+            __builder.AddComponentParameter(215, "class", "an-sheet-link");
+            __builder.AddComponentParameter(216, "href", "templates");
             __builder.AddAttribute(217, "ChildContent", (Microsoft.AspNetCore.Components.RenderFragment)((__builder2) => {
                 __builder2.OpenComponent<JalraFen.UI.Components.Icon>(218);
-                __builder2.AddComponentParameter(219, "Name", (object)("templates"));
+                __builder2.AddComponentParameter(219, "Name", "templates");
                 __builder2.CloseComponent();
                 __builder2.AddContent(220, L["NavTemplates"]);
             }));
             __builder.CloseComponent();
             __builder.AddMarkupContent(221, "\r\n                ");
             __builder.OpenComponent<Microsoft.AspNetCore.Components.Routing.NavLink>(222);
-            __builder.AddComponentParameter(223, "class", (object)("an-sheet-link"));
-            __builder.AddComponentParameter(224, "href", (object)("settings"));
+            __builder.AddComponentParameter(223, "class", "an-sheet-link");
+            __builder.AddComponentParameter(224, "href", "settings");
             __builder.AddAttribute(225, "ChildContent", (Microsoft.AspNetCore.Components.RenderFragment)((__builder2) => {
                 __builder2.OpenComponent<JalraFen.UI.Components.Icon>(226);
-                __builder2.AddComponentParameter(227, "Name", (object)("settings"));
+                __builder2.AddComponentParameter(227, "Name", "settings");
                 __builder2.CloseComponent();
                 __builder2.AddContent(228, L["NavSettings"]);
             }));
             __builder.CloseComponent();
             __builder.AddMarkupContent(229, "\r\n                ");
             __builder.OpenComponent<Microsoft.AspNetCore.Components.Authorization.AuthorizeView>(230);
-            __builder.AddComponentParameter(231, "Roles", (object)Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<string>("PlatformAdmin"));
+            __builder.AddComponentParameter(231, "Roles", Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<string>(AdminRoles.PlatformAdmin));
             __builder.AddAttribute(232, "ChildContent", (Microsoft.AspNetCore.Components.RenderFragment<Microsoft.AspNetCore.Components.Authorization.AuthenticationState>)((context) => (__builder2) => {
                 __builder2.OpenComponent<Microsoft.AspNetCore.Components.Routing.NavLink>(233);
-                __builder2.AddComponentParameter(234, "class", (object)("an-sheet-link"));
-                __builder2.AddComponentParameter(235, "href", (object)("admin"));
+                __builder2.AddComponentParameter(234, "class", "an-sheet-link");
+                __builder2.AddComponentParameter(235, "href", "admin");
                 __builder2.AddAttribute(236, "ChildContent", (Microsoft.AspNetCore.Components.RenderFragment)((__builder3) => {
                     __builder3.OpenComponent<JalraFen.UI.Components.Icon>(237);
-                    __builder3.AddComponentParameter(238, "Name", (object)("shield"));
+                    __builder3.AddComponentParameter(238, "Name", "shield");
                     __builder3.CloseComponent();
                     __builder3.AddContent(239, L["NavAdmin"]);
                 }));
@@ -439,7 +440,7 @@ public class MainLayout : LayoutComponentBase, IDisposable
         __builder2.AddAttribute(8, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, SyncAsync));
         // When false, the renderer drops the disabled attribute altogether.
         __builder2.AddAttribute(9, "disabled", syncing);
-        __builder2.AddAttribute(10, "title", (string)(Shell.IsOffline ? L["OfflineHint"] : L["SyncNow"]));
+        __builder2.AddAttribute(10, "title", (Shell.IsOffline ? L["OfflineHint"] : L["SyncNow"]));
         __builder2.AddMarkupContent(11, "<span class=\"an-sync-dot\" aria-hidden=\"true\"></span>\n                            ");
         __builder2.OpenElement(12, "span");
         __builder2.AddAttribute(13, "class", "an-sync-label");
@@ -489,7 +490,7 @@ public class MainLayout : LayoutComponentBase, IDisposable
         __builder2.OpenElement(38, "button");
         __builder2.AddAttribute(39, "type", "button");
         __builder2.AddAttribute(40, "class", "an-icon-btn");
-        __builder2.AddAttribute(41, "aria-label", (string)L["Account"]);
+        __builder2.AddAttribute(41, "aria-label", L["Account"]);
         // A user with no name gets a null title, which the renderer omits.
         __builder2.AddAttribute(42, "title", context.User.Identity?.Name);
         // The account page opens through the shell, which decides how the host displays it.
@@ -505,8 +506,8 @@ public class MainLayout : LayoutComponentBase, IDisposable
         __builder2.OpenElement(46, "button");
         __builder2.AddAttribute(47, "type", "button");
         __builder2.AddAttribute(48, "class", "an-icon-btn");
-        __builder2.AddAttribute(49, "aria-label", (string)L["SignOut"]);
-        __builder2.AddAttribute(50, "title", (string)L["SignOut"]);
+        __builder2.AddAttribute(49, "aria-label", L["SignOut"]);
+        __builder2.AddAttribute(50, "title", L["SignOut"]);
         __builder2.AddAttribute(51, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, Shell.SignOutAsync));
         __builder2.OpenComponent<Icon>(52);
         __builder2.AddComponentParameter(53, "Name", "logout");
@@ -534,8 +535,8 @@ public class MainLayout : LayoutComponentBase, IDisposable
         __builder2.OpenElement(64, "button");
         __builder2.AddAttribute(65, "type", "submit");
         __builder2.AddAttribute(66, "class", "an-icon-btn");
-        __builder2.AddAttribute(67, "aria-label", (string)L["SignOut"]);
-        __builder2.AddAttribute(68, "title", (string)L["SignOut"]);
+        __builder2.AddAttribute(67, "aria-label", L["SignOut"]);
+        __builder2.AddAttribute(68, "title", L["SignOut"]);
         __builder2.OpenComponent<Icon>(69);
         __builder2.AddComponentParameter(70, "Name", "logout");
         __builder2.CloseComponent();

@@ -21,7 +21,7 @@ public class NotFound : ComponentBase
         __builder.AddAttribute(1, "ChildContent", (Microsoft.AspNetCore.Components.RenderFragment)((__builder2) => {
             // The title and the heading both read NotFoundTitle, so the tab and the page always
             // match.
-            __builder2.AddContent(2, (string?)L["NotFoundTitle"]);
+            __builder2.AddContent(2, L["NotFoundTitle"]);
         }));
         __builder.CloseComponent();
         // Each element is opened and closed in the render tree: a markup frame is parsed on its own
@@ -32,17 +32,17 @@ public class NotFound : ComponentBase
         __builder.OpenElement(6, "h1");
         __builder.AddAttribute(7, "style", "font-size: 22px");
         // AddContent encodes the localized text.
-        __builder.AddContent(8, (string?)L["NotFoundTitle"]);
+        __builder.AddContent(8, L["NotFoundTitle"]);
         __builder.CloseElement();
         __builder.OpenElement(9, "p");
         __builder.AddAttribute(10, "class", "an-muted");
-        __builder.AddContent(11, (string?)L["NotFoundText"]);
+        __builder.AddContent(11, L["NotFoundText"]);
         __builder.CloseElement();
         // The root href "/" leads back to the home page.
         __builder.OpenElement(12, "a");
         __builder.AddAttribute(13, "class", "an-btn");
         __builder.AddAttribute(14, "href", "/");
-        __builder.AddContent(15, (string?)L["BackHome"]);
+        __builder.AddContent(15, L["BackHome"]);
         __builder.CloseElement();
         __builder.CloseElement();
     }

@@ -64,9 +64,9 @@ public class SettingsPage : ComponentBase
         builder.OpenComponent<PageTitle>(0);
         builder.AddAttribute(1, "ChildContent", (RenderFragment)(title =>
         {
-            title.AddContent(2, (string)L["NavSettings"]);
+            title.AddContent(2, L["NavSettings"]);
             title.AddMarkupContent(3, " · ");
-            title.AddContent(4, (string)L["AppName"]);
+            title.AddContent(4, L["AppName"]);
         }));
         builder.CloseComponent();
         builder.AddMarkupContent(5, "\n\n");
@@ -75,7 +75,7 @@ public class SettingsPage : ComponentBase
         builder.AddAttribute(7, "style", "display: flex; flex-direction: column; gap: 18px; max-width: 860px");
         builder.OpenElement(8, "h1");
         builder.AddAttribute(9, "style", "font-size: 26px");
-        builder.AddContent(10, (string)L["NavSettings"]);
+        builder.AddContent(10, L["NavSettings"]);
         builder.CloseElement();
         builder.AddMarkupContent(11, "\n\n    ");
 
@@ -91,11 +91,11 @@ public class SettingsPage : ComponentBase
         builder.AddMarkupContent(19, "\n        ");
         builder.OpenElement(20, "span");
         builder.OpenElement(21, "strong");
-        builder.AddContent(22, (string)L["PlanTitle"]);
+        builder.AddContent(22, L["PlanTitle"]);
         builder.CloseElement();
         builder.OpenElement(23, "span");
         builder.AddAttribute(24, "class", "an-muted sm");
-        builder.AddContent(25, (string)L["PlanLinkHint"]);
+        builder.AddContent(25, L["PlanLinkHint"]);
         builder.CloseElement();
         builder.CloseElement();
         builder.AddMarkupContent(26, "\n        ");
@@ -116,13 +116,13 @@ public class SettingsPage : ComponentBase
         builder.OpenComponent<Icon>(38);
         builder.AddComponentParameter(39, "Name", "sparkle");
         builder.CloseComponent();
-        builder.AddContent(40, (string)L["AiSettingsTitle"]);
+        builder.AddContent(40, L["AiSettingsTitle"]);
         builder.CloseElement();
         builder.AddMarkupContent(41, "\n            ");
         builder.OpenElement(42, "p");
         builder.AddAttribute(43, "class", "an-muted");
         builder.AddAttribute(44, "style", "margin: 6px 0 0");
-        builder.AddContent(45, (string)L["AiSettingsIntro"]);
+        builder.AddContent(45, L["AiSettingsIntro"]);
         builder.CloseElement();
         builder.CloseElement();
 
@@ -133,7 +133,7 @@ public class SettingsPage : ComponentBase
             builder.OpenElement(46, "div");
             builder.AddAttribute(47, "class", "an-banner warn");
             builder.AddAttribute(48, "role", "status");
-            builder.AddContent(49, (string)L["AiRequiredNotice"]);
+            builder.AddContent(49, L["AiRequiredNotice"]);
             builder.CloseElement();
         }
 
@@ -142,7 +142,7 @@ public class SettingsPage : ComponentBase
             builder.OpenElement(50, "div");
             builder.AddAttribute(51, "class", "an-banner");
             builder.AddAttribute(52, "role", "status");
-            builder.AddContent(53, (string)L["OwnerOnlySettings"]);
+            builder.AddContent(53, L["OwnerOnlySettings"]);
             builder.CloseElement();
         }
 
@@ -155,13 +155,13 @@ public class SettingsPage : ComponentBase
         builder.OpenElement(57, "div");
         builder.AddAttribute(58, "class", "an-field");
         builder.OpenElement(59, "span");
-        builder.AddContent(60, (string)L["AiProvider"]);
+        builder.AddContent(60, L["AiProvider"]);
         builder.CloseElement();
         builder.AddMarkupContent(61, "\n            ");
         builder.OpenElement(62, "div");
         builder.AddAttribute(63, "class", "an-tag-cloud");
         builder.AddAttribute(64, "role", "group");
-        builder.AddAttribute(65, "aria-label", (string)L["AiProvider"]);
+        builder.AddAttribute(65, "aria-label", L["AiProvider"]);
         builder.AddAttribute(66, "style", "padding: 0");
         foreach (var preset in Presets)
         {
@@ -176,7 +176,7 @@ public class SettingsPage : ComponentBase
             builder.AddAttribute(71, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => ApplyPreset(current)));
             builder.AddAttribute(72, "style", provider == current.Id ? "border-color: var(--accent); color: var(--accent)" : null);
             // The custom entry has no display name, so its label comes from localization.
-            builder.AddContent(73, current.Id == "custom" ? (string)L["AiCustom"] : current.Name);
+            builder.AddContent(73, current.Id == "custom" ? L["AiCustom"] : current.Name);
             builder.CloseElement();
         }
         builder.CloseElement();
@@ -186,7 +186,7 @@ public class SettingsPage : ComponentBase
         {
             builder.OpenElement(74, "span");
             builder.AddAttribute(75, "class", "an-muted sm");
-            builder.AddContent(76, (string)L["AiOllamaHint"]);
+            builder.AddContent(76, L["AiOllamaHint"]);
             builder.CloseElement();
         }
         builder.CloseElement();
@@ -198,7 +198,7 @@ public class SettingsPage : ComponentBase
         builder.OpenElement(80, "label");
         builder.AddAttribute(81, "class", "an-field");
         builder.OpenElement(82, "span");
-        builder.AddContent(83, (string)L["AiBaseUrl"]);
+        builder.AddContent(83, L["AiBaseUrl"]);
         builder.CloseElement();
         builder.AddMarkupContent(84, "\n                ");
         builder.OpenElement(85, "input");
@@ -218,7 +218,7 @@ public class SettingsPage : ComponentBase
         builder.OpenElement(93, "label");
         builder.AddAttribute(94, "class", "an-field");
         builder.OpenElement(95, "span");
-        builder.AddContent(96, (string)L["AiModel"]);
+        builder.AddContent(96, L["AiModel"]);
         builder.CloseElement();
         builder.AddMarkupContent(97, "\n                ");
         builder.OpenElement(98, "input");
@@ -234,7 +234,7 @@ public class SettingsPage : ComponentBase
         builder.OpenElement(104, "label");
         builder.AddAttribute(105, "class", "an-field wide");
         builder.OpenElement(106, "span");
-        builder.AddContent(107, (string)L["AiApiKey"]);
+        builder.AddContent(107, L["AiApiKey"]);
         builder.CloseElement();
         builder.AddMarkupContent(108, "\n                ");
         builder.OpenElement(109, "input");
@@ -244,7 +244,7 @@ public class SettingsPage : ComponentBase
         // When a key is already stored, the localized pattern receives the hint as argument 0. A
         // null hint is formatted as an empty string.
         builder.AddAttribute(113, "placeholder", settings?.HasApiKey == true
-            ? string.Format(System.Globalization.CultureInfo.CurrentCulture, (string)L["AiApiKeyKeep"], settings.ApiKeyHint ?? "")
+            ? string.Format(System.Globalization.CultureInfo.CurrentCulture, L["AiApiKeyKeep"], settings.ApiKeyHint ?? "")
             : "");
         builder.AddAttribute(114, "value", BindConverter.FormatValue(apiKey));
         builder.AddAttribute(115, "oninput", EventCallback.Factory.CreateBinder(this, value => apiKey = value, apiKey));
@@ -265,7 +265,7 @@ public class SettingsPage : ComponentBase
         builder.CloseElement();
         builder.AddMarkupContent(123, "\n                ");
         builder.OpenElement(124, "span");
-        builder.AddContent(125, (string)L["AiMask"]);
+        builder.AddContent(125, L["AiMask"]);
         builder.CloseElement();
         builder.CloseElement();
         builder.CloseElement();
@@ -278,7 +278,7 @@ public class SettingsPage : ComponentBase
         builder.AddAttribute(131, "class", "an-btn");
         builder.AddAttribute(132, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, TestAsync));
         builder.AddAttribute(133, "disabled", busy);
-        builder.AddContent(134, testing ? (string)L["AiTesting"] : (string)L["AiTest"]);
+        builder.AddContent(134, testing ? L["AiTesting"] : L["AiTest"]);
         builder.CloseElement();
         builder.AddMarkupContent(135, "\n            ");
         builder.OpenElement(136, "button");
@@ -286,7 +286,7 @@ public class SettingsPage : ComponentBase
         builder.AddAttribute(138, "class", "an-btn primary");
         builder.AddAttribute(139, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, SaveAsync));
         builder.AddAttribute(140, "disabled", busy);
-        builder.AddContent(141, (string)L["Save"]);
+        builder.AddContent(141, L["Save"]);
         builder.CloseElement();
         if (testResult is not null)
         {
@@ -344,7 +344,7 @@ public class SettingsPage : ComponentBase
         builder.AddAttribute(170, "type", "button");
         builder.AddAttribute(171, "class", "an-btn");
         builder.AddAttribute(172, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => Shell.OpenAccountPageAsync("Account/Manage")));
-        builder.AddContent(173, (string)L["AccountSecurityLink"]);
+        builder.AddContent(173, L["AccountSecurityLink"]);
         builder.CloseElement();
         builder.CloseElement();
         builder.CloseElement();

@@ -250,7 +250,7 @@ public class TemplateEditor : ComponentBase, IAsyncDisposable
         __builder.OpenElement(7, "a");
         __builder.AddAttribute(8, "class", "an-icon-btn an-only-narrow");
         __builder.AddAttribute(9, "href", BackHref);
-        __builder.AddAttribute(10, "aria-label", (string?)L["Back"]);
+        __builder.AddAttribute(10, "aria-label", L["Back"]);
         __builder.OpenComponent<JalraFen.UI.Components.Icon>(11);
         __builder.AddComponentParameter(12, "Name", "back");
         __builder.CloseComponent();
@@ -333,7 +333,7 @@ public class TemplateEditor : ComponentBase, IAsyncDisposable
         __builder.OpenElement(56, "div");
         __builder.AddAttribute(57, "class", "an-confirm");
         __builder.AddAttribute(58, "role", "alertdialog");
-        __builder.AddAttribute(59, "aria-label", (string?)L["Delete"]);
+        __builder.AddAttribute(59, "aria-label", L["Delete"]);
         __builder.OpenElement(60, "p");
         __builder.AddContent(61, L["DeleteTemplateConfirm"]);
         __builder.CloseElement();
@@ -388,13 +388,13 @@ public class TemplateEditor : ComponentBase, IAsyncDisposable
         // ChangeFont parse the choice back with Enum.TryParse.
         __builder.AddAttribute(95, "value", font);
         __builder.AddAttribute<Microsoft.AspNetCore.Components.ChangeEventArgs>(96, "onchange", Microsoft.AspNetCore.Components.EventCallback.Factory.Create<Microsoft.AspNetCore.Components.ChangeEventArgs>(this, ChangeFont));
-        foreach (var one in Enum.GetValues<NoteFontDto>())
+        foreach (var fontOption in Enum.GetValues<NoteFontDto>())
         {
         __builder.OpenElement(97, "option");
-        __builder.AddAttribute(98, "value", one);
+        __builder.AddAttribute(98, "value", fontOption);
         // Option labels are looked up under the key "Font_" plus the member name, for example
-        // "Font_" + one.
-        __builder.AddContent(99, L["Font_" + one]);
+        // "Font_" + fontOption.
+        __builder.AddContent(99, L["Font_" + fontOption]);
         __builder.CloseElement();
         }
         __builder.CloseElement();
@@ -453,7 +453,7 @@ public class TemplateEditor : ComponentBase, IAsyncDisposable
         __builder.OpenElement(137, "div");
         __builder.AddAttribute(138, "class", "an-seg");
         __builder.AddAttribute(139, "role", "group");
-        __builder.AddAttribute(140, "aria-label", (string?)L["View"]);
+        __builder.AddAttribute(140, "aria-label", L["View"]);
         __builder.OpenElement(141, "button");
         __builder.AddAttribute(142, "type", "button");
         // The two buttons act as a toggle. Exactly one has aria-pressed="true".
@@ -484,7 +484,7 @@ public class TemplateEditor : ComponentBase, IAsyncDisposable
         {
         __builder.OpenElement(155, "textarea");
         __builder.AddAttribute(156, "class", "an-source bordered");
-        __builder.AddAttribute(157, "aria-label", (string?)L["TemplateBodyLabel"]);
+        __builder.AddAttribute(157, "aria-label", L["TemplateBodyLabel"]);
         __builder.AddAttribute(158, "spellcheck", "true");
         __builder.AddAttribute(159, "value", Microsoft.AspNetCore.Components.BindConverter.FormatValue(body));
         // Typing in the body updates body and marks dirty. The section suggestions below are read
