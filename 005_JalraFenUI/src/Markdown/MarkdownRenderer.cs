@@ -225,15 +225,15 @@ public sealed partial class MarkdownRenderer
 
         // Everything before the first colon is treated as the scheme. "javascript:x" yields
         // "javascript" and is refused, and "a/b:c" yields "a/b", also refused.
-        var scheme = trimmed.IndexOf(':', StringComparison.Ordinal);
-        if (scheme < 0)
+        var colon = trimmed.IndexOf(':', StringComparison.Ordinal);
+        if (colon < 0)
         {
             // No scheme: a relative URL; protocol-relative ones are refused.
             return !trimmed.StartsWith("//", StringComparison.Ordinal);
         }
 
-        var name = trimmed[..scheme];
-        return AllowedLinkSchemes.Contains(name, StringComparer.OrdinalIgnoreCase);
+        var scheme = trimmed[..colon];
+        return AllowedLinkSchemes.Contains(scheme, StringComparer.OrdinalIgnoreCase);
     }
 
     internal static bool IsAllowedImage(string? url)

@@ -222,11 +222,11 @@ public partial class AdminPage
     {
         // A domain still in the input box is added before the request, so pressing Save keeps it.
         AddDomain();
-        RegistrationSettingsDto saved_ = await AdminApi.SaveRegistrationAsync(
+        RegistrationSettingsDto stored = await AdminApi.SaveRegistrationAsync(
             new SaveRegistrationRequest(mode, domains, maxAccounts));
         // The form is reset from the server's reply, so the page shows what was stored rather than
         // what was sent.
-        ApplyRegistration(saved_);
+        ApplyRegistration(stored);
         saved = true;
     });
 

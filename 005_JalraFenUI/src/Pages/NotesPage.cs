@@ -815,23 +815,23 @@ public class NotesPage : ComponentBase, System.IDisposable
   /// <param name="status">The status filter to apply to the current list.</param>
   private string ListHref(Guid? folderId = null, string? tag = null, NoteListView? view = null, NoteStatusFilter? status = null)
   {
-    if (status is var changedStatus && changedStatus.HasValue)
+    if (status.HasValue)
     {
-      return Navigation.GetUriWithQueryParameter("status", StatusParameter(changedStatus.Value));
+      return Navigation.GetUriWithQueryParameter("status", StatusParameter(status.Value));
     }
 
     // Without a new scope the current filters and search stay; a new scope drops the search text.
-    var resetsNavigation = folderId is null && tag is null && view is null;
+    var keepsScope = folderId is null && tag is null && view is null;
     // Parameters whose value is null are left out of the URL. This is how the All view and the
     // Active status stay out of links.
     return Navigation.GetUriWithQueryParameters(
       Navigation.ToAbsoluteUri("notes").ToString(),
       new Dictionary<string, object?>
       {
-        ["folder"] = resetsNavigation ? FolderId : folderId,
-        ["tag"] = resetsNavigation ? Tag : tag,
-        ["view"] = (resetsNavigation ? CurrentView : view ?? NoteListView.All) is var navigationView && navigationView != NoteListView.All ? navigationView.ToString().ToLowerInvariant() : null,
-        ["q"] = resetsNavigation ? Q : null,
+        ["folder"] = keepsScope ? FolderId : folderId,
+        ["tag"] = keepsScope ? Tag : tag,
+        ["view"] = (keepsScope ? CurrentView : view ?? NoteListView.All) is var navigationView && navigationView != NoteListView.All ? navigationView.ToString().ToLowerInvariant() : null,
+        ["q"] = keepsScope ? Q : null,
         ["status"] = StatusParameter(CurrentStatus),
       });
   }

@@ -400,7 +400,7 @@ public class PlanPage : ComponentBase
                 // listed. Other tiers returned by the API are hidden.
                 foreach (var offer in status.Offers.Where(o => o.Tier == PlanTierDto.Free || o.Tier == UpgradeTier))
                 {
-                    var isBusiness = offer.Tier == PlanTierDto.Team;
+                    var isTeam = offer.Tier == PlanTierDto.Team;
                     builder.OpenElement(207, "article");
                     builder.AddAttribute(208, "class", "an-offer " + (offer.Tier == status.Tier ? "current" : null));
                     builder.OpenElement(209, "h3");
@@ -420,9 +420,9 @@ public class PlanPage : ComponentBase
                         builder.AddContent(216, Price(period == BillingPeriodDto.Yearly ? offer.YearlyPriceCents : offer.MonthlyPriceCents));
                         builder.CloseElement();
                         builder.AddMarkupContent(217, "\n                                    ");
-                        // The business unit labels say per seat, while the other tiers show a flat
+                        // The Team unit labels say per seat, while the other tiers show a flat
                         // price per month or per year.
-                        var unitKey = isBusiness
+                        var unitKey = isTeam
                             ? period == BillingPeriodDto.Yearly ? "PlanPerSeatYear" : "PlanPerSeatMonth"
                             : period == BillingPeriodDto.Yearly ? "PlanPerYear" : "PlanPerMonth";
                         builder.OpenElement(218, "span");
@@ -435,12 +435,12 @@ public class PlanPage : ComponentBase
                     builder.OpenElement(222, "ul");
                     builder.OpenElement(223, "li");
                     builder.AddContent(224, string.Format(CultureInfo.CurrentCulture,
-                        L[isBusiness ? "PlanAiPerSeat" : "PlanAiPerMonth"].Value, offer.AiActionsPerSeat));
+                        L[isTeam ? "PlanAiPerSeat" : "PlanAiPerMonth"].Value, offer.AiActionsPerSeat));
                     builder.CloseElement();
                     builder.AddMarkupContent(225, "\n                                ");
                     builder.OpenElement(226, "li");
                     builder.AddContent(227, string.Format(CultureInfo.CurrentCulture,
-                        L[isBusiness ? "PlanStoragePerSeat" : "PlanStorageTotal"].Value, Size(offer.StorageBytesPerSeat)));
+                        L[isTeam ? "PlanStoragePerSeat" : "PlanStorageTotal"].Value, Size(offer.StorageBytesPerSeat)));
                     builder.CloseElement();
                     if (offer.AdvancedAiModel)
                     {
@@ -491,7 +491,7 @@ public class PlanPage : ComponentBase
                         }
                         else
                         {
-                            if (isBusiness)
+                            if (isTeam)
                             {
                                 builder.OpenElement(243, "label");
                                 builder.AddAttribute(244, "class", "an-field");
@@ -635,8 +635,8 @@ public class PlanPage : ComponentBase
     private async Task LoadAsync()
     {
         status = await BillingApi.GetAsync();
-        // The starting seat count is the largest of 3, the current member count and, on Business
-        // only, the seats already paid. Example: 5 members on Business with 8 seats gives 8; 2
+        // The starting seat count is the largest of 3, the current member count and, on Team
+        // only, the seats already paid. Example: 5 members on Team with 8 seats gives 8; 2
         // members on Free gives 3. This keeps the seat inputs from offering fewer seats than
         // people already in the workspace.
         seats = Math.Max(Math.Max(3, status.Usage.Members), status.Tier == PlanTierDto.Team ? status.Seats : 0);
@@ -645,7 +645,7 @@ public class PlanPage : ComponentBase
     private long Total(PlanOfferDto offer)
     {
         var price = period == BillingPeriodDto.Yearly ? offer.YearlyPriceCents : offer.MonthlyPriceCents;
-        // Only Business is priced per seat; every other tier counts as one unit. Example: 1,000
+        // Only Team is priced per seat; every other tier counts as one unit. Example: 1,000
         // cents per seat each month with 4 seats gives 4,000 cents.
         return price * (offer.Tier == PlanTierDto.Team ? seats : 1);
     }

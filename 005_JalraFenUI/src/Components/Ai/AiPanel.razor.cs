@@ -135,7 +135,7 @@ public partial class AiPanel
 
     /// <summary>Whether the reference is an absolute http(s) address that can be opened as a link.</summary>
     private static bool IsWebReference(AiSupportItemDto item)
-        => Uri.TryCreate(item.Reference?.ToString(), UriKind.Absolute, out var uri)
+        => Uri.TryCreate(item.Reference, UriKind.Absolute, out var uri)
            && (uri.Scheme == Uri.UriSchemeHttp || uri.Scheme == Uri.UriSchemeHttps);
 
     private async Task CopyAsync()

@@ -75,7 +75,7 @@ public class FolderTree : ComponentBase
                 // A null or unreadable stored value goes to state.Load as it is. The selected path
                 // is revealed again after loading, so saved collapses do not hide the current
                 // folder.
-                state.Load(await JS.InvokeAsync<string?>("jalrafen.prefs.get", "binders.collapsed"));
+                state.Load(await JS.InvokeAsync<string?>("jalrafen.prefs.get", FolderTreeState.StorageKey));
                 state.Reveal(SelectedId, Folders);
                 // The first render has already happened with the default state, so a re-render is
                 // needed to show what was loaded.
@@ -258,7 +258,7 @@ public class FolderTree : ComponentBase
                         builder.AddAttribute(78, "type", "button");
                         // A null piece concatenates as empty, so an expanded row's class is
                         // "an-tree-toggle " with a trailing space.
-                        builder.AddAttribute(79, "class", "an-tree-toggle " + (visible ? (string?)null : "collapsed"));
+                        builder.AddAttribute(79, "class", "an-tree-toggle " + (visible ? null : "collapsed"));
                         builder.AddAttribute(80, "aria-expanded", visible ? "true" : "false");
                         // The localized string is a format string, with the folder name as {0}.
                         // The label names the action that a click will perform.
@@ -449,7 +449,7 @@ public class FolderTree : ComponentBase
         {
             // The state is serialized under the same key that OnAfterRenderAsync reads, so the two
             // must stay in sync.
-            await JS.InvokeVoidAsync("jalrafen.prefs.set", "binders.collapsed", state.Serialize());
+            await JS.InvokeVoidAsync("jalrafen.prefs.set", FolderTreeState.StorageKey, state.Serialize());
         }
 #pragma warning disable CA1031 // weigering ⇒ state wordt niet bewaard, best-effort
         catch (Exception ex) when (
@@ -461,10 +461,10 @@ public class FolderTree : ComponentBase
     {
         // Only a parent that is actually collapsed is expanded and saved. Root creation (null) and
         // open parents leave the stored state alone.
-        if (parentId is { } gateParent && state.IsCollapsed(gateParent))
+        if (parentId is { } parent && state.IsCollapsed(parent))
         {
             // Het invoerveld komt inline onder de ouder te staan — die moet dus uitgeklapt zijn.
-            state.Expand(gateParent);
+            state.Expand(parent);
             // The save runs without waiting for it. SaveAsync swallows interop failures, so
             // nothing goes unobserved.
             _ = SaveAsync();

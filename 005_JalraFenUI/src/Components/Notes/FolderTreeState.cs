@@ -102,7 +102,7 @@ public sealed class FolderTreeState
         var byId = folders.ToDictionary(f => f.Id);
         // Starts at the note's parent: the selected id is looked up among folders, and an id not
         // found there reveals nothing.
-        Guid? id = selectedId is { } sel && byId.TryGetValue(sel, out var note) ? note.ParentId : null;
+        Guid? id = selectedId is { } sel && byId.TryGetValue(sel, out var selectedFolder) ? selectedFolder.ParentId : null;
         // walks up at most 16 levels of the tree
         for (var steps = 0; id is { } step && steps < 16; steps++)
         {

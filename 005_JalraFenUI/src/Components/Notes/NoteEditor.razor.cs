@@ -819,7 +819,7 @@ public class NoteEditor : ComponentBase, IAsyncDisposable
             builder.OpenComponent<AiPanel>(535);
             builder.AddComponentParameter(536, "NoteId", shown.Id);
             builder.AddComponentParameter(537, "NoteTitle", title);
-            builder.AddComponentParameter(538, "CurrentTags", (IReadOnlyList<string>)tags);
+            builder.AddComponentParameter(538, "CurrentTags", tags);
             builder.AddComponentParameter(539, "CurrentFolderId", shown.FolderId);
             builder.AddComponentParameter(540, "BeforeRequest", new Func<Task>(FlushAsync));
             builder.AddComponentParameter(541, "OnInsert", EventCallback.Factory.Create<string>(this, InsertFromAi));
@@ -907,7 +907,7 @@ public class NoteEditor : ComponentBase, IAsyncDisposable
         // The timestamp is formatted in the user's culture. Private notes get an extra marker.
         var when = string.Format(System.Globalization.CultureInfo.CurrentCulture, L["PrintExported"], DateTime.Now);
         return note?.IsPrivate ?? false
-            ? when + " · " + (string)L["PrivateNote"]
+            ? when + " · " + L["PrivateNote"]
             : when;
     }
 
@@ -978,16 +978,12 @@ public class NoteEditor : ComponentBase, IAsyncDisposable
 
     protected override async Task OnInitializedAsync()
     {
-        NoteDto loaded;
-        NoteAccessDto withAccess;
         try
         {
             // The access check runs after the note is loaded. Until then access is null, which
             // IsAuthor and CanEdit treat as full rights.
-            loaded = await NotesApi.GetAsync(NoteId);
-            Load(loaded);
-            withAccess = await SharingApi.GetAccessAsync(NoteId);
-            access = withAccess;
+            Load(await NotesApi.GetAsync(NoteId));
+            access = await SharingApi.GetAccessAsync(NoteId);
             classification = await Classifications.GetAsync(false);
             // A read-only note opens in preview, since the toolbar is hidden and the textarea
             // cannot be edited. A trashed note keeps its mode.

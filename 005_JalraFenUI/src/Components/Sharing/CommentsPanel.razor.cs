@@ -209,8 +209,7 @@ public class CommentsPanel : ComponentBase
     /// </summary>
     protected override Task OnInitializedAsync() => RunAsync(async () =>
     {
-        IReadOnlyList<CommentDto> page = await SharingApi.ListCommentsAsync(NoteId);
-        comments = page.ToList();
+        comments = (await SharingApi.ListCommentsAsync(NoteId)).ToList();
     });
 
     private Task AddAsync() => RunAsync(async () =>

@@ -78,7 +78,7 @@ public class ShareDialog : ComponentBase
     private IEnumerable<string> Recipients
         => to.Split(new[] { ',', ';' }, StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
     private ShareTab tab;
-    private WorkspaceDto? members;
+    private WorkspaceDto? workspace;
     private List<ShareDto> shares = new();
     private IReadOnlyList<ConnectionDto> connections = Array.Empty<ConnectionDto>();
     private MailStatusDto? mailStatus;
@@ -121,7 +121,7 @@ public class ShareDialog : ComponentBase
 
     /// <summary>Whether the Markdown embeds images, which a plain Markdown file cannot carry.</summary>
     private bool HasImages
-        => NoteContent.Contains("/api/attachments/", StringComparison.OrdinalIgnoreCase);
+        => NoteContent.Contains(AttachmentLinks.Prefix, StringComparison.OrdinalIgnoreCase);
 
     /// <summary>Name given to the note in files and previews: its title, or the untitled label.</summary>
     private string NoteName => string.IsNullOrWhiteSpace(NoteTitle) ? L["Untitled"].Value : NoteTitle.Trim();
@@ -232,14 +232,14 @@ public class ShareDialog : ComponentBase
             // branch.
             RenderNotice(builder, 44, "lock", L["PrivateNoShare"].Value);
         }
-        else if (members is null)
+        else if (workspace is null)
         {
             builder.OpenElement(51, "p");
             builder.AddAttribute(52, "class", "an-muted");
             builder.AddContent(53, L["Loading"].Value);
             builder.CloseElement();
         }
-        else if (members.IsPersonal)
+        else if (workspace.IsPersonal)
         {
             RenderMutedLink(builder, 54, "ShareNeedsTeam", "workspace", "Workspace");
         }
@@ -247,7 +247,7 @@ public class ShareDialog : ComponentBase
         {
             builder.OpenElement(61, "ul");
             builder.AddAttribute(62, "class", "an-list");
-            foreach (var member in members.Members.Where(m => !m.IsMe))
+            foreach (var member in workspace.Members.Where(m => !m.IsMe))
             {
                 var share = shares.FirstOrDefault(s => s.RecipientId == member.UserId);
                 builder.OpenElement(63, "li");
@@ -293,7 +293,7 @@ public class ShareDialog : ComponentBase
 
             // The member list includes the current user, so a count of one or less means there is
             // no colleague to list.
-            if (members.Members.Count <= 1)
+            if (workspace.Members.Count <= 1)
             {
                 RenderMutedLink(builder, 87, "NoOtherMembers", "workspace", "InviteColleague");
             }
@@ -937,7 +937,7 @@ public class ShareDialog : ComponentBase
                 subject = ClassificationRules.WithPrefix(subject, level);
             }
 
-            // Members are loaded only when the Colleagues tab can show them. Otherwise members
+            // Members are loaded only when the Colleagues tab can show them. Otherwise workspace
             // stays null, and a private note shows its own notice first.
             if (IsAuthor && !IsPrivate)
             {
@@ -948,9 +948,9 @@ public class ShareDialog : ComponentBase
 
     private async Task LoadColleaguesAsync()
     {
-        members = await WorkspacesApi.GetCurrentAsync();
+        workspace = await WorkspacesApi.GetCurrentAsync();
         // A personal workspace has no colleagues, so no shares are fetched.
-        shares = members.IsPersonal
+        shares = workspace.IsPersonal
             ? new List<ShareDto>()
             : (await SharingApi.ListSharesAsync(NoteId)).ToList();
     }

@@ -95,7 +95,7 @@ public static class TaskBinderTree
             {
                 // A null folder path is treated as an empty one, putting the task in the no-folder
                 // group.
-                var path = (IReadOnlyList<TaskFolderDto>?)task.Folder ?? Array.Empty<TaskFolderDto>();
+                var path = task.Folder ?? Array.Empty<TaskFolderDto>();
                 if (path.Count == 0)
                 {
                     noFolder ??= new TaskBinderNode(NoFolderId(byWorkspace ? workspace?.Id : null), noFolderName, TaskBinderKind.NoFolder);
